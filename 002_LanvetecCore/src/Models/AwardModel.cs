@@ -5,44 +5,7 @@ namespace Lanvetec.Core.Models;
 /// </summary>
 public static class AwardModel
 {
-    /// <summary>奖项层级。0=unknown。</summary>
-    public enum AwardScope
-    {
-        /// <summary>
-        /// Member order matters because ScopeRank returns the declared ordinal, so reordering these
-        /// values changes the ranks.
-        /// </summary>
-        Unknown = 0,
-        International,
-        National,
-        Provincial,
-        PrefectureCity,
-        CountyDistrict,
-        University,
-        CollegeDepartment,
-        School,
-        Class,
-        Other,
-    }
-
-    /// <summary>奖项等级。0=unknown。</summary>
-    public enum AwardGrade
-    {
-        /// <summary>
-        /// GradeRank returns this ordinal as well, so the declared order is part of the contract.
-        /// </summary>
-        Unknown = 0,
-        SpecialPrize,
-        FirstPrize,
-        SecondPrize,
-        ThirdPrize,
-        Gold,
-        Silver,
-        Bronze,
-        Excellence,
-        HonoraryTitle,
-        Other,
-    }
+    // AwardScope / AwardGrade: the top-level enums of Models/ModelsExtra.cs, whose values are the ranks.
 
     /// <summary>
     /// Attribute keys under which the parsed scope, grade and their confidences are stored.

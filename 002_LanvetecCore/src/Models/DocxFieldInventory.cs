@@ -18,6 +18,17 @@ public enum DocxRegionType
     EditableTableRow,
     TemplateScoringRegion,
     UnknownFillable,
+    // V2.0 Document Fill Studio（原 FormModels.2.cs 的同名枚举）
+    TextField, FreeTextArea, CheckboxOption, NumberedChoice, ImageSlot,
+    RepeatingRegion, SignatureManual, ExternalOwner,
+    // 表单清单、填表管线与界面使用的区域类型
+    Open, Date, DateGroup, LongText, FreeText, TextInput, TextLimited, SmallTable,
+    Checkbox, CheckboxGroup, ChoiceSingle, ChoiceMulti,
+    Image, Photo, PhotoSlot, PhotoPlaceholder,
+    Signature, SealLineArea, ManualOnly, OrganizationOwned, OrganizationOpinion,
+    LegacyForm, Unknown, UnknownDocx, Unsupported,
+    DocxTextCell, DocxMultilineTextBlock, DocxCheckboxOption, DocxNumberedOption, DocxPhotoSlot,
+    DocxDateField, DocxRepeatableRow, DocxSignatureArea, DocxThirdPartyArea,
 }
 
 public sealed class DocxOptionItem

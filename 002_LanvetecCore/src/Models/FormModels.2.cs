@@ -31,15 +31,7 @@ public enum SemanticRoleKind
     Relation, Enum, FreeText, Number, Address
 }
 
-/// <summary>
-/// Region types name what kind of input a document area takes, including repeating regions and
-/// areas that must be signed by hand.
-/// </summary>
-public enum DocxRegionType
-{
-    TextField, FreeTextArea, CheckboxOption, NumberedChoice, ImageSlot, DateField,
-    RepeatingRegion, SignatureManual, ExternalOwner, UnknownFillable
-}
+// DocxRegionType: one enum with the members of both copies stands in Models/DocxFieldInventory.cs.
 
 /// <summary>
 /// Upper-case names, unlike the other form enums here.

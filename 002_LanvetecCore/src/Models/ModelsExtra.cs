@@ -6,7 +6,9 @@ public enum CandidateTier
 {
     High,
     Medium,
-    Low
+    Low,
+    Eligible,
+    Excluded
 }
 
 // ---------- Awards ----------
