@@ -82,7 +82,7 @@ public sealed class FileSummary
 /// <summary>发给 AI 的档案记录摘要。</summary>
 public sealed class RecordSummaryItem
 {
-    public long RecordId { get; set; }
+    public long? RecordId { get; set; }
     public string Type { get; set; } = "";
     public string Title { get; set; } = "";
     public string? Date { get; set; }

@@ -8,7 +8,9 @@ public enum FileStatus
     /// Member names are upper case and may be stored as text, so renaming one would change
     /// persisted values.
     /// </summary>
-    DISCOVERED, INDEXED, ANALYSIS_PENDING, ANALYZING, ANALYZED, IGNORED, DUPLICATE, ERROR, ANALYSIS_ERROR
+    DISCOVERED, INDEXED, ANALYSIS_PENDING, ANALYZING, ANALYZED, IGNORED, DUPLICATE, ERROR, ANALYSIS_ERROR,
+    NEW, CHANGED, INDEXING, SKIPPED, FAILED,
+    Missing, Removed, Excluded, Rejected, Unreadable, Completed, AutoFiltered, AutoClassified, Archived
 }
 
 public enum RecordStatus
@@ -27,24 +29,32 @@ public enum FactStatus
 /// </summary>
 public enum FactState
 {
-    Confirmed, SourceUnconfirmed, Conflict, Missing, RejectedInference
+    Confirmed, SourceUnconfirmed, Conflict, Missing, RejectedInference,
+    UserSupplemented, MissingSource,
+    Exact = Confirmed, Guess = SourceUnconfirmed, Conflicted = Conflict, Absent = Missing
 }
 
 public enum SaveValueKind
 {
-    StaticLongLived, CurrentState, TaskOnly
+    StaticLongLived, CurrentState, TaskOnly,
+    Fact, Identity, Subjective, EnumName, PlainText, ListNewLines,
+    LongLived = StaticLongLived, Current = CurrentState
 }
 
 public enum ContentKind
 {
-    Unknown, Text, Image, ScannedPdf, MixedPdf, TextWithImages
+    Unknown, Text, Image, ScannedPdf, MixedPdf, TextWithImages,
+    Doc, Document, TextLike, Mixed, ArchiveBundle
 }
 
 /// <summary>v1.7.5：对档案库只读判定域（职业中心隐私总开关用）；非全局 Work/Personal 二元模式。</summary>
 public enum ArchiveDomain
 {
     Personal,
-    Work
+    Work,
+    Health,
+    Organization,
+    Canonical
 }
 
 /// <summary>
@@ -56,5 +66,8 @@ public enum RecordType
     StudentRole, Project, Research, Internship, Work,
     Volunteer, SocialPractice, Contact, Family, Other,
     /// <summary>v1.6：用户自建的档案库实体（企业/组织/事件）。不是字段、不是材料。</summary>
-    Organization
+    Organization,
+    Basic, Vaccination, FormEntry, ReportCard,
+    AppointmentRecord, PromotionInstrument, PrimeMinisterResolution,
+    AwardDecision, PraiseCommendation, PunishmentDecision
 }

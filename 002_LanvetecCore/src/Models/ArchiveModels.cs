@@ -135,6 +135,9 @@ public sealed class RecordConflict
 
 public sealed class UserIdentity
 {
+    /// <summary>VerificationStatus 的已确认值。</summary>
+    public const string StatusConfirmed = "confirmed";
+
     public string Key { get; set; } = "";
     public string Value { get; set; } = "";
     /// <summary>

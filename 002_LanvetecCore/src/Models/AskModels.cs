@@ -31,4 +31,7 @@ public enum AskOutcome
 
     /// <summary>v1.7.5：Answer Compose 结果已通过 sourceIds 与 permittedValues 校验。</summary>
     AnsweredByAi,
+
+    NoMatch, NotFound, Insufficient, FileNotProcessed, ValidationRejected, MockMode,
+    OnlyCandidates = HasCandidates,
 }

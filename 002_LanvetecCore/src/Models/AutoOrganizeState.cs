@@ -86,7 +86,11 @@ public sealed class SourceResolution
     /// <summary>
     /// Nested enum, so callers write SourceResolution.SourceState.
     /// </summary>
-    public enum SourceState { Ok, Missing, OneDriveNotDownloaded }
+    public enum SourceState
+    {
+        Ok, Missing, OneDriveNotDownloaded, SyncUnavailable,
+        Available = Ok, Located = Ok, OneDriveCloudOnly = OneDriveNotDownloaded
+    }
     public SourceState State { get; set; }
     /// <summary>
     /// Null unless State is Ok.

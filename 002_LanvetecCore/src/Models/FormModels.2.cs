@@ -2,9 +2,25 @@ namespace Lanvetec.Core.Models;
 
 // ==================== V2.0 Document Fill Studio ====================
 
-public enum DocumentOrigin { NativeDocx, LegacyNormalizedDocx, ScanReconstructedDocx }
-public enum FormSourceKind { Docx, Xlsx, PdfDigital, Visual, Text }
-public enum FieldType { VerifiedFact, SearchableFact, MissingFact, DocumentRequired, Subjective, Unknown }
+public enum DocumentOrigin
+{
+    NativeDocx, LegacyNormalizedDocx, ScanReconstructedDocx,
+    // Other names the form pipeline uses for the same origins.
+    ConvertedFromLegacy = LegacyNormalizedDocx,
+    ConvertedFromVisual = ScanReconstructedDocx, Scanned = ScanReconstructedDocx, ScannedOrPhotographed = ScanReconstructedDocx
+}
+public enum FormSourceKind
+{
+    Docx, Xlsx, PdfDigital, Visual, Text,
+    DocxOverlayFixedFormTable, TextForm, StrictExcelDraft,
+    // Other names the form pipeline uses for the same kinds.
+    Excel = Xlsx, Pdf = PdfDigital, Image = Visual, Structured = Text
+}
+public enum FieldType
+{
+    VerifiedFact, SearchableFact, MissingFact, DocumentRequired, Subjective, Unknown,
+    Text, LongText, Choice, VisibleCheckbox, PhotoSlot, Award
+}
 /// <summary>
 /// Statuses separate verified values, AI drafts, and fields left to the user, external people or
 /// manual action, so callers can decide what to fill automatically.
@@ -13,22 +29,73 @@ public enum FieldStatus
 {
     Verified, VerifiedTransformed, ProposedReview, UserRequired,
     AiDraft, ExternalOwner, ManualAction, NotApplicable, UnknownRegion,
-    AiNotUnderstood
+    AiNotUnderstood,
+    // Other names the form pipeline uses for these states; each stands for one of the states above,
+    // so FieldStatusLabels shows it the same way.
+    Confirmed = Verified, ConfirmedByUser = Verified, Ok = Verified, Matched = Verified, Ready = Verified,
+    Resolved = Verified, WrittenFromArchive = Verified, FileDerived = Verified, AIDraftVerified = Verified,
+    Transformed = VerifiedTransformed, Normalized = VerifiedTransformed, NormalizedForLayout = VerifiedTransformed,
+    FormatTransformedConfirmed = VerifiedTransformed, OriginalPreserved = VerifiedTransformed,
+    NeedsConfirm = ProposedReview, NeedsConfirmation = ProposedReview, Review = ProposedReview,
+    Suggested = ProposedReview, LowConfidence = ProposedReview, Uncertain = ProposedReview, Unsure = ProposedReview,
+    DraftNeedsConfirm = ProposedReview, NeedsFreshness = ProposedReview, ManualConfirm = ProposedReview,
+    NeedsClarification = ProposedReview, FromSkillDefault = ProposedReview,
+    NeedsUser = UserRequired, NeedsUserInput = UserRequired, UserInputRequired = UserRequired,
+    WaitingUserInput = UserRequired, Missing = UserRequired, MissingMarked = UserRequired,
+    NotFoundArchive = UserRequired, NeedsUserOpinion = UserRequired, NotFoundSubjective = UserRequired,
+    NeedsDraft = AiDraft, PendingGeneration = AiDraft,
+    External = ExternalOwner, ExternalOwnerSkipped = ExternalOwner, FilledByOrganization = ExternalOwner,
+    FilledByOthersOwner = ExternalOwner, ReservedForOthers = ExternalOwner, NotForPerson = ExternalOwner,
+    ManualSignature = ManualAction, HandSignatureRequired = ManualAction, NeedsSignature = ManualAction,
+    WaitingSignature = ManualAction,
+    Skipped = NotApplicable, ReservedBlank = NotApplicable, UnfilledAllowed = NotApplicable,
+    Locked = NotApplicable, Blocked = NotApplicable,
+    UnknownContext = UnknownRegion,
+    FailedToParse = AiNotUnderstood
 }
 /// <summary>
 /// Records where a filled value came from; LeftEmpty and Prefilled mean nothing new was written.
 /// </summary>
-public enum FillSource { VerifiedFact, EvidenceSearch, UserInput, AiDraft, LeftEmpty, Prefilled }
-public enum FieldOwner { User, AiDraftForUser, ExternalPerson, Organization, ManualSignature }
+public enum FillSource
+{
+    VerifiedFact, EvidenceSearch, UserInput, AiDraft, LeftEmpty, Prefilled,
+    // Sources the form pipeline records in more detail.
+    Archive, ArchiveVerbatim, ConfirmedArchive, FromArchive, Profile, ProfileFact, Restored, PreviousForm,
+    Retrieval, Searched, Local, Supplemental, UserSupplement, User, UserFile, UserIdea, UserSelected,
+    UserRequired, NeedsUserInput, Subjective, Ai, AiInferred, Inferred, Guess, AppSuggested,
+    DraftFromMaterials, FormToDraft, Negative, KnownEmpty, IntentionallyBlank, SourceBlank, Missing,
+    MissingMarked, Preserved, Skipped, NotProcessed, OwnerUnresolved, None, Unknown,
+    AIDraft = AiDraft
+}
+public enum FieldOwner
+{
+    User, AiDraftForUser, ExternalPerson, Organization, ManualSignature,
+    Candidate, Person, Person3rd, Referee, OrgContact, JointLater, System, TargetFormOriginal,
+    UserArchive, Unknown, UnknownUser,
+    // Other names the form pipeline uses for the same owners.
+    Self = User, Ai = AiDraftForUser, OtherPerson = ExternalPerson, ExternalOrganization = Organization,
+    Signature = ManualSignature, HandSignature = ManualSignature
+}
 public enum FieldInputKind
 {
-    Text, LongText, Enum, Boolean, Date, Number, Image, Signature, Manual, External, Unknown
+    Text, LongText, Enum, Boolean, Date, Number, Image, Signature, Manual, External, Unknown,
+    Checkbox, Pick, Stamp, ReadOnlyNotice,
+    // Other names the form pipeline uses for the same kinds.
+    Plain = Text, MultiLine = LongText, Choice = Enum, SingleChoice = Enum, YesNo = Boolean,
+    Photo = Image, SignatureHandwriting = Signature
 }
-public enum SemanticOwnerKind { Self, EmergencyContact, FamilyMember, External, Organization }
+public enum SemanticOwnerKind
+{
+    Self, EmergencyContact, FamilyMember, External, Organization,
+    Candidate, CandidateCollection, ThirdPerson,
+    User = Self
+}
 public enum SemanticRoleKind
 {
     Text, Name, Date, Phone, IdNumber, HonorTitle, OrganizationName,
-    Relation, Enum, FreeText, Number, Address
+    Relation, Enum, FreeText, Number, Address,
+    StudentName, StudentNo, Seat, Unknown,
+    Id = IdNumber, Organization = OrganizationName
 }
 
 // DocxRegionType: one enum with the members of both copies stands in Models/DocxFieldInventory.cs.
@@ -39,5 +106,11 @@ public enum SemanticRoleKind
 public enum VisualFieldType
 {
     TEXT, MULTILINE_TEXT, DATE, NUMBER, BOOLEAN, ENUM, MULTI_ENUM,
-    CHECKBOX, RADIO, IMAGE, SIGNATURE, MANUAL, EXTERNAL_OWNER, UNKNOWN
+    CHECKBOX, RADIO, IMAGE, SIGNATURE, MANUAL, EXTERNAL_OWNER, UNKNOWN,
+    NumberedChoice, PriorityChoice, Stamp, ForbiddenArea,
+    // The names the visual pipeline uses for the same types.
+    Text = TEXT, LongText = MULTILINE_TEXT, FreeText = MULTILINE_TEXT, Date = DATE, Number = NUMBER,
+    Bool = BOOLEAN, YesNo = BOOLEAN, Enum = ENUM, SingleChoice = ENUM, MultiEnum = MULTI_ENUM,
+    MultiChoice = MULTI_ENUM, Checkbox = CHECKBOX, Radio = RADIO, Image = IMAGE, Signature = SIGNATURE,
+    Manual = MANUAL, ExternalOwner = EXTERNAL_OWNER, Unknown = UNKNOWN
 }

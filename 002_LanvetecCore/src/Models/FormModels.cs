@@ -32,7 +32,11 @@ public static class FieldStatusLabels
             ? !hasUserValue : false;
 
     /// <summary>Word 端 5 态(已确认/请核实/需要补充/AI 草稿/不由本人填写)。</summary>
-    public enum UiState { Confirmed, NeedsVerify, NeedsInput, AiDraft, NotByUser }
+    public enum UiState
+    {
+        Confirmed, NeedsVerify, NeedsInput, AiDraft, NotByUser,
+        Auto = Confirmed, Review = NeedsVerify, Missing = NeedsInput, Draft = AiDraft
+    }
 
     /// <summary>
     /// ExternalOwner, ManualAction, NotApplicable and any new status fall to NotByUser, so adding a

@@ -20,5 +20,7 @@ public enum IntelligenceStatus
     /// FAILED is a processing stage only, and NEEDS_CONFIRM is not counted as a failure.
     /// </summary>
     FAILED,
-    UNSUPPORTED
+    UNSUPPORTED,
+    Pending, Scanned, Indexing, Extracted, Analyzing, Analyzed, Processed, Completed, Ready,
+    Partial, LowConfidence, NeedsReview, TooLarge
 }

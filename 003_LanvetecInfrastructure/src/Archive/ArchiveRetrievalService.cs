@@ -400,12 +400,12 @@ public sealed class ArchiveRetrievalService
         if (attrs.TryGetValue("award_scope", out var aw) && !string.IsNullOrWhiteSpace(aw))
         {
             var scope = AwardModel.ParseScope(aw);
-            if (scope != AwardScope.Unspecified) sb.Append(AwardModel.ScopeLabel(scope)).Append(' ');
+            if (scope != AwardScope.Unknown) sb.Append(AwardModel.ScopeLabel(scope)).Append(' ');
         }
         if (attrs.TryGetValue("award_grade", out var gr) && !string.IsNullOrWhiteSpace(gr))
         {
             var grade = AwardModel.ParseGrade(gr);
-            if (grade != AwardGrade.Unspecified) sb.Append(AwardModel.GradeLabel(grade)).Append(' ');
+            if (grade != AwardGrade.Unknown) sb.Append(AwardModel.GradeLabel(grade)).Append(' ');
         }
         return sb.ToString();
     }

@@ -49,7 +49,7 @@ public static class LocalQueryExecutor
             // at all.
             var types = expanded
                 .Select(AppConfig.ParseRecordType)
-                .Where(t => t != RecordType.General || expanded.Contains("other", StringComparer.OrdinalIgnoreCase))
+                .Where(t => t != RecordType.Other || expanded.Contains("other", StringComparer.OrdinalIgnoreCase))
                 .ToHashSet();
             if (types.Count > 0) pool = pool.Where(r => types.Contains(r.RecordType)).ToList();
         }

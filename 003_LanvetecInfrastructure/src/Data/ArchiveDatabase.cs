@@ -290,7 +290,7 @@ ORDER BY file_id;";
         LastSeenAt = ParseDate(r.GetString(r.GetOrdinal("last_seen_at"))) ?? DateTime.Now,
         MimeType = r.IsDBNull(r.GetOrdinal("mime_type")) ? null : r.GetString(r.GetOrdinal("mime_type")),
         PageCount = r.IsDBNull(r.GetOrdinal("page_count")) ? null : r.GetInt32(r.GetOrdinal("page_count")),
-        Status = Enum.TryParse<FileStatus>(r.GetString(r.GetOrdinal("status")), out var st) ? st : FileStatus.Discovered,
+        Status = Enum.TryParse<FileStatus>(r.GetString(r.GetOrdinal("status")), out var st) ? st : FileStatus.DISCOVERED,
         DuplicateOf = r.IsDBNull(r.GetOrdinal("duplicate_of")) ? null : r.GetInt64(r.GetOrdinal("duplicate_of")),
         Deleted = r.GetInt64(r.GetOrdinal("deleted")) != 0,
         SourceDeviceId = r.IsDBNull(r.GetOrdinal("source_device_id")) ? null : r.GetString(r.GetOrdinal("source_device_id"))
@@ -1131,7 +1131,7 @@ ORDER BY f.file_id DESC;";
         if (!r.IsDBNull(ord)) attrs = r.GetString(ord);
         return new ArchiveRecord {
             RecordId = r.GetInt64(r.GetOrdinal("record_id")),
-            RecordType = Enum.TryParse<RecordType>(r.GetString(r.GetOrdinal("record_type")), true, out var rt2) ? rt2 : RecordType.Unknown,
+            RecordType = Enum.TryParse<RecordType>(r.GetString(r.GetOrdinal("record_type")), true, out var rt2) ? rt2 : RecordType.Other,
             Title = r.GetString(r.GetOrdinal("title")),
             Summary = r.IsDBNull(r.GetOrdinal("summary")) ? null : r.GetString(r.GetOrdinal("summary")),
             StartDate = r.IsDBNull(r.GetOrdinal("start_date")) ? null : r.GetString(r.GetOrdinal("start_date")),
@@ -1302,9 +1302,9 @@ ON CONFLICT(file_id) DO UPDATE SET
     /// </summary>
     internal static ContentKind ParseContentKind(string s) => (s ?? "").ToLowerInvariant() switch { "text" => ContentKind.Text, "image" => ContentKind.Image, "scanned_pdf" or "scannedpdf" => ContentKind.ScannedPdf, "mixed_pdf" or "mixedpdf" => ContentKind.MixedPdf, "textwithimages" or "text_with_images" => ContentKind.TextWithImages, _ => ContentKind.Unknown };
     internal static IntelligenceStatus ParseIntelligenceStatus(string s) => (s ?? "").ToUpperInvariant() switch {
-        "INDEXED" => IntelligenceStatus.Indexed, "CONTENT_EXTRACTED" => IntelligenceStatus.ContentExtracted, "UNDERSTANDING" => IntelligenceStatus.Understanding,
-        "UNDERSTOOD" => IntelligenceStatus.Understood, "NEEDS_CONFIRM" => IntelligenceStatus.NeedsConfirm, "FAILED" => IntelligenceStatus.Failed,
-        "UNSUPPORTED" => IntelligenceStatus.Unsupported, _ => IntelligenceStatus.Pending
+        "INDEXED" => IntelligenceStatus.INDEXED, "CONTENT_EXTRACTED" => IntelligenceStatus.CONTENT_EXTRACTED, "UNDERSTANDING" => IntelligenceStatus.UNDERSTANDING,
+        "UNDERSTOOD" => IntelligenceStatus.UNDERSTOOD, "NEEDS_CONFIRM" => IntelligenceStatus.NEEDS_CONFIRM, "FAILED" => IntelligenceStatus.FAILED,
+        "UNSUPPORTED" => IntelligenceStatus.UNSUPPORTED, _ => IntelligenceStatus.Pending
     };
 
     private static FileIntelligence ReadFileIntelligence(SqliteDataReader r) => new()

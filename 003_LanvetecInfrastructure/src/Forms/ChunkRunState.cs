@@ -8,6 +8,7 @@ public enum ChunkRunState
     /// transient.
     /// </summary>
     Pending,
+    Queued,
     Running,
     Succeeded,
     Failed,

@@ -114,7 +114,7 @@ public static class DocumentMindNormalizer
                 if (meta?.normalizer == NormalizerVersion && meta.status == "ok")
                 {
                     var (isDocx, _) = FileTypeDetector.ValidateOoxmlPackage(
-                        await File.ReadAllBytesAsync(normalizedPath, ct), mustBeDocx: true);
+                        await File.ReadAllBytesAsync(normalizedPath, ct), expectWord: true);
                     if (isDocx) return normalizedPath;
                 }
             }
@@ -200,7 +200,7 @@ public static class DocumentMindNormalizer
 
             // 校验 DOCX header / 结构。
             progress?.Report(new FillProgress { Stage = 2, Message = "正在检查文档结构…" });
-            var (valid, invalidReason) = FileTypeDetector.ValidateOoxmlPackage(docxBytes, mustBeDocx: true);
+            var (valid, invalidReason) = FileTypeDetector.ValidateOoxmlPackage(docxBytes, expectWord: true);
             if (!valid)
                 throw new NormalizeServiceException("转换结果校验失败，请重试。", "DOC_NORMALIZE_INVALID_DOCX", invalidReason ?? "");
 

@@ -49,10 +49,10 @@ public static class FieldClassifier
         var mapped = AppConfig.TryMapLabel(key);
         if (mapped is not null)
         {
-            cls.MatchedKey = mapped.Value.key;
+            cls.MatchedKey = mapped.Value.Key;
             // 先按类别精确查
-            var f = facts.FirstOrDefault(x => x.Key == mapped.Value.key && x.Category == mapped.Value.category)
-                    ?? facts.FirstOrDefault(x => x.Key == mapped.Value.key);
+            var f = facts.FirstOrDefault(x => x.Key == mapped.Value.Key && x.Category == mapped.Value.Category)
+                    ?? facts.FirstOrDefault(x => x.Key == mapped.Value.Key);
             if (f is not null)
             {
                 cls.FieldType = "VERIFIED_FACT"; cls.MatchedValue = f.Value;

@@ -8,4 +8,5 @@ public enum FormDomainPreference
     Ambiguous,
     PersonalPreferred,
     WorkPreferred,
+    HealthPreferred,
 }

@@ -105,7 +105,7 @@ public static class FormInputNormalizer
             case FileFamily.OoxmlDocx:
                 // The original file is used directly, so TemplatePath is left null and Origin
                 // keeps its default.
-                if (FileTypeDetector.ValidateOoxmlPackage(bytes, requireWordPart: true).ok)
+                if (FileTypeDetector.ValidateOoxmlPackage(bytes, expectWord: true).Valid)
                 {
                     result.Kind = FormSourceKind.Docx;
                     result.UserMessage = "正在识别填写区域…";
@@ -118,7 +118,7 @@ public static class FormInputNormalizer
                 // The converted file is re-read and validated because a converter reporting
                 // success can still emit an unusable package.
                 if (await LegacyOfficeConverterFactory.TryConvertToDocxAsync(sourcePath, docx2, ct) is not null
-                    && FileTypeDetector.ValidateOoxmlPackage(FileSnapshot.ReadShared(docx2), requireWordPart: true).ok)
+                    && FileTypeDetector.ValidateOoxmlPackage(FileSnapshot.ReadShared(docx2), expectWord: true).Valid)
                 {
                     result.Kind = FormSourceKind.Docx;
                     result.TemplatePath = docx2;

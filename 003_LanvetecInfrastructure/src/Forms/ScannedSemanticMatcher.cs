@@ -103,7 +103,7 @@ public static class ScannedSemanticMatcher
         foreach (ArchiveRecord r in records)
         {
             // 仅 EducationStay
-            if (r.RecordType != RecordType.EducationStay)
+            if (r.RecordType != RecordType.Education)
             {
                 continue;
             }
@@ -149,7 +149,7 @@ public static class ScannedSemanticMatcher
         List<ScannedGroupRow> rows = new();
         foreach (ArchiveRecord r in records)
         {
-            if (r.RecordType != RecordType.WorkStay
+            if (r.RecordType != RecordType.Work
                 && r.RecordType != RecordType.PrimeMinisterResolution
                 && r.RecordType != RecordType.AppointmentRecord
                 && r.RecordType != RecordType.PromotionInstrument)
@@ -230,7 +230,7 @@ public static class ScannedSemanticMatcher
         List<ScannedGroupRow> rows = new();
         foreach (ArchiveRecord r in records)
         {
-            if (r.RecordType != RecordType.FamilyChange)
+            if (r.RecordType != RecordType.Family)
             {
                 continue;
             }

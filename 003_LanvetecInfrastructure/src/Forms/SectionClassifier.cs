@@ -240,7 +240,7 @@ public sealed class SectionClassifier
         // are sorted newest first, and the first capacity of them are preselected.
         if (allHeaders.Contains("奖") || allHeaders.Contains("奖励") || section.Title.Contains("奖"))
         {
-            var recs = _confirmedRecords.Where(r => r.RecordType == RecordType.AwardRecord)
+            var recs = _confirmedRecords.Where(r => r.RecordType == RecordType.Award)
                 .OrderByDescending(r => TryDate(r)).ThenBy(r => r.RecordId).ToList();
             var item = new FillItem
             {
@@ -315,7 +315,7 @@ public sealed class SectionClassifier
         }
         if (category == "award")
         {
-            var latest = _confirmedRecords.Where(r => r.RecordType == RecordType.AwardRecord)
+            var latest = _confirmedRecords.Where(r => r.RecordType == RecordType.Award)
                 .OrderByDescending(r => TryDate(r)).ThenBy(r => r.RecordId).FirstOrDefault();
             if (latest != null)
                 return new FillItem { Label = label, Location = location, Value = latest.Title, Source = FillSource.ConfirmedArchive,

@@ -44,6 +44,53 @@ public static partial class VisualRenderVerifier
         }
     }
 
+    /// <summary>
+    /// 用给定的渲染函数（docx 路径 → PDF 路径，渲染不了返回 null）验证：先数写入包里的值，
+    /// 再在渲染 PDF 上看可见与位置。只核对有视觉输入框、且有值要写的条目。
+    /// </summary>
+    public static VisualRenderVerification Verify(FillPlan plan, string outputPath, Func<string, string?> renderPdf)
+    {
+        var result = new VisualRenderVerification();
+        var planned = new List<(FillItem FI, string Expected, int PageIndex)>();
+        foreach (var fi in plan.Items)
+        {
+            var expected = fi.EffectiveValue;
+            if (string.IsNullOrWhiteSpace(expected)) continue;
+            if (fi.VisualRegion?.InputBox is null) { result.SkippedByDesign++; continue; }
+            planned.Add((fi, expected, fi.VisualRegion.PageIndex));
+        }
+        result.Planned = planned.Count;
+
+        // 页面尺寸取首个分节的 PageSize（twip → EMU），缺省按 A4。
+        double pageWEmu = 11906 * 635d, pageHEmu = 16838 * 635d;
+        try
+        {
+            using var doc = WordprocessingDocument.Open(outputPath, false);
+            var body = doc.MainDocumentPart?.Document?.Body;
+            var packageText = Normalize(body?.InnerText ?? "");
+            result.PackagePresent = planned.Count(p => packageText.Contains(Normalize(p.Expected), StringComparison.Ordinal));
+            var size = body?.Descendants<DocumentFormat.OpenXml.Wordprocessing.PageSize>().FirstOrDefault();
+            if (size?.Width?.Value is uint w && size.Height?.Value is uint h) { pageWEmu = w * 635d; pageHEmu = h * 635d; }
+        }
+        catch (Exception ex)
+        {
+            result.Details.Add("无法读取生成文件：" + ex.Message);
+        }
+
+        var pdfPath = renderPdf(outputPath);
+        if (string.IsNullOrEmpty(pdfPath) || !File.Exists(pdfPath))
+        {
+            result.RendererNote = "渲染器未生成 PDF";
+            result.Mismatched = result.Planned - result.PackagePresent;
+            return result;
+        }
+        result.RendererAvailable = true;
+        result.PdfPath = pdfPath;
+        VerifyPdf(result, plan, planned, pdfPath, pageWEmu, pageHEmu);
+        result.Mismatched = result.Planned - result.PositionMatch;
+        return result;
+    }
+
     /// <summary>纯实现：给定渲染 PDF 的路径。</summary>
     private static void VerifyPdf(VisualRenderVerification result, FillPlan plan,
         List<(FillItem FI, string Expected, int PageIndex)> planned,

@@ -1,6 +1,4 @@
 using System.IO;
-using Lanvetec.Core.Interfaces;
-using Lanvetec.Core.Models.Forms;
 
 namespace Lanvetec.Infrastructure.Forms;
 

@@ -321,7 +321,7 @@ public sealed partial class ArchiveService : IArchiveService
         {
             // Filtered, ignored, removed and missing files are excluded from both counts. Tiers
             // other than Eligible and Excluded are ignored.
-            if (f.Status is FileStatus.AutoFiltered or FileStatus.Ignored
+            if (f.Status is FileStatus.AutoFiltered or FileStatus.IGNORED
                 or FileStatus.Removed or FileStatus.Missing) continue;
             if (f.Tier == CandidateTier.Eligible) files++;
             else if (f.Tier == CandidateTier.Excluded) classes++;

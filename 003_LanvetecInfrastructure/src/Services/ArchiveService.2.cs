@@ -104,7 +104,7 @@ public sealed partial class ArchiveService : IArchiveService
             AnalysisModel = ok.Model,
             AnalysisVersion = ok.AnalysisVersion ?? "0.x",
             AnalyzedAt = ok.AnalyzedAt,
-            ProcessingStatus = IntelligenceStatus.Indexed,
+            ProcessingStatus = IntelligenceStatus.INDEXED,
         };
 
         // content_kind: 尽力推断(旧表无此列)
@@ -199,7 +199,7 @@ public sealed partial class ArchiveService : IArchiveService
     {
         var outcome = new FileAnalysisOutcome();
         // The file is marked Analyzed before the analysis row and any records are written.
-        _db.SetFileStatus(file.FileId, FileStatus.Analyzed);
+        _db.SetFileStatus(file.FileId, FileStatus.ANALYZED);
         _db.InsertAnalysis(new DocumentAnalysis
         {
             FileId = file.FileId,

@@ -548,7 +548,7 @@ public sealed partial class ArchiveService : IArchiveService
             Status = "FAILED"
         });
         var intel = _db.GetFileIntelligence(file.FileId) ?? new FileIntelligence { FileId = file.FileId, Sha256 = file.Sha256 ?? "" };
-        intel.ProcessingStatus = IntelligenceStatus.Failed;
+        intel.ProcessingStatus = IntelligenceStatus.FAILED;
         intel.ProcessingError = Truncate(reason, 500);
         intel.SearchText = string.IsNullOrEmpty(intel.SearchText) ? file.Filename : intel.SearchText;
         _db.UpsertFileIntelligence(intel);
@@ -610,7 +610,7 @@ public sealed partial class ArchiveService : IArchiveService
 
         // Unsupported formats are stored as FAILED with an UNSUPPORTED analysis row. That takes
         // them out of the auto candidates.
-        if (intel.ProcessingStatus == IntelligenceStatus.Unsupported)
+        if (intel.ProcessingStatus == IntelligenceStatus.UNSUPPORTED)
         {
             _db.SetFileStatus(file.FileId, FileStatus.FAILED);
             _db.InsertAnalysis(new DocumentAnalysis

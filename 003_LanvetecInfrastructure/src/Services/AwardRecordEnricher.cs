@@ -130,7 +130,7 @@ public sealed class AwardRecordEnricher
                         // County may come from evidence, never school-level scopes.
                         if (alias.Length >= 2 && ev.EvidenceText.Contains(alias) &&
                             (aliasScope is AwardScope.International or AwardScope.National or AwardScope.Provincial or
-                             AwardScope.Prefecture or AwardScope.County))
+                             AwardScope.PrefectureCity or AwardScope.CountyDistrict))
                         {
                             // The first matching evidence item wins, in evidence order and then
                             // alias order, at a fixed 0.6 confidence.
@@ -166,10 +166,10 @@ public sealed class AwardRecordEnricher
             (AwardScope.National, "部级"),
             (AwardScope.National, "省部级"),
             (AwardScope.Provincial, "省级"),
-            (AwardScope.Prefecture, "市级"),
-            (AwardScope.County, "县级"),
+            (AwardScope.PrefectureCity, "市级"),
+            (AwardScope.CountyDistrict, "县级"),
             (AwardScope.School, "校级"),
-            (AwardScope.Faculty, "院级"),
+            (AwardScope.CollegeDepartment, "院级"),
             (AwardScope.Class, "班级")
         };
 
@@ -202,10 +202,10 @@ public sealed class AwardRecordEnricher
             if (issuer.Contains("国际") || issuer.Contains("世界")) return (AwardScope.International, 0.7);
             if (issuer.StartsWith("中国") || issuer.Contains("全国") || issuer.Contains("国家")) return (AwardScope.National, 0.7);
             if (issuer.Contains("大学")) return (AwardScope.School, 0.7);
-            if (issuer.Contains("中学") || issuer.Contains("小学") || issuer.Contains("高中")) return (AwardScope.HighSchool, 0.7); // high school level
+            if (issuer.Contains("中学") || issuer.Contains("小学") || issuer.Contains("高中")) return (AwardScope.School, 0.7); // high school level
             if (issuer.Contains("省")) return (AwardScope.Provincial, 0.7);
-            if (issuer.Contains("县") || issuer.Contains("区")) return (AwardScope.County, 0.6);
-            if (issuer.Contains("市")) return (AwardScope.Prefecture, 0.6);
+            if (issuer.Contains("县") || issuer.Contains("区")) return (AwardScope.CountyDistrict, 0.6);
+            if (issuer.Contains("市")) return (AwardScope.PrefectureCity, 0.6);
         }
 
         // Check school
@@ -250,13 +250,13 @@ public sealed class AwardRecordEnricher
         {
             // Only Honor aliases are checked here; other grades come only from the title ordinal
             // or award_level.
-            if (grade != AwardGrade.Honor) continue;
+            if (grade != AwardGrade.HonoraryTitle) continue;
             foreach (var alias in aliases)
             {
                 // Matches against any attribute value as well as the title.
                 if (rec.Title.Contains(alias) || attrs.Values.Any(v => v != null && v.Contains(alias)))
                 {
-                    return AwardGrade.Honor;
+                    return AwardGrade.HonoraryTitle;
                 }
             }
         }

@@ -22,7 +22,7 @@ public sealed class FileIntelligenceService
     private readonly IFileStabilityProbe _stabilityProbe;
     private readonly ArchiveDomain _domain;
 
-    public FileIntelligenceService(DocumentParserFactory parsers, FileLogger log, IFileStabilityProbe? stabilityProbe = null, ArchiveDomain domain = ArchiveDomain.PersonalArchive)
+    public FileIntelligenceService(DocumentParserFactory parsers, FileLogger log, IFileStabilityProbe? stabilityProbe = null, ArchiveDomain domain = ArchiveDomain.Personal)
     {
         _parsers = parsers;
         _log = log;
@@ -68,7 +68,7 @@ public sealed class FileIntelligenceService
         var parsed = _parsers.Parse(fullPath);
         if (!string.IsNullOrEmpty(parsed.Error))
         {
-            ReportStatus(IntelligenceStatus.Unsupported, parsed.Error);
+            ReportStatus(IntelligenceStatus.UNSUPPORTED, parsed.Error);
             fi.ContentKind = ContentKind.Unknown;
             fi.DocumentKind = "unsupported";
             fi.ShortSummary = "该文件已发现，但当前无法理解内容：" + parsed.Error;
@@ -154,7 +154,7 @@ public sealed class FileIntelligenceService
         // as 12MB.
         if (info.Length > 12L * 1024 * 1024)
         {
-            report(IntelligenceStatus.Unsupported, $"图片过大（{info.Length / 1024 / 1024}MB），超过单文件安全上限");
+            report(IntelligenceStatus.UNSUPPORTED, $"图片过大（{info.Length / 1024 / 1024}MB），超过单文件安全上限");
             fi.ContentKind = ContentKind.Image;
             fi.DocumentKind = "unsupported";
             fi.ShortSummary = "该图片已发现，但文件过大，当前无法理解内容。";
@@ -164,7 +164,7 @@ public sealed class FileIntelligenceService
 
         if (info.Length == 0)
         {
-            report(IntelligenceStatus.Unsupported, "空文件");
+            report(IntelligenceStatus.UNSUPPORTED, "空文件");
             fi.ContentKind = ContentKind.Image;
             fi.DocumentKind = "empty";
             fi.ShortSummary = "空文件，无内容可理解。";
@@ -277,7 +277,7 @@ public sealed class FileIntelligenceService
         var totalPages = Math.Max(doc.PageCount, 1);
         if (totalPages > 100)
         {
-            report(IntelligenceStatus.Unsupported, $"PDF 共 {totalPages} 页，超过单文件安全上限 100 页，暂不自动理解");
+            report(IntelligenceStatus.UNSUPPORTED, $"PDF 共 {totalPages} 页，超过单文件安全上限 100 页，暂不自动理解");
             fi.ContentKind = ContentKind.ScannedPdf;
             fi.DocumentKind = "scanned_pdf";
             fi.PageTotal = totalPages;
@@ -494,7 +494,7 @@ public sealed class FileIntelligenceService
                     resp = await provider.AnalyzeDocumentAsync(new AnalyzeDocumentRequest
                     {
                         FileName = file.Filename,
-                        Text = _domain == ArchiveDomain.WorkplaceArchive
+                        Text = _domain == ArchiveDomain.Work
                             ? "【职场档案资料】本文档属于用户的“职场档案”。除用户本人的职场信息（职位/部门/工作与实习经历/项目/职责）外，公司、组织与单位的资料也属于本档案：公司名称/企业名称、统一社会信用代码、注册地址、办公地址、法定代表人（或法人）、公司电话、公司邮箱、部门、业务范围，以及与工作直接相关的供应商/客户等组织。这些组织事实请照常输出为 records：组织类记录 record_type 用 \"organization\"（组织资料），subject_is_user 填 false 或 null，并把具体值放入 attributes（company_name/credit_code/registered_address/office_address/legal_representative/company_phone/company_email 等）。与用户工作无关的第三方自然人不要输出为 records，可放入 related_entities。\n\n" + chunk
                             : chunk,
                         IdentityAnchor = identityAnchor,

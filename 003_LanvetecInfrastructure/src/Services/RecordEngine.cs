@@ -698,10 +698,10 @@ public static class RecordEngine
     public static bool AwardLevelDimensionsCompatible(string a, string b)
     {
         if (string.IsNullOrWhiteSpace(a) || string.IsNullOrWhiteSpace(b)) return false;
-        bool aScope = AwardModel.ParseScope(a) != AwardScope.None;
-        bool aGrade = AwardModel.ParseGrade(a) != AwardGrade.None;
-        bool bScope = AwardModel.ParseScope(b) != AwardScope.None;
-        bool bGrade = AwardModel.ParseGrade(b) != AwardGrade.None;
+        bool aScope = AwardModel.ParseScope(a) != AwardScope.Unknown;
+        bool aGrade = AwardModel.ParseGrade(a) != AwardGrade.Unknown;
+        bool bScope = AwardModel.ParseScope(b) != AwardScope.Unknown;
+        bool bGrade = AwardModel.ParseGrade(b) != AwardGrade.Unknown;
         // a 是单一等次（纯等次），b 是维度（纯 scope）
         if (aGrade && !aScope && bScope && !bGrade) return true;
         // 反向：a 是 scope 维度，b 是纯等次

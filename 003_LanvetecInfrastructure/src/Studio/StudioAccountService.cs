@@ -338,6 +338,10 @@ public sealed class BillingQuote
     public string? ExecutionTicket { get; set; }
     public string? ExecutionTicketExpiresAt { get; set; }
 
+    /// <summary>报价带有 Credits 数额（上下限至少一个）。</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool IsPriced => MinCredits != null || MaxCredits != null;
+
     /// <summary>Human-readable price label, e.g. "约 10 Credits" or "约 10～20 Credits".</summary>
     [System.Text.Json.Serialization.JsonIgnore]
     public string DisplayText
