@@ -11,5 +11,11 @@ public enum AskRouteKind
     LocalPortrait,
     LocalFileLocation,
     LocalSimpleFact,
-    LocalIntelligenceStatus
+    LocalIntelligenceStatus,
+    // The names ArchiveService.ClassifyAskRoute uses for the same routes.
+    General = Complex,
+    Portrait = LocalPortrait,
+    FileKind = LocalFileLocation,
+    Structured = LocalSimpleFact,
+    IntelligenceStatus = LocalIntelligenceStatus
 }

@@ -8,9 +8,10 @@ public enum FileStatus
     /// Member names are upper case and may be stored as text, so renaming one would change
     /// persisted values.
     /// </summary>
-    DISCOVERED, INDEXED, ANALYSIS_PENDING, ANALYZING, ANALYZED, IGNORED, DUPLICATE, ERROR, ANALYSIS_ERROR,
-    NEW, CHANGED, INDEXING, SKIPPED, FAILED,
-    Missing, Removed, Excluded, Rejected, Unreadable, Completed, AutoFiltered, AutoClassified, Archived
+    // Every status up to CHANGED is still waiting for analysis (ArchiveService.GetAutoCandidates).
+    DISCOVERED, INDEXED, ANALYSIS_PENDING, NEW, CHANGED,
+    ANALYZING, ANALYZED, IGNORED, DUPLICATE, ERROR, ANALYSIS_ERROR, INDEXING, SKIPPED, FAILED,
+    Missing, Removed, Excluded, Rejected, Unreadable, AutoFiltered, AutoClassified, Archived
 }
 
 public enum RecordStatus

@@ -21,6 +21,5 @@ public enum IntelligenceStatus
     /// </summary>
     FAILED,
     UNSUPPORTED,
-    Pending, Scanned, Indexing, Extracted, Analyzing, Analyzed, Processed, Completed, Ready,
-    Partial, LowConfidence, NeedsReview, TooLarge
+    Pending, Indexing, Partial, TooLarge
 }

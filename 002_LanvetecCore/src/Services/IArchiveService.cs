@@ -87,8 +87,8 @@ public interface IArchiveService
     /// </summary>
     Task<List<string>> ScanProfilePhotoCandidatesAsync(int limit = 12);
 
-    /// <summary>主入口：仅在「确定是证件照」时入照片库。返回 (added, reason)。</summary>
-    Task<(bool added, string reason)> CheckPhotoLibraryEligibilityAsync(string imagePath, CancellationToken ct);
+    /// <summary>主入口：仅在「确定是证件照」时入照片库。返回 (CanAdd, Message)；Message 非 null 时不可加入。</summary>
+    Task<(bool CanAdd, string? Message)> CheckPhotoLibraryEligibilityAsync(string imagePath, CancellationToken ct);
     /// <summary>材料速读的图片分析（供 UI 点图即问），不落库。</summary>
     Task<ImageIntelligenceResponse> UnderstandImageQuickAsync(string imagePath, CancellationToken ct);
 
@@ -137,7 +137,7 @@ public interface IArchiveService
     /// <summary>
     /// Counts are returned as one tuple so the figures come from a single read.
     /// </summary>
-    Task<(int Total, int Candidate, int Confirmed, int Rejected, int Conflicts)> GetFileStatsAsync();
+    Task<(int Total, int Indexed, int Analyzed, int NeedingAnalysis, int PendingRecords)> GetFileStatsAsync();
     Task<ArchiveOverview> GetOverviewAsync();
     /// <summary>
     /// v1.7.5：档案库状态 — 未知由空库 + 权威账本时间门（<see cref="Business.ArchiveQueryPrivacy"/> Layer 2）共同裁决，
@@ -157,7 +157,7 @@ public interface IArchiveService
     /// <summary>
     /// The tuple groups counts by pipeline stage, keeping NeedsConfirm apart from Failed.
     /// </summary>
-    Task<(int Discovered, int NeedsConfirm, int Understood, int Failed, int Unsupported)> GetIntelligenceStatsAsync();
+    Task<(int Understood, int NotUnderstood, int Failed, int NeedsConfirm, int Unsupported)> GetIntelligenceStatsAsync();
     /// <summary>
     /// Returns at most limit hits, ten by default.
     /// </summary>

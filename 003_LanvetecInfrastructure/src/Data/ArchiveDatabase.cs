@@ -885,7 +885,7 @@ SELECT last_insert_rowid();";
     // 用户身份数据（user_identity）
     // =====================================================================
 
-    public void UpsertIdentity(string key, string value, string status, double confidence, long? sourceFileId, string? sourceFileName)
+    public void UpsertIdentity(string key, string value, string status, double confidence, long? sourceFileId = null, string? sourceFileName = null)
     {
         lock (_lock) { using var conn = Open(); using var cmd = conn.CreateCommand();
             cmd.CommandText = @"INSERT INTO user_identity (key, value, verification_status, confidence, source_file_id, source_file_name, created_at, updated_at)

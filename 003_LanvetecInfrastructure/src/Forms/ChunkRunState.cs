@@ -14,4 +14,5 @@ public enum ChunkRunState
     Failed,
     TimedOut,
     Cancelled,
+    Skipped,
 }

@@ -141,7 +141,7 @@ public static class FormPlanValidator
     }
 
     /// <summary>目标地址（"B7"）→ (行, 列)；解析失败返回 null。</summary>
-    public static (int row, int col)? ParseAddr(string s) =>
+    public static (int Row, int Col)? ParseAddr(string s) =>
         TryParseAddr(s, out int r, out int c) ? (r, c) : null;
 
     public static int ColOf(string addr)

@@ -3,7 +3,6 @@ using Lanvetec.Core.Configuration;
 using Lanvetec.Core.Models;
 using Lanvetec.Core.Services;
 using Lanvetec.Infrastructure.Data;
-using Lanvetec.Infrastructure.Documents;
 using Lanvetec.Infrastructure.Forms;
 
 namespace Lanvetec.Infrastructure.Services;

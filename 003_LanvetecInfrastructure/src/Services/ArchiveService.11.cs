@@ -9,7 +9,6 @@ using Lanvetec.Core.Services;
 using Lanvetec.Infrastructure.Archive;
 using Lanvetec.Infrastructure.Forms;
 using Lanvetec.Infrastructure.Data;
-using Lanvetec.Infrastructure.Documents;
 using Lanvetec.Infrastructure.Logging;
 
 namespace Lanvetec.Infrastructure.Services
@@ -312,7 +311,7 @@ namespace Lanvetec.Infrastructure.Services
             var identity = _db.GetIdentity().Where(x => x.VerificationStatus == "confirmed")
                 .GroupBy(x => x.Key)
                 .ToDictionary(g => g.Key, g => g.OrderByDescending(x => x.UpdatedAt).First().Value);
-            var records = _db.GetRecords(status: RecordStatus.Active);
+            var records = _db.GetRecords(status: RecordStatus.Confirmed);
             var states = _db.GetCurrentStates().ToDictionary(
                 cs => cs.Key, cs => (cs.Value, cs.ObservedAt));
             return FormArchiveMatcher.TryMatch(sourceLabel, aiLabel, identity, records, states);
@@ -456,7 +455,7 @@ namespace Lanvetec.Infrastructure.Services
                     if (ident.VerificationStatus != "confirmed") continue;
                     if (FactProvenanceGuard.NormalizeGrounding(ident.Value) == key) return true;
                 }
-                foreach (var rec in db.GetRecords(status: RecordStatus.Active))
+                foreach (var rec in db.GetRecords(status: RecordStatus.Confirmed))
                 {
                     foreach (var av in rec.Attributes().Values)
                     {

@@ -164,7 +164,7 @@ public sealed partial class ArchiveService : IArchiveService
             // Only the latest 100 ai_usage rows are searched for this task's successful call. If
             // none is found, the charge falls back to 0.01.
             double cost = _db.GetAiUsage(100).FirstOrDefault(u => u.TaskId == taskId && u.Success)?.EstimatedCostCny ?? 0.01;
-            _billing.Charge(_billing.DefaultSubject, featureCode, referenceId, reason, cost, sourceTask: taskId);
+            _billing.Charge(_billing.DefaultSubject, featureCode, referenceId, reason, cost, taskId: taskId);
             // v0.3.7 上游自报(best-effort;taskId 是 ai_usage.task_id;失败吞掉不影响填表)
             ReportStudioUsage(featureCode, referenceId, provider, taskId, true);
         }
@@ -252,7 +252,7 @@ public sealed partial class ArchiveService : IArchiveService
                     string templatePath = plan.SourceTemplatePath ?? plan.TargetPath;
                     string ext2 = Path.GetExtension(plan.OutputPath).ToLowerInvariant();
                     // The filler is picked by the output file's extension, not the template's.
-                    var filler = _fillers.FirstOrDefault(f => f.SourceExtension == ext2);
+                    var filler = _fillers.FirstOrDefault(f => f.CanFill(ext2));
                     if (filler is null)
                     {
                         // No filler is registered for this extension, so the method returns a
@@ -468,7 +468,7 @@ public sealed partial class ArchiveService : IArchiveService
                 }
                 else
                 {
-                    var rt = cat switch { "education" => RecordType.Education, "award" => RecordType.ReportCard, "student_work" => RecordType.Work, "certificate" => RecordType.Certificate, "internship" => RecordType.Internship, "project" => RecordType.Project, "research" => RecordType.Publication, "publication" => RecordType.Publication, "practice" => RecordType.Practice, "volunteer" => RecordType.Volunteer, "basic_info" => RecordType.PersonalProfile, _ => RecordType.Other };
+                    var rt = cat switch { "education" => RecordType.Education, "award" => RecordType.ReportCard, "student_work" => RecordType.Work, "certificate" => RecordType.Certificate, "internship" => RecordType.Internship, "project" => RecordType.Project, "research" => RecordType.Research, "publication" => RecordType.Research, "practice" => RecordType.SocialPractice, "volunteer" => RecordType.Volunteer, "basic_info" => RecordType.Identity, _ => RecordType.Other };
                     // The value is merged into the first confirmed record of the mapped type,
                     // replacing any earlier value for this key.
                     var existing = _db.GetRecords(RecordStatus.Confirmed, rt).FirstOrDefault();

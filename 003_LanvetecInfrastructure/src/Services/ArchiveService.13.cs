@@ -5,10 +5,8 @@ using Lanvetec.Core.AI;
 using Lanvetec.Core.Configuration;
 using Lanvetec.Core.Models;
 using Lanvetec.Core.Services;
-using Lanvetec.Infrastructure.Ai;
 using Lanvetec.Infrastructure.Data;
 using Lanvetec.Infrastructure.Logging;
-using Lanvetec.Infrastructure.Secrets;
 
 namespace Lanvetec.Infrastructure.Services;
 
@@ -38,7 +36,7 @@ public sealed partial class ArchiveService : IArchiveService
             };
             foreach (var id in _db.GetIdentity().Where(x => x.VerificationStatus == "confirmed"))
                 areq.Identity.Add(new IdentitySummaryItem { Key = id.Key, Value = id.Value });
-            foreach (var r in _db.GetRecords(status: RecordStatus.Active))
+            foreach (var r in _db.GetRecords(status: RecordStatus.Confirmed))
                 areq.Records.Add(new RecordSummaryItem { RecordId = r.RecordId, Type = RecordLabels.RecordTypeLabel(r.RecordType), Title = r.Title, Date = r.StartDate, EndDate = r.EndDate, Attributes = r.Attributes() });
             var sw = Stopwatch.StartNew();
             var aresp = await provider.SupplementAsync(areq, ct);
@@ -51,10 +49,10 @@ public sealed partial class ArchiveService : IArchiveService
         catch (Exception ex) { _log.Warn("补充信息映射失败,回退本地规则: " + ex.Message); resp = LocalSupplement(editable, userText); }
 
         // 2. 结构化应用:严格校验
-        var archiveSummaries2 = BuildFactSummaries(_db.GetRecords(status: RecordStatus.Active));
+        var archiveSummaries2 = BuildFactSummaries(_db.GetRecords(status: RecordStatus.Confirmed));
         // Summaries and raw records are both taken from active records. Evidence matching checks
         // against them together with confirmed identity entries only.
-        var archiveRecords = _db.GetRecords(status: RecordStatus.Active);
+        var archiveRecords = _db.GetRecords(status: RecordStatus.Confirmed);
         var identities = _db.GetIdentity().Where(x => x.VerificationStatus == "confirmed").ToList();
 
         foreach (var m in resp.Mappings)
@@ -210,7 +208,7 @@ public sealed partial class ArchiveService : IArchiveService
             };
             foreach (var id in _db.GetIdentity().Where(x => x.VerificationStatus == "confirmed"))
                 qreq.Identity.Add(new IdentitySummaryItem { Key = id.Key, Value = id.Value });
-            foreach (var r in _db.GetRecords(status: RecordStatus.Active))
+            foreach (var r in _db.GetRecords(status: RecordStatus.Confirmed))
                 qreq.Records.Add(new RecordSummaryItem { RecordId = r.RecordId, Type = RecordLabels.RecordTypeLabel(r.RecordType), Title = r.Title, Date = r.StartDate, EndDate = r.EndDate, Attributes = r.Attributes() });
             var sw = Stopwatch.StartNew();
             var qresp = await provider.FormQuestionsAsync(qreq, ct);
@@ -296,7 +294,7 @@ public sealed partial class ArchiveService : IArchiveService
                 if (intel == null) continue;
                 // Both Ready and NeedsReview results qualify here. Eligibility and the portrait
                 // flag must be exactly true; null is treated as no.
-                if (intel.ProcessingStatus is not (IntelligenceStatus.Ready or IntelligenceStatus.NeedsReview)) continue;
+                if (intel.ProcessingStatus is not (IntelligenceStatus.UNDERSTOOD or IntelligenceStatus.NEEDS_CONFIRM)) continue;
                 if (intel.PhotoLibraryEligibility != true) continue;
                 if (intel.IsPortrait != true) continue;
                 var abs = Path.Combine(root, f.RelativePath);
@@ -326,7 +324,7 @@ public sealed partial class ArchiveService : IArchiveService
                 var intel = _db.GetFileIntelligence(rec.FileId);
                 // Only a Ready result is trusted here. NeedsReview or missing results fall through
                 // to a fresh analysis.
-                if (intel != null && intel.ProcessingStatus == IntelligenceStatus.Ready)
+                if (intel != null && intel.ProcessingStatus == IntelligenceStatus.UNDERSTOOD)
                 {
                     if (intel.IsCardLike || intel.PhotoLibraryEligibility == false)
                         return (false, $"这张图片识别为{FileIntelligenceService.DocumentKindLabel(intel.DocumentKind)}(卡片/证件类),不是人物照片,不能加入「我的照片」。它已作为个人资料证据保留在档案中。");

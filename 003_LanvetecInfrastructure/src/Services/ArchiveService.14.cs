@@ -143,7 +143,7 @@ public sealed partial class ArchiveService : IArchiveService
                 && item.SaveKind == SaveValueKind.Subjective && !item.UserConfirmed) continue;
             // An explicit ArchiveKey wins over the label mapping. With no key the kind falls back
             // to Subjective, and no conflict check runs.
-            var key = item.ArchiveKey ?? TryMapLabel(item.Label)?.archiveKey;
+            var key = item.ArchiveKey ?? TryMapLabel(item.Label)?.Key;
             var kind = key != null ? SaveKindOf(key) : SaveValueKind.Subjective;
             var suggestion = new SaveSuggestion
             {
@@ -244,7 +244,7 @@ public sealed partial class ArchiveService : IArchiveService
 
     private static readonly JsonSerializerOptions JsonOpts = new(JsonSerializerDefaults.Web);
 
-    private void RecordMockUsage(IAIProvider provider, string operation, long latencyMs)
+    private void RecordMockUsage(IAIProvider provider, string operation, long latencyMs = 0)
     {
         // Only the mock provider is ledgered here. It has an empty TaskId and no token or cost
         // fields.
@@ -358,7 +358,7 @@ public sealed partial class ArchiveService : IArchiveService
 
     public Task<List<DocumentAnalysis>> GetAnalysisAsync(long fileId) => Task.FromResult(_db.GetAnalysis(fileId));
 
-    public Task<(int total, int recent, int unchanged, int analyzed, int pending)> GetFileStatsAsync()
+    public Task<(int Total, int Indexed, int Analyzed, int NeedingAnalysis, int PendingRecords)> GetFileStatsAsync()
         => Task.FromResult(_db.GetFileStats());
 
     public async Task<ArchiveOverview> GetOverviewAsync()
@@ -460,12 +460,12 @@ public sealed partial class ArchiveService : IArchiveService
 
     /// <summary>按标签匹配生成一个问题组;有匹配的标签才加入。</summary>
     private static void AddQuestionGroup(string title, Func<string, bool> match,
-        string[] questions, ref FormQuestionsState s)
+        string[] questions, FormQuestionsResponse resp, List<string> allLabels)
     {
-        var labels = s.labels.Where(match).ToList();
+        var labels = allLabels.Where(match).ToList();
         // Groups with no matching label are left out, so no empty group is shown.
         if (labels.Count == 0) return;
-        s.resp.Groups.Add(new QuestionGroup { Title = title, Fields = labels, Questions = questions.ToList() });
+        resp.Groups.Add(new QuestionGroup { Title = title, Fields = labels, Questions = questions.ToList() });
     }
 
     /// <summary>事实摘要去重后加入列表;空值跳过。</summary>

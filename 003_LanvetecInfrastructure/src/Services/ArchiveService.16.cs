@@ -8,14 +8,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using Lanvetec.Core.Models;
 using Lanvetec.Core.Services;
-using Lanvetec.Core.Interfaces;
 using Lanvetec.Core.AI;
-using Lanvetec.Core.Views;
 using Lanvetec.Infrastructure.AI;
 using Lanvetec.Infrastructure.Archive;
-using Lanvetec.Infrastructure.Benchmark;
 using Lanvetec.Infrastructure.Data;
-using Lanvetec.Infrastructure.Files;
 using Lanvetec.Infrastructure.Logging;
 
 namespace Lanvetec.Infrastructure.Services
@@ -94,7 +90,7 @@ namespace Lanvetec.Infrastructure.Services
                     // case-sensitive. Sorting descending on a bool puts Completed files first.
                     // FileId then breaks ties, so the same query always picks the same file.
                     var hit = files.Where(f => !f.Deleted && f.Filename.Contains(kw))
-                                   .OrderByDescending(f => f.Status == FileStatus.Completed)  // 已确认优先
+                                   .OrderByDescending(f => f.Status == FileStatus.ANALYZED)  // 已确认优先
                                    .ThenBy(f => f.FileId).FirstOrDefault();
                     if (hit != null)
                     {
@@ -134,11 +130,11 @@ namespace Lanvetec.Infrastructure.Services
                 {
                     var quick = SimpleQueryRouter.TryAnswer(
                         query,
-                        personalRecords: _db.GetRecords(RecordStatus.Completed),
+                        confirmedRecords: _db.GetRecords(RecordStatus.Confirmed),
                         identity: _db.GetIdentity().ToList(),
                         files: _db.GetFiles(),
-                        standardProfileFileIds: _db.GetProfileAssets("profile_photo"),
-                        resolveSystemPath: f => GetFullPath(f));
+                        profileAssets: _db.GetProfileAssets("profile_photo"),
+                        fullPathResolver: f => GetFullPath(f));
                     if (quick != null)
                     {
                         quick.UsedAi = false;
@@ -171,11 +167,11 @@ namespace Lanvetec.Infrastructure.Services
             }
 
             // ★ 单用户架构：直接用 _db.GetRecords 读已确认记录
-            var all = _db.GetRecords(RecordStatus.Completed);
+            var all = _db.GetRecords(RecordStatus.Confirmed);
             bool workHasRecords = false;
             // A missing or failing work database counts as "no work records", so problems there
             // cannot stop personal-archive questions.
-            try { workHasRecords = FederatedReader?.WorkDatabase?.GetRecords(RecordStatus.Completed).Count > 0; } catch { }
+            try { workHasRecords = FederatedReader?.WorkDatabase?.GetRecords(RecordStatus.Confirmed).Count > 0; } catch { }
             // The "nothing to search" messages fire only when both personal and work completed
             // records are empty. They are checked in order: unanalyzed files first, then pending
             // records, then a plain not-found.
@@ -201,7 +197,7 @@ namespace Lanvetec.Infrastructure.Services
                     return result;
                 }
 
-                var pendingCount = _db.GetRecords(RecordStatus.Pending).Count;
+                var pendingCount = _db.GetRecords(RecordStatus.Candidate).Count;
                 if (pendingCount > 0)
                 {
                     result.Answer =
@@ -228,13 +224,13 @@ namespace Lanvetec.Infrastructure.Services
                 // Enrich runs on every AI-bound question, before planning. A failure is only
                 // logged, and planning goes ahead with the records as they were.
                 new AwardRecordEnricher(
-                    getRecords: () => _db.GetRecords(RecordStatus.Completed),
+                    getRecords: () => _db.GetRecords(RecordStatus.Confirmed),
                     updateAttributes: (id, attrs) => _db.UpdateRecordAttributes(id, attrs),
                     getRecordEvidence: id => _db.GetRecordEvidence(id)
                 ).Enrich(true);
                 // Records are re-read after enrichment so the executor sees the attributes just
                 // written. If enrichment throws, the earlier list is kept.
-                all = _db.GetRecords(RecordStatus.Completed);
+                all = _db.GetRecords(RecordStatus.Confirmed);
             }
             catch (Exception ex)
             {
@@ -246,7 +242,7 @@ namespace Lanvetec.Infrastructure.Services
                 if (workDb != null)
                 {
                     new AwardRecordEnricher(
-                        getRecords: () => workDb.GetRecords(RecordStatus.Completed),
+                        getRecords: () => workDb.GetRecords(RecordStatus.Confirmed),
                         updateAttributes: (id, attrs) => workDb.UpdateRecordAttributes(id, attrs),
                         getRecordEvidence: id => workDb.GetRecordEvidence(id)
                     ).Enrich(true);
@@ -572,11 +568,11 @@ namespace Lanvetec.Infrastructure.Services
                     // charge key.
                     _billing.Charge(
                         _billing.DefaultSubject,
-                        amountCny: totalCost,
-                        serviceType: "archive_query_ai",
-                        businessKey: $"archive_query_ai:{sessionId}",
-                        description: $"问我的档案:{Truncate(query, 40)}",
-                        sessionId: sessionId);
+                        featureCode: "archive_query_ai",
+                        referenceId: $"archive_query_ai:{sessionId}",
+                        reason: $"问我的档案:{Truncate(query, 40)}",
+                        actualAiCostCny: totalCost,
+                        taskId: sessionId);
                     ReportStudioUsage("archive_query_ai", $"archive_query_ai:{sessionId}", ai, sessionId, true);
                 }
                 catch (Exception ex)

@@ -257,7 +257,7 @@ public sealed partial class ArchiveService : IArchiveService
                         Summary = n.Summary,
                         StartDate = n.StartDate,
                         EndDate = n.EndDate,
-                        Status = RecordStatus.Fact,
+                        Status = RecordStatus.Confirmed,
                         Confidence = n.Confidence,
                         SubjectIsUser = n.SubjectIsUser,
                         Signature = signature,
@@ -326,7 +326,7 @@ public sealed partial class ArchiveService : IArchiveService
                         });
                     }
                     // Only a Fact moves to Conflict. A record in any other status keeps it.
-                    if (target.Status == RecordStatus.Fact)
+                    if (target.Status == RecordStatus.Confirmed)
                         _db.UpdateRecordStatus(target.RecordId, RecordStatus.Conflict);
                     // This is counted once per candidate record, however many fields conflict.
                     outcome.Conflicts++;
@@ -501,7 +501,7 @@ public sealed partial class ArchiveService : IArchiveService
     /// <summary>获取分析失败记录,给出具体失败项。</summary>
     public Task<List<FailedAnalysisItem>> GetFailedAnalysisAsync()
         => Task.FromResult(_db.GetAnalysisFailures()
-            .Select(x => new FailedAnalysisItem { FileId = x.file.FileId, FileName = x.file.Filename, Reason = x.error ?? "分析失败" })
+            .Select(x => new FailedAnalysisItem { FileId = x.File.FileId, FileName = x.File.Filename, Reason = x.FailReason ?? "分析失败" })
             .ToList());
 
     //==========================================================================

@@ -5,9 +5,7 @@ using Lanvetec.Core.Configuration;
 using Lanvetec.Core.Models;
 using Lanvetec.Core.Services;
 using Lanvetec.Infrastructure.Archive;
-using Lanvetec.Infrastructure.Export;
 using Lanvetec.Infrastructure.Logging;
-using Lanvetec.Infrastructure.Services.AI;
 
 namespace Lanvetec.Infrastructure.Services;
 
@@ -253,7 +251,7 @@ public sealed partial class ArchiveService : IArchiveService
         var allIntel = _db.GetAllFileIntelligence();
         var files = _db.GetFiles(false).ToDictionary(f => f.FileId);
         var understood = allIntel
-            .Where(fi => fi.ProcessingStatus is IntelligenceStatus.Completed or IntelligenceStatus.Partial)
+            .Where(fi => fi.ProcessingStatus is IntelligenceStatus.UNDERSTOOD or IntelligenceStatus.Partial)
             .ToList();
         // The progress tuple is read here but only used by the branches below. Item1 and Item4
         // together make the completed count, and Item5 counts unsupported files.

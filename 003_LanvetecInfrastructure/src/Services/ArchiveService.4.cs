@@ -2,10 +2,7 @@ using Lanvetec.Core.AI;
 using Lanvetec.Core.Models;
 using Lanvetec.Core.Services;
 using Lanvetec.Core.Configuration;
-using Lanvetec.Core.Strategy;
 using Lanvetec.Infrastructure.Archive;
-using Lanvetec.Infrastructure.Backup;
-using Lanvetec.Infrastructure.CreditDb;
 using Lanvetec.Infrastructure.Data;
 using Lanvetec.Infrastructure.Forms;
 using Lanvetec.Infrastructure.Logging;
@@ -158,7 +155,7 @@ public sealed partial class ArchiveService : IArchiveService
         // window are not reported. Sorting by Id puts the calls in the order they were recorded.
         var usage = _db.GetAiUsage(100)
             .Where(x => string.Equals(x.TaskId, taskId, StringComparison.Ordinal))
-            .OrderBy(x => x.Id)
+            .OrderBy(x => x.UsageId)
             .ToList();
         foreach (var u in usage)
         {
@@ -443,7 +440,7 @@ public sealed partial class ArchiveService : IArchiveService
             try
             {
                 var totalCost = plan.AiCalls.Sum(c => c.CostCny);
-                var (provider, mode) = CreateProvider(Guid.NewGuid().ToString("N"));
+                var provider = CreateProvider(Guid.NewGuid().ToString("N"));
                 _billing.Charge(_billing.DefaultSubject, "form_understanding",
                     $"form_understanding:{plan.PlanId}",
                     $"智能理解表格 {plan.TargetFileName}",

@@ -104,7 +104,7 @@ public sealed partial class ArchiveService : IArchiveService
                 },
                 progress,
                 _log, plan.PlanId,
-                cancellationToken: ct);
+                ct: ct);
             understandingSw.Stop();
 
             plan.Analysis.SucceededChunks = result.Succeeded;
@@ -191,7 +191,7 @@ public sealed partial class ArchiveService : IArchiveService
             if (ri.SectionId != null && failedSet.Contains(ri.SectionId))
                 MarkAiNotUnderstood(ri);
 
-        MergeItems(plan, ruleItems, source: "local");
+        MergeItems(plan, ruleItems, sourceTag: "local");
         // ??= keeps any note already set by the AI reply or the full-success summary. The failure
         // text applies only when real AI ran, planned at least one chunk and none succeeded.
         plan.StructureNote ??= isReal && plan.Analysis.ChunkTotal > 0
@@ -235,7 +235,7 @@ public sealed partial class ArchiveService : IArchiveService
     /// 统一入口:按 AI 给的 input_kind 与候选项、Word 区域选项、固定候选目录
     /// 依次确定输入形态与候选项,写到条目上。
     public static void ApplyInputKindAndOptions(FillItem item, string label,
-        string? aiKind, List<string>? aiOptions, DocxFieldRegion? region)
+        string? aiKind, List<string>? aiOptions, DocxFieldRegion? docxRegion = null)
     {
         item.InputKind = AppConfig.ParseInputKind(aiKind, aiOptions);
         // AI options count only when 2 to 8 are given. After blanks and duplicates are dropped,
@@ -264,7 +264,7 @@ public sealed partial class ArchiveService : IArchiveService
         }
 
         // Group headers are skipped, and only trimmed options of 1 to 8 characters are kept.
-        var docxOptions = region?.Options
+        var docxOptions = docxRegion?.Options
             .Where(o => !o.IsGroupHeader)
             .Select(o => o.Text.Trim())
             // 只保留短选项(不超过 8 个字)
@@ -404,7 +404,7 @@ public sealed partial class ArchiveService : IArchiveService
             },
             progress,
             _log, plan.PlanId,
-            cancellationToken: ct);
+            ct: ct);
 
         // 新理解成功的模块:删掉其未理解占位条目,让 AI 新值补位。
         var succeededIds = new HashSet<string>(

@@ -6,12 +6,12 @@ using ClosedXML.Excel;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
+using Lanvetec.Core.AI;
 using Lanvetec.Core.Models;
 using Lanvetec.Core.Services;
 using Lanvetec.Infrastructure.AI;
 using Lanvetec.Infrastructure.Data;
 using Lanvetec.Infrastructure.Logging;
-using Lanvetec.Infrastructure.Parsers;
 
 namespace Lanvetec.Infrastructure.Services;
 

@@ -5,7 +5,6 @@ using Lanvetec.Core.Models;
 using Lanvetec.Core.Services;
 using Lanvetec.Infrastructure.AI;
 using Lanvetec.Infrastructure.Data;
-using Lanvetec.Infrastructure.Docx;
 using Lanvetec.Infrastructure.Forms;
 using Lanvetec.Infrastructure.Logging;
 
@@ -63,15 +62,15 @@ public sealed partial class ArchiveService : IArchiveService
                     var m = AppConfig.TryMapLabel(syncedLabel);
                     // Only identity keys are normalized for layout and tied to an archive key and
                     // save kind. Other archive values are written exactly as the AI returned them.
-                    if (m is not null && AppConfig.IdentityKeys.Contains(m.Value.TargetKey))
+                    if (m is not null && AppConfig.IdentityKeys.Contains(m.Value.Key))
                     {
                         // A null AI value becomes an empty string so the normalizer always
                         // receives a string. The status records whether normalization changed the
                         // value.
-                        var nv = ValueNormalizer.NormalizeIdentityValue(m.Value.TargetKey, f.Value ?? "");
+                        var nv = ValueNormalizer.NormalizeIdentityValue(m.Value.Key, f.Value ?? "");
                         it.Value = nv.Value;
                         it.Status = nv.Transformed ? FieldStatus.NormalizedForLayout : FieldStatus.WrittenFromArchive;
-                        it.ArchiveKey = m.Value.TargetKey; it.SaveKind = AppConfig.SaveKindOf(m.Value.TargetKey);
+                        it.ArchiveKey = m.Value.Key; it.SaveKind = AppConfig.SaveKindOf(m.Value.Key);
                     }
                     else it.Status = FieldStatus.WrittenFromArchive;
                     it.SourceNote = "来自已确认个人资料(AI匹配)";

@@ -54,7 +54,7 @@ public sealed partial class ArchiveService
                     RecordId = grp.Key,
                     Title = rec.Title,
                     HasOtherSources = otherCount > 0,
-                    RecordWasRemoved = rec.Status == RecordStatus.RejectedOrHidden && string.Equals(rec.Attributes().GetValueOrDefault("source_removed"), "1", StringComparison.Ordinal)
+                    RecordWasRemoved = rec.Status == RecordStatus.Rejected && string.Equals(rec.Attributes().GetValueOrDefault("source_removed"), "1", StringComparison.Ordinal)
                 });
             }
             result.Add(new SourceMissingItem
@@ -121,7 +121,7 @@ public sealed partial class ArchiveService
                     }
                     // Removal only hides the record. The row, its evidence and its history stay in
                     // the database, and the note below records why it was hidden.
-                    _db.UpdateRecordStatus(rid, RecordStatus.RejectedOrHidden);
+                    _db.UpdateRecordStatus(rid, RecordStatus.Rejected);
                     var attrs = rec.Attributes(); attrs["source_removed"] = "1";
                     attrs["source_removed_note"] = "仅由《" + file.Filename + "》支持；该资料已移出档案目录，按你的选择从当前档案视图移除（可审计，未删除历史）。";
                     _db.UpdateRecordAttributes(rid, attrs);
@@ -170,7 +170,7 @@ public sealed partial class ArchiveService
     public Task RejectRecordsAsync(IEnumerable<long> recordIds)
     {
         // Ids are not checked. Every id is passed straight to the status update.
-        foreach (var id in recordIds) _db.UpdateRecordStatus(id, RecordStatus.RejectedOrHidden); // 不物理删除
+        foreach (var id in recordIds) _db.UpdateRecordStatus(id, RecordStatus.Rejected); // 不物理删除
         return Task.CompletedTask;
     }
 
@@ -205,7 +205,7 @@ public sealed partial class ArchiveService
             // This check runs after the current conflict row is resolved, so that row no longer
             // counts as open. Only a Conflicted record is moved to Confirmed, and only when it has
             // no other open conflicts.
-            if (rec.Status == RecordStatus.Conflicted && !_db.GetOpenConflicts().Any(cc => cc.RecordId == rec.RecordId))
+            if (rec.Status == RecordStatus.Conflict && !_db.GetOpenConflicts().Any(cc => cc.RecordId == rec.RecordId))
                 _db.UpdateRecordStatus(c.RecordId, RecordStatus.Confirmed);
         }
         else _db.ResolveConflictRow(conflictId, choice, manualValue);
@@ -226,7 +226,7 @@ public sealed partial class ArchiveService
     public Task<List<FileIntelligence>> GetAllFileIntelligenceAsync()
         => Task.FromResult(_db.GetAllFileIntelligence());
 
-    public Task<(int Total, int Pending, int Processing, int Processed, int Failed)> GetIntelligenceStatsAsync()
+    public Task<(int Understood, int NotUnderstood, int Failed, int NeedsConfirm, int Unsupported)> GetIntelligenceStatsAsync()
         => Task.FromResult(_db.GetIntelligenceStats());
 
     public Task<List<FileSearchHit>> SearchFileLibraryAsync(string query, int limit = 10)
@@ -242,7 +242,7 @@ public sealed partial class ArchiveService
             if (intel == null) continue;
             // Only processed or low-confidence intelligence is searchable. Pending, processing and
             // failed files are never returned.
-            if (intel.ProcessingStatus is not (IntelligenceStatus.Processed or IntelligenceStatus.LowConfidence)) continue;
+            if (intel.ProcessingStatus is not (IntelligenceStatus.UNDERSTOOD or IntelligenceStatus.NEEDS_CONFIRM)) continue;
             // The relative path is part of the searched text, so folder names can match too.
             var hay = (intel.SearchText.ToLowerInvariant() + " " + f.RelativePath.ToLowerInvariant());
             int score = 0; bool allMatch = true;
@@ -377,8 +377,8 @@ public sealed partial class ArchiveService
         var rec = _db.GetRecord(ev.RecordId);
         // Only a Suggested record left with no evidence is hidden. Confirmed or conflicted records
         // stay visible even when they have no evidence.
-        if (rec != null && _db.GetRecordEvidence(rec.RecordId).Count == 0 && rec.Status == RecordStatus.Suggested)
-            _db.UpdateRecordStatus(rec.RecordId, RecordStatus.RejectedOrHidden);
+        if (rec != null && _db.GetRecordEvidence(rec.RecordId).Count == 0 && rec.Status == RecordStatus.Candidate)
+            _db.UpdateRecordStatus(rec.RecordId, RecordStatus.Rejected);
         return Task.CompletedTask;
     }
 

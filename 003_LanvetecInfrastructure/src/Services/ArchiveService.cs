@@ -139,7 +139,7 @@ public sealed partial class ArchiveService : IArchiveService
 
     // ====================== 扫描 ======================
 
-    public Task<ScanResult> ScanAsync(IProgress<ScanProgress>? progress, CancellationToken ct)
+    public Task<ScanResult> ScanAsync(IProgress<ScanProgress>? progress = null, CancellationToken ct = default)
     {
         var taskId = Guid.NewGuid().ToString("N");
         var title = "扫描档案目录";
@@ -284,11 +284,16 @@ public sealed partial class ArchiveService : IArchiveService
             _db.SetMeta("auto_session_start", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         }
 
-        var result = new AutoOrganizeResult();
-        bool cloudBillingConfirmed = false;
+        var run = new AutoOrganizeRun(this, progress, ct);
+        var result = run.result;
 
         try
         {
+            await Task.Run(run.RunAsync, ct);
+#if LEGACY_INLINE_AUTO_ORGANIZE
+            // An older copy of the loop that AutoOrganizeRun (ArchiveService.15.cs) now holds; it
+            // stays out of the build (see README).
+            bool cloudBillingConfirmed = false;
             await Task.Run(async () =>
             {
             var parseable = new HashSet<string>(AppConfig.SupportedExtensions, StringComparer.OrdinalIgnoreCase);
@@ -400,6 +405,7 @@ public sealed partial class ArchiveService : IArchiveService
                 result.Completed = ReadAutoState().ProcessedFiles ?? 0;
             }
             }, ct); // Task.Run 结束
+#endif
         }
         catch (OperationCanceledException)
         {
@@ -574,7 +580,7 @@ public sealed partial class ArchiveService : IArchiveService
         // and no AI use.
         bool cached = existing != null
             && string.Equals(existing.Sha256, file.Sha256, StringComparison.OrdinalIgnoreCase)
-            && (existing.ProcessingStatus == IntelligenceStatus.Analyzed
+            && (existing.ProcessingStatus == IntelligenceStatus.UNDERSTOOD
                 || existing.ProcessingStatus == IntelligenceStatus.Partial);
         if (cached)
         {
@@ -715,6 +721,6 @@ public sealed partial class ArchiveService : IArchiveService
         var i = _db.GetFileIntelligence(f.FileId);
         return i != null
             && string.Equals(i.Sha256, f.Sha256, StringComparison.OrdinalIgnoreCase)
-            && i.ProcessingStatus is IntelligenceStatus.Analyzed or IntelligenceStatus.Partial;
+            && i.ProcessingStatus is IntelligenceStatus.UNDERSTOOD or IntelligenceStatus.Partial;
     }
 }

@@ -16,11 +16,11 @@ public sealed class AwardRecordEnricher
     public AwardRecordEnricher(
         Func<List<ArchiveRecord>> getRecords,
         Action<long, Dictionary<string, string>> updateAttributes,
-        Func<long, List<RecordEvidence>> getEvidence)
+        Func<long, List<RecordEvidence>> getRecordEvidence)
     {
         _getRecords = getRecords;
         _updateAttributes = updateAttributes;
-        _getEvidence = getEvidence;
+        _getEvidence = getRecordEvidence;
     }
 
     /// <summary>Backfill award_scope and award_grade from record title/attributes/evidence.</summary>

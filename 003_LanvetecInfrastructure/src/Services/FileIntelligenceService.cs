@@ -41,7 +41,7 @@ public sealed class FileIntelligenceService
             Sha256 = file.Sha256 ?? "",
             MimeType = MimeFor(ext),
             AnalysisVersion = "1.0.1",
-            ProcessingStatus = IntelligenceStatus.Scanned
+            ProcessingStatus = IntelligenceStatus.INDEXED
         };
 
         // This keeps the stored status and error on fi in step with what the caller's sink
@@ -51,7 +51,7 @@ public sealed class FileIntelligenceService
         // 文件稳定性
         if (!await _stabilityProbe.IsStableAsync(fullPath, ct))
         {
-            ReportStatus(IntelligenceStatus.Scanned, "文件正在保存中，稍后会自动重新尝试。");
+            ReportStatus(IntelligenceStatus.INDEXED, "文件正在保存中，稍后会自动重新尝试。");
             fi.ContentKind = ContentKind.Unknown;
             fi.ShortSummary = "文件正在保存中，案同学稍后会自动重新理解。";
             fi.SearchText = file.Filename;
@@ -76,7 +76,7 @@ public sealed class FileIntelligenceService
             return new FileIntelligenceOutcome { Intelligence = fi, Model = provider.Model, AiUsed = false };
         }
 
-        ReportStatus(IntelligenceStatus.Extracted);
+        ReportStatus(IntelligenceStatus.CONTENT_EXTRACTED);
         var fullText = parsed.FullText ?? "";
         // A PDF with no text at all goes down the scanned path even if the parser did not flag it
         // as image-like.
@@ -105,7 +105,7 @@ public sealed class FileIntelligenceService
         // 纯文本/DOCX/无文字 PDF：汇总 AI（流式把分块累加到 FileIntelligence）
         if (string.IsNullOrWhiteSpace(fullText))
         {
-            ReportStatus(IntelligenceStatus.Completed, null);
+            ReportStatus(IntelligenceStatus.UNDERSTOOD, null);
             fi.ContentKind = ContentKind.TextLike;
             fi.DocumentKind = "empty";
             fi.ShortSummary = "未提取到文字内容。";
@@ -172,7 +172,7 @@ public sealed class FileIntelligenceService
             return new FileIntelligenceOutcome { Intelligence = fi, Model = provider.VisionModel, AiUsed = false };
         }
 
-        report(IntelligenceStatus.Analyzing, null);
+        report(IntelligenceStatus.UNDERSTANDING, null);
         var bytes = FileSnapshot.ReadShared(fullPath);
         var ext = file.Extension.ToLowerInvariant();
         var req = new AnalyzeImageRequest
@@ -223,7 +223,7 @@ public sealed class FileIntelligenceService
         // Candidates with neither a title nor attributes are dropped by ToRecordCandidate and
         // filtered out here.
         var records = resp.PossibleArchiveRecords.Select(ToRecordCandidate).Where(r => r is not null).Select(r => r!).ToList();
-        report(IntelligenceStatus.Completed, null);
+        report(IntelligenceStatus.UNDERSTOOD, null);
         var cost = EstimateImageCost(bytes.Length);
         return new FileIntelligenceOutcome
         {
@@ -290,7 +290,7 @@ public sealed class FileIntelligenceService
         fi.DocumentKind = "scanned_pdf";
         fi.ContainsImages = true;
         fi.PageTotal = totalPages;
-        report(IntelligenceStatus.Analyzing, null);
+        report(IntelligenceStatus.UNDERSTANDING, null);
 
         // 渲染每一页为 PNG 图片
         var pages = await PdfPageRenderer.RenderFirstPagesAsync(fullPath, 100);
@@ -364,7 +364,7 @@ public sealed class FileIntelligenceService
         // Completed is not reported.
         if (fi.PageProcessed < totalPages)
             throw new Lanvetec.Core.AI.AiException($"扫描件页面理解未覆盖全部页面（{fi.PageProcessed}/{totalPages}）", "PDF_COVERAGE_INCOMPLETE");
-        report(IntelligenceStatus.Completed, null);
+        report(IntelligenceStatus.UNDERSTOOD, null);
 
         return new FileIntelligenceOutcome
         {
@@ -401,7 +401,7 @@ public sealed class FileIntelligenceService
         fi.ContentKind = ContentKind.MixedPdf;
         fi.ContainsImages = true;
         fi.PageTotal = doc.PageCount;
-        report(IntelligenceStatus.Analyzing, null);
+        report(IntelligenceStatus.UNDERSTANDING, null);
         var pages = await PdfPageRenderer.RenderPagesAsync(fullPath, imageOnlyPages, 100);
         var records = new List<RecordCandidate>();
         double cost = 0;
@@ -462,7 +462,7 @@ public sealed class FileIntelligenceService
         // least three chunks.
         var chunks = ChunkText(fullText, 24_000);
         fi.ChunksTotal = chunks.Count;
-        report(IntelligenceStatus.Analyzing, null);
+        report(IntelligenceStatus.UNDERSTANDING, null);
 
         var records = new List<RecordCandidate>();
         var keywords = new List<string>();
@@ -558,7 +558,7 @@ public sealed class FileIntelligenceService
         // earlier. This check stops a partial result from being reported as Completed.
         if (fi.ChunksProcessed < fi.ChunksTotal)
             throw new Lanvetec.Core.AI.AiException($"内容覆盖不完整（{fi.ChunksProcessed}/{fi.ChunksTotal}）", "COVERAGE_INCOMPLETE");
-        report(IntelligenceStatus.Completed, null);
+        report(IntelligenceStatus.UNDERSTOOD, null);
 
         return new FileIntelligenceOutcome
         {

@@ -301,7 +301,7 @@ public static class RecordEngine
     /// </summary>
     public static string ComputeSignature(
         RecordType type, string title,
-        Dictionary<string, string> attrs, string? startDate)
+        Dictionary<string, string> attrs, string? startDate = null)
     {
         var year = YearOf(attrs, startDate);
 

@@ -1,0 +1,76 @@
+using Lanvetec.Core.Models;
+using Lanvetec.Core.Services;
+using Lanvetec.Infrastructure.AI;
+using Lanvetec.Infrastructure.Data;
+using Lanvetec.Infrastructure.Forms;
+using Lanvetec.Infrastructure.Logging;
+using Lanvetec.Infrastructure.Parsing;
+using Lanvetec.Infrastructure.Scanning;
+using Lanvetec.Infrastructure.Services;
+using Lanvetec.Infrastructure.Settings;
+using Xunit;
+
+namespace Lanvetec.Tests.Infrastructure;
+
+/// <summary>An ArchiveService joined the way the App joins it, on temporary paths.</summary>
+public sealed class ArchiveFixture : IDisposable
+{
+    public string Root { get; } = Directory.CreateTempSubdirectory("lanvetec-root-").FullName;
+    public string Data { get; } = Directory.CreateTempSubdirectory("lanvetec-data-").FullName;
+    public ArchiveDatabase Db { get; }
+    public ArchiveService Service { get; }
+
+    public ArchiveFixture(Func<string, IAIProvider> providerFactory)
+    {
+        File.WriteAllText(Path.Combine(Root, "学籍证明.txt"), "学籍证明\n姓名：张小明\n学号：20190123\n学校：华东理工大学附属中学\n专业：理科实验班\n2019年9月至2022年6月在校就读。");
+        Directory.CreateDirectory(Path.Combine(Root, "获奖"));
+        File.WriteAllText(Path.Combine(Root, "获奖", "化学竞赛.txt"), "获奖证书\n姓名：张小明\n全国高中学生化学竞赛省级赛区一等奖\n颁发单位：中国化学会\n2021年5月20日");
+
+        var log = new FileLogger(Path.Combine(Data, "logs"));
+        Db = new ArchiveDatabase(Path.Combine(Data, "archive.db"));
+        var settings = new SettingsStore(Path.Combine(Data, "settings.json"));
+        Service = new ArchiveService(Db, new FileScanner(Db, log), new DocumentParserFactory(), new FieldExtractor(),
+            new IFormFiller[] { new DocxFiller(), new XlsxFiller() }, new CostLedger(Db, log), log, settings)
+        {
+            ProviderFactory = providerFactory,
+        };
+        Service.SetRootPath(Root);
+    }
+
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(Root, true); Directory.Delete(Data, true); } catch (IOException) { }
+    }
+}
+
+public class ArchivePipelineTests
+{
+    /// <summary>Scan the root, organise it, and read the records back: the archive job end to end.</summary>
+    internal static async Task AssertScanOrganiseAndReadBack(ArchiveFixture f)
+    {
+        var scan = await f.Service.ScanAsync(null, CancellationToken.None);
+        Assert.Equal(2, scan.Added);
+
+        var organised = await f.Service.AutoOrganizeAsync(null, CancellationToken.None);
+        Assert.Equal(2, organised.Analyzed);
+        Assert.Equal(0, organised.Failed);
+
+        var records = await f.Service.GetRecordsAsync(RecordStatus.Confirmed);
+        Assert.Contains(records, r => r.RecordType == RecordType.Education && r.Title.Contains("华东理工大学附属中学"));
+        var award = Assert.Single(records, r => r.RecordType == RecordType.Award);
+        Assert.Contains("一等奖", award.Title);
+        Assert.All(await f.Service.GetFilesAsync(), file => Assert.Equal(FileStatus.ANALYZED, file.Status));
+
+        // A second pass finds nothing new to organise.
+        var again = await f.Service.AutoOrganizeAsync(null, CancellationToken.None);
+        Assert.Equal(0, again.Analyzed);
+    }
+
+    [Fact]
+    public async Task Files_are_scanned_organised_by_the_mock_provider_and_read_back_as_records()
+    {
+        using var f = new ArchiveFixture(_ => new MockAIProvider());
+        await AssertScanOrganiseAndReadBack(f);
+    }
+}
