@@ -48,7 +48,7 @@ public enum FieldStatus
     FilledByOthersOwner = ExternalOwner, ReservedForOthers = ExternalOwner, NotForPerson = ExternalOwner,
     ManualSignature = ManualAction, HandSignatureRequired = ManualAction, NeedsSignature = ManualAction,
     WaitingSignature = ManualAction,
-    Skipped = NotApplicable, ReservedBlank = NotApplicable, UnfilledAllowed = NotApplicable,
+    Skipped = NotApplicable, ReservedBlank = NotApplicable, UnfilledAllowed = UserRequired,
     Locked = NotApplicable, Blocked = NotApplicable,
     UnknownContext = UnknownRegion,
     FailedToParse = AiNotUnderstood
@@ -60,12 +60,14 @@ public enum FillSource
 {
     VerifiedFact, EvidenceSearch, UserInput, AiDraft, LeftEmpty, Prefilled,
     // Sources the form pipeline records in more detail.
-    Archive, ArchiveVerbatim, ConfirmedArchive, FromArchive, Profile, ProfileFact, Restored, PreviousForm,
-    Retrieval, Searched, Local, Supplemental, UserSupplement, User, UserFile, UserIdea, UserSelected,
-    UserRequired, NeedsUserInput, Subjective, Ai, AiInferred, Inferred, Guess, AppSuggested,
+    Archive, ArchiveVerbatim, ConfirmedArchive, FromArchive, Profile, Restored, PreviousForm,
+    Retrieval, Local, Supplemental, UserSupplement, User, UserFile, UserIdea, UserSelected,
+    UserRequired, Ai, AiInferred, Inferred, Guess, AppSuggested,
     DraftFromMaterials, FormToDraft, Negative, KnownEmpty, IntentionallyBlank, SourceBlank, Missing,
     MissingMarked, Preserved, Skipped, NotProcessed, OwnerUnresolved, None, Unknown,
-    AIDraft = AiDraft
+    AIDraft = AiDraft,
+    // FieldClassifier's names for the local sources FillItemStatusMapper maps.
+    ProfileFact = Restored, Searched = Supplemental, Subjective = UserRequired, NeedsUserInput = Negative
 }
 public enum FieldOwner
 {

@@ -1,0 +1,60 @@
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using Lanvetec.Core.Models;
+using Lanvetec.Infrastructure.AI;
+using Xunit;
+
+namespace Lanvetec.Tests.Infrastructure;
+
+/// <summary>The jobs that run on an organised archive: asking it and filling a form from it.</summary>
+public class ArchiveJobsTests
+{
+    private static TableCell Cell(string text) => new(new Paragraph(new Run(new Text(text))));
+
+    private static async Task<ArchiveFixture> OrganisedAsync()
+    {
+        var f = new ArchiveFixture(_ => new MockAIProvider());
+        await f.Service.ScanAsync(null, CancellationToken.None);
+        await f.Service.AutoOrganizeAsync(null, CancellationToken.None);
+        return f;
+    }
+
+    [Fact]
+    public async Task Question_is_answered_from_the_organised_records_with_their_source_file()
+    {
+        using var f = await OrganisedAsync();
+        var answer = await f.Service.AskAsync("我获得的最高级别的奖是什么", CancellationToken.None);
+        Assert.Contains("化学竞赛", answer.Answer);
+        Assert.Contains(answer.Sources, s => s.FileName == "化学竞赛.txt");
+    }
+
+    [Fact]
+    public async Task Docx_form_is_planned_from_the_archive_and_generated_with_its_values()
+    {
+        using var f = await OrganisedAsync();
+        var form = Path.Combine(f.Data, "报名表.docx");
+        using (var doc = WordprocessingDocument.Create(form, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            doc.AddMainDocumentPart().Document = new Document(new Body(new Table(
+                new TableRow(Cell("学号"), Cell(""), Cell("专业"), Cell("")),
+                new TableRow(Cell("毕业学校"), Cell("")),
+                new TableRow(Cell("个人简介"), Cell("")))));
+
+        var plan = await f.Service.BuildFillPlanAsync(form, CancellationToken.None);
+        var school = Assert.Single(plan.Items, i => i.Label == "毕业学校");
+        Assert.Equal("华东理工大学附属中学", school.Value);
+        Assert.Equal(FieldStatusLabels.UiState.Confirmed, FieldStatusLabels.ToUiState(school.Status));
+        // 主观栏目档案里没有：留给本人补充或 AI 起草
+        var intro = Assert.Single(plan.Items, i => i.Label == "个人简介");
+        Assert.Equal(FieldStatusLabels.UiState.NeedsInput, FieldStatusLabels.ToUiState(intro.Status));
+        Assert.True(intro.IsDraftable);
+
+        var result = await f.Service.GenerateAsync(plan, CancellationToken.None);
+        Assert.True(result.Success, result.Error);
+        using var filled = WordprocessingDocument.Open(result.OutputPath!, false);
+        var rows = filled.MainDocumentPart!.Document.Body!.Descendants<TableRow>()
+            .Select(r => r.Elements<TableCell>().Select(c => c.InnerText).ToList()).ToList();
+        Assert.Equal(new[] { "学号", "20190123", "专业", "理科实验班" }, rows[0]);
+        Assert.Equal(new[] { "毕业学校", "华东理工大学附属中学" }, rows[1]);
+        Assert.True(File.Exists(form));
+    }
+}
