@@ -21,14 +21,18 @@ public enum DocxRegionType
     // V2.0 Document Fill Studio（原 FormModels.2.cs 的同名枚举）
     TextField, FreeTextArea, CheckboxOption, NumberedChoice, ImageSlot,
     RepeatingRegion, SignatureManual, ExternalOwner,
-    // 表单清单、填表管线与界面使用的区域类型
-    Open, Date, DateGroup, LongText, FreeText, TextInput, TextLimited, SmallTable,
-    Checkbox, CheckboxGroup, ChoiceSingle, ChoiceMulti,
-    Image, Photo, PhotoSlot, PhotoPlaceholder,
-    Signature, SealLineArea, ManualOnly, OrganizationOwned, OrganizationOpinion,
-    LegacyForm, Unknown, UnknownDocx, Unsupported,
-    DocxTextCell, DocxMultilineTextBlock, DocxCheckboxOption, DocxNumberedOption, DocxPhotoSlot,
-    DocxDateField, DocxRepeatableRow, DocxSignatureArea, DocxThirdPartyArea,
+    // 填表管线其余的区域类型
+    DateGroup, TextLimited, SmallTable, CheckboxGroup, ChoiceSingle, ChoiceMulti, SealLineArea,
+    LegacyForm, Unsupported, DocxRepeatableRow,
+    // 清单构建器（DocxInventoryBuilder）、填表管线与界面对同一类区域的其他叫法
+    Open = TextField, TextInput = TextField, DocxTextCell = TextField,
+    Date = DateField, DocxDateField = DateField,
+    LongText = FreeTextArea, FreeText = FreeTextArea, DocxMultilineTextBlock = FreeTextArea,
+    Checkbox = ChoiceSingle, DocxCheckboxOption = CheckboxOption, DocxNumberedOption = NumberedChoice,
+    Image = ImageSlot, Photo = ImageSlot, PhotoSlot = ImageSlot, PhotoPlaceholder = ImageSlot, DocxPhotoSlot = ImageSlot,
+    Signature = SignatureManual, ManualOnly = SignatureManual, DocxSignatureArea = SignatureManual,
+    OrganizationOwned = ExternalOwner, OrganizationOpinion = ExternalOwner, DocxThirdPartyArea = ExternalOwner,
+    Unknown = UnknownFillable, UnknownDocx = UnknownFillable,
 }
 
 public sealed class DocxOptionItem

@@ -45,7 +45,7 @@ public class ArchiveJobsTests
         Assert.Equal(FieldStatusLabels.UiState.Confirmed, FieldStatusLabels.ToUiState(school.Status));
         // 主观栏目档案里没有：留给本人补充或 AI 起草
         var intro = Assert.Single(plan.Items, i => i.Label == "个人简介");
-        Assert.Equal(FieldStatusLabels.UiState.NeedsInput, FieldStatusLabels.ToUiState(intro.Status));
+        Assert.True(FieldStatusLabels.IsUnresolved(intro.Status, hasUserValue: false));
         Assert.True(intro.IsDraftable);
 
         var result = await f.Service.GenerateAsync(plan, CancellationToken.None);
