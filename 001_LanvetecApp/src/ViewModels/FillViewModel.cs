@@ -365,7 +365,7 @@ public sealed partial class FillViewModel : ObservableObject, IRefreshable
             // The lambda assigns the captured plan, so plan stays null if the service returns
             // nothing. That null case returns without settling billing and without marking the
             // tracker Done.
-            await Task.Run(async () => { plan = await service.BuildFillPlanAsync(path, ct, intent: TaskIntent, progress); }, ct);
+            await Task.Run(async () => { plan = await service.BuildFillPlanAsync(path, ct, taskIntent: TaskIntent, progress); }, ct);
 
             if (plan is null) return;
             _plan = plan;

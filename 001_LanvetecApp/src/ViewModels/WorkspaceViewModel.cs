@@ -6,10 +6,7 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Lanvetec.App.Services;
-using Lanvetec.Core;
-using Lanvetec.Infrastructure.Database;
 using Lanvetec.Infrastructure.Payment;
-using Lanvetec.Infrastructure.Pipeline;
 
 namespace Lanvetec.App.ViewModels;
 

@@ -9,6 +9,10 @@ public sealed class ScanResult
     public int Duplicates { get; set; }
     public int Ignored { get; set; }
     public int TotalFiles { get; set; }
+    /// <summary>扫描后索引里的文件数（不含已删除与忽略的）。</summary>
+    public int IndexedFiles { get; set; }
+    /// <summary>扫描后等待理解的文件数。</summary>
+    public int PendingAnalysis { get; set; }
 }
 
 /// <summary>扫描进度：已处理 / 总数。</summary>

@@ -102,6 +102,10 @@ public sealed class FileScanner : IFileScanner
             _db.UpdateFileSeen(gone.FileId, deleted: true);
             result.Removed++;
         }
+        // 扫描后索引里的文件数与待理解数（首页据此决定是否开始自动整理）。
+        var stats = _db.GetFileStats();
+        result.IndexedFiles = stats.Indexed;
+        result.PendingAnalysis = stats.NeedingAnalysis;
         _log.Info($"扫描完成 {rootPath}：新增 {result.Added}，变化 {result.Changed}，移除 {result.Removed}，重复 {result.Duplicates}，忽略 {result.Ignored}");
         return result;
     }
