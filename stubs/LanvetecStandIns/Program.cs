@@ -6,7 +6,8 @@
 //    that Studio/*.cs call: sign-in only for the user and password given on the command line; billing unpaid
 //    (balance 0, reservations refused with 402) unless a test sets a balance through the TEST-ONLY route below;
 //  - the release check (GET /api/releases): the current version, so no update.
-// Payment (AppSettings.PaymentBaseUrl) is not served here yet: its client is being written; see the PAYMENT note.
+//  - payment (AppSettings.PaymentBaseUrl), for Infrastructure/Payment/AlipayPaymentClient: the test product, and
+//    orders that are created unpaid and stay unpaid; only the TEST-ONLY route below marks one paid.
 // Start: dotnet run --project stubs/LanvetecStandIns -- --port 5123 --user demo --password demo-pass
 using System.Net;
 using System.Security.Cryptography;
@@ -194,8 +195,30 @@ public static class StandInServer
             products = new[] { new { product_code = "antongxue", platform = "windows", channel = "stable", latest_version = StudioState.CurrentVersion, status = "published", update_policy = "optional" } }
         }));
 
-        // PAYMENT (AppSettings.PaymentBaseUrl): its client is being written by someone else; its routes go here,
-        // answering unpaid like billing above. None are served yet.
+        // Payment, for AlipayPaymentClient: orders start "created" and stay unpaid; no Alipay is asked.
+        var orders = new System.Collections.Concurrent.ConcurrentDictionary<string, PaymentOrder>();
+        static IResult NoOrder() => Results.Json(new { detail = new { status = "error", reason = "ORDER_NOT_FOUND", message = "订单不存在" } }, statusCode: 404);
+        app.MapGet("/api/payment/products/{code}", (string code) => code == PaymentOrder.TestProduct
+            ? Results.Json(new { product_code = code, name = "支付测试", amount_cents = PaymentOrder.TestAmountCents })
+            : Results.Json(new { detail = new { status = "error", reason = "PRODUCT_NOT_FOUND", message = "商品不存在" } }, statusCode: 404));
+        app.MapPost("/api/payment/orders", async (HttpContext ctx) =>
+        {
+            var code = Str(await ReadJson(ctx), "product_code");
+            if (code != PaymentOrder.TestProduct)
+                return Results.Json(new { detail = new { status = "error", reason = "PRODUCT_NOT_FOUND", message = "商品不存在" } }, statusCode: 404);
+            var order = new PaymentOrder(Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant(), code);
+            orders[order.Id] = order;
+            return Results.Json(order.Body(BaseUrl(app)));
+        });
+        app.MapGet("/api/payment/orders/{id}", (string id) => orders.TryGetValue(id, out var o) ? Results.Json(o.Body(BaseUrl(app))) : NoOrder());
+        app.MapPost("/api/payment/orders/{id}/query", (string id) => orders.TryGetValue(id, out var o) ? Results.Json(o.Body(BaseUrl(app))) : NoOrder());
+        // TEST ONLY — not a route of the real servers: marks an order paid, as the payment platform's notice would.
+        app.MapPost("/test/orders/{id}/paid", (string id) =>
+        {
+            if (!orders.TryGetValue(id, out var o)) return NoOrder();
+            o.PaidAt = DateTimeOffset.UtcNow;
+            return Results.Json(o.Body(BaseUrl(app)));
+        });
 
         // TEST ONLY — not a route of the real servers: sets the wallet balance of the started user, so a test can
         // show billing accepting a reservation once credits exist. Body: {"user": "...", "credits": 100}.
@@ -389,4 +412,20 @@ internal sealed class StudioState(string user, string password)
         }
         return true;
     }
+}
+
+/// <summary>One payment order of the stand-in: created unpaid; PaidAt is set only by the test-only route.</summary>
+internal sealed class PaymentOrder(string id, string productCode)
+{
+    public const string TestProduct = "lanvetec_payment_test";
+    public const long TestAmountCents = 1;
+    public string Id { get; } = id;
+    public DateTimeOffset? PaidAt { get; set; }
+
+    public object Body(string baseUrl) => new
+    {
+        order_id = Id, product_code = productCode, status = PaidAt is null ? "created" : "paid", amount_cents = TestAmountCents,
+        pay_url = $"{baseUrl}/pay/{Id}",
+        benefit = PaidAt is { } at ? new { type = "payment_test", value = TestAmountCents, granted_at = at.ToString("O") } : null,
+    };
 }

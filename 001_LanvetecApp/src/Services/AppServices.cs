@@ -1,15 +1,15 @@
 using System.IO;
 using Lanvetec.Core.Models;
+using Lanvetec.Core.Services;
 using Lanvetec.Infrastructure.AI;
 using Lanvetec.Infrastructure.Data;
+using Lanvetec.Infrastructure.Forms;
 using Lanvetec.Infrastructure.Logging;
+using Lanvetec.Infrastructure.Parsing;
+using Lanvetec.Infrastructure.Scanning;
+using Lanvetec.Infrastructure.Services;
 using Lanvetec.Infrastructure.Settings;
 using Lanvetec.Infrastructure.Studio;
-#if ARCHIVE_SERVICE_PENDING
-using Lanvetec.Core.Services;
-#else
-using Lanvetec.Infrastructure.Services;
-#endif
 
 namespace Lanvetec.App.Services;
 
@@ -17,7 +17,7 @@ namespace Lanvetec.App.Services;
 /// 组合根：创建设置、日志、档案数据库、费用账本、氡辰工作室账号与计费适配器和档案服务，
 /// 并发出页面订阅的档案变化 / 自动整理事件。数据文件都在 %APPDATA%\Lanvetec 下（与 settings.json 同处）。
 /// </summary>
-public static partial class AppServices
+public static class AppServices
 {
     private static readonly SettingsStore _settingsStore;
     private static readonly CostLedger _ledger;
@@ -34,13 +34,8 @@ public static partial class AppServices
     public static IStudioBillingAdapter? StudioBilling { get; }
 
     /// <summary>档案服务（真实 ArchiveService）；组装失败时为 null，页面据此不做任何操作。</summary>
-    // Typed ArchiveService because ArchiveBillingFlows takes it as one; IArchiveService only while
-    // ArchiveService is not yet in the Infrastructure build (see Lanvetec.App.csproj).
-#if ARCHIVE_SERVICE_PENDING
-    public static IArchiveService? Service { get; private set; }
-#else
+    // Typed ArchiveService because ArchiveBillingFlows takes it as one.
     public static ArchiveService? Service { get; private set; }
-#endif
 
     /// <summary>档案目录里的文件有变化（添加、移除来源等），首页据此重新扫描。</summary>
     public static event Action? ArchiveFilesChanged;
@@ -62,7 +57,16 @@ public static partial class AppServices
 
         try
         {
-            ComposeArchiveService();
+            Service = new ArchiveService(Db, new FileScanner(Db, Log), new DocumentParserFactory(), new FieldExtractor(),
+                new IFormFiller[] { new DocxFiller(), new XlsxFiller() }, _ledger, Log, _settingsStore)
+            {
+                // Cloud organizing asks the App's billing gate before a batch and around every file.
+                ArchiveBillingHook = new ArchiveBillingHook(),
+                // Usage goes to the AI backend; the address is read at each report.
+                StudioUsageReporter = new StudioUsageAdapter(() => Settings.BackendUrl),
+                StudioUserIdProvider = () => string.IsNullOrWhiteSpace(Settings.StudioUserId) ? null : Settings.StudioUserId,
+                StudioAccountProvider = () => _studioAccount,
+            };
         }
         catch (Exception ex)
         {
@@ -70,9 +74,6 @@ public static partial class AppServices
             Service = null;
         }
     }
-
-    /// <summary>Builds the archive service and wires its hooks (AppServices.Archive.cs).</summary>
-    static partial void ComposeArchiveService();
 
     /// <summary>
     /// The service saves the root first; the App's own settings are saved last, so they keep
