@@ -72,10 +72,10 @@ public enum FillSource
 public enum FieldOwner
 {
     User, AiDraftForUser, ExternalPerson, Organization, ManualSignature,
-    Candidate, Person, Person3rd, Referee, OrgContact, JointLater, System, TargetFormOriginal,
-    UserArchive, Unknown, UnknownUser,
-    // Other names the form pipeline uses for the same owners.
-    Self = User, Ai = AiDraftForUser, OtherPerson = ExternalPerson, ExternalOrganization = Organization,
+    Candidate, Person, Person3rd, Referee, OrgContact, JointLater, TargetFormOriginal, Unknown,
+    // Other names the form pipeline uses for the same owners: the user's own fields (filled by the
+    // program from the archive, or by the user) are User.
+    Self = User, System = User, UserArchive = User, UnknownUser = Unknown, Ai = AiDraftForUser, OtherPerson = ExternalPerson, ExternalOrganization = Organization,
     Signature = ManualSignature, HandSignature = ManualSignature
 }
 public enum FieldInputKind

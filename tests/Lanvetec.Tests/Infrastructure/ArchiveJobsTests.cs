@@ -1,3 +1,4 @@
+using ClosedXML.Excel;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Lanvetec.Core.Models;
@@ -56,5 +57,45 @@ public class ArchiveJobsTests
         Assert.Equal(new[] { "学号", "20190123", "专业", "理科实验班" }, rows[0]);
         Assert.Equal(new[] { "毕业学校", "华东理工大学附属中学" }, rows[1]);
         Assert.True(File.Exists(form));
+    }
+
+    [Fact]
+    public async Task Supplemented_choice_is_ticked_in_the_generated_form()
+    {
+        using var f = await OrganisedAsync();
+        var form = Path.Combine(f.Data, "入团申请表.docx");
+        using (var doc = WordprocessingDocument.Create(form, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            doc.AddMainDocumentPart().Document = new Document(new Body(new Table(
+                new TableRow(Cell("政治面貌"), Cell("□中共党员 □共青团员 □群众")))));
+        var plan = await f.Service.BuildFillPlanAsync(form, CancellationToken.None);
+
+        var supplement = await f.Service.ApplySupplementAsync(plan, "我是共青团员", CancellationToken.None);
+
+        Assert.Contains("政治面貌", supplement.ChangedLabels);
+        var result = await f.Service.GenerateAsync(plan, CancellationToken.None);
+        using var filled = WordprocessingDocument.Open(result.OutputPath!, false);
+        var cell = filled.MainDocumentPart!.Document.Body!.Descendants<TableCell>().ElementAt(1).InnerText;
+        Assert.Contains("√共青团员", cell);
+        Assert.Contains("□中共党员", cell);
+    }
+
+    [Fact]
+    public async Task Xlsx_form_is_filled_beside_its_labels()
+    {
+        using var f = await OrganisedAsync();
+        var form = Path.Combine(f.Data, "登记表.xlsx");
+        using (var wb = new XLWorkbook())
+        {
+            var ws = wb.AddWorksheet("表1");
+            ws.Cell(1, 1).Value = "学生登记表"; ws.Cell(2, 1).Value = "学号"; ws.Cell(3, 1).Value = "毕业学校";
+            wb.SaveAs(form);
+        }
+        var plan = await f.Service.BuildFillPlanAsync(form, CancellationToken.None);
+        var result = await f.Service.GenerateAsync(plan, CancellationToken.None);
+
+        Assert.True(result.Success, result.Error);
+        using var filled = new XLWorkbook(result.OutputPath!);
+        Assert.Equal("20190123", filled.Worksheet(1).Cell("B2").GetString());
+        Assert.Equal("华东理工大学附属中学", filled.Worksheet(1).Cell("B3").GetString());
     }
 }
