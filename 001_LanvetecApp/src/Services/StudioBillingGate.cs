@@ -51,7 +51,7 @@ public static class StudioBillingGate
         var adapter = AppServices.StudioBilling;
         var wallet = AppServices.StudioWallet;
         if (adapter == null || wallet == null)
-            return new BillingSession { Proceed = true, FeatureCode = featureCode, ReferenceId = referenceId };
+            return BillingSession.Refused("计费服务不可用，暂时无法使用该功能。");
 
         BillingQuote quote;
         try
@@ -127,7 +127,7 @@ public static class StudioBillingGate
         var adapter = AppServices.StudioBilling;
         var wallet = AppServices.StudioWallet;
         if (adapter == null || wallet == null)
-            return new BillingSession { Proceed = true, FeatureCode = featureCode, ReferenceId = referenceId };
+            return BillingSession.Refused("计费服务不可用，暂时无法使用该功能。");
 
         BillingQuote quote;
         try
