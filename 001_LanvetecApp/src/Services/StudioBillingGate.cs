@@ -50,20 +50,8 @@ public static class StudioBillingGate
     {
         var adapter = AppServices.StudioBilling;
         var wallet = AppServices.StudioWallet;
-        if (adapter == null || wallet == null)
-            return BillingSession.Refused("计费服务不可用，暂时无法使用该功能。");
-
-        BillingQuote quote;
-        try
-        {
-            quote = await adapter.QuoteAsync(featureCode, referenceId);
-        }
-        catch (Exception ex)
-        {
-            return BillingSession.Refused(RefusalMessage(ex));
-        }
-        if (!IsOpen(quote))
-            return BillingSession.Refused("该功能当前不可用（计费服务未开放报价）。");
+        var (quote, quoteRefusal) = await QuoteAsync(featureCode, referenceId);
+        if (quote == null || adapter == null || wallet == null) return BillingSession.Refused(quoteRefusal!);
 
         if (confirmFirst || isResumeCandidate)
         {
@@ -126,20 +114,8 @@ public static class StudioBillingGate
     {
         var adapter = AppServices.StudioBilling;
         var wallet = AppServices.StudioWallet;
-        if (adapter == null || wallet == null)
-            return BillingSession.Refused("计费服务不可用，暂时无法使用该功能。");
-
-        BillingQuote quote;
-        try
-        {
-            quote = await adapter.QuoteAsync(featureCode, referenceId);
-        }
-        catch (Exception ex)
-        {
-            return BillingSession.Refused(RefusalMessage(ex));
-        }
-        if (!IsOpen(quote))
-            return BillingSession.Refused("该功能当前不可用（计费服务未开放报价）。");
+        var (quote, quoteRefusal) = await QuoteAsync(featureCode, referenceId);
+        if (quote == null || adapter == null || wallet == null) return BillingSession.Refused(quoteRefusal!);
 
         var refusal = await ConfirmWithUserAsync(wallet, quote, description, "");
         if (refusal != null) return BillingSession.Refused(refusal);
@@ -151,6 +127,23 @@ public static class StudioBillingGate
             FeatureCode = featureCode,
             ReferenceId = referenceId,
         };
+    }
+
+    /// <summary>Asks the billing server for an open quote; null and the refusal message otherwise.</summary>
+    private static async Task<(BillingQuote? Quote, string? Refusal)> QuoteAsync(string featureCode, string referenceId)
+    {
+        var adapter = AppServices.StudioBilling;
+        if (adapter == null || AppServices.StudioWallet == null) return (null, "计费服务不可用，暂时无法使用该功能。");
+        BillingQuote quote;
+        try
+        {
+            quote = await adapter.QuoteAsync(featureCode, referenceId);
+        }
+        catch (Exception ex)
+        {
+            return (null, RefusalMessage(ex));
+        }
+        return IsOpen(quote) ? (quote, null) : (null, "该功能当前不可用（计费服务未开放报价）。");
     }
 
     /// <summary>
