@@ -402,9 +402,9 @@ public sealed partial class ArchiveService : IArchiveService
             {
                 using var doc = JsonDocument.Parse(resJson);
                 // Missing or non-numeric fields read as 0.
-                status.NewSinceLastScan = ReadInt(doc, "Added");
-                status.ChangedSinceLastScan = ReadInt(doc, "Changed");
-                status.RemovedSinceLastScan = ReadInt(doc, "Removed");
+                status.NewSinceLastScan = ReadInt(doc, "added");
+                status.ChangedSinceLastScan = ReadInt(doc, "changed");
+                status.RemovedSinceLastScan = ReadInt(doc, "removed");
             }
             var (totalFiles, _, analyzedFiles, pendingFiles, _) = _db.GetFileStats();
             status.TotalFiles = totalFiles;
