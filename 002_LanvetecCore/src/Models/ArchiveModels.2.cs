@@ -10,8 +10,10 @@ public enum FileStatus
     /// </summary>
     // Every status up to CHANGED is still waiting for analysis (ArchiveService.GetAutoCandidates).
     DISCOVERED, INDEXED, ANALYSIS_PENDING, NEW, CHANGED,
-    ANALYZING, ANALYZED, IGNORED, DUPLICATE, ERROR, ANALYSIS_ERROR, INDEXING, SKIPPED, FAILED,
-    Missing, Removed, Excluded, Rejected, Unreadable, AutoFiltered, AutoClassified, Archived
+    ANALYZING, ANALYZED, IGNORED, DUPLICATE, ERROR, ANALYSIS_ERROR, INDEXING, SKIPPED,
+    Missing, Removed, Excluded, Rejected, Unreadable, AutoFiltered, AutoClassified, Archived,
+    // The service's name for a failed analysis: the same state that GetAnalysisFailures reads.
+    FAILED = ANALYSIS_ERROR
 }
 
 public enum RecordStatus
