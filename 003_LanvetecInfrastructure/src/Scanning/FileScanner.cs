@@ -47,6 +47,7 @@ public sealed class FileScanner : IFileScanner
                 var ext = info.Extension.ToLowerInvariant();
                 var modified = TrimToSeconds(info.LastWriteTime);
                 var existing = _db.GetFileByRelativePath(rel);
+                if (existing is { Deleted: true }) _db.ClearEvidenceSourceMissing(existing.FileId);
                 if (!supported.Contains(ext))
                 {
                     result.Ignored++;
@@ -100,6 +101,7 @@ public sealed class FileScanner : IFileScanner
         foreach (var gone in _db.GetFiles(false).Where(f => !seen.Contains(f.FileId)))
         {
             _db.UpdateFileSeen(gone.FileId, deleted: true);
+            _db.MarkEvidenceSourceMissing(gone.FileId);
             result.Removed++;
         }
         // 扫描后索引里的文件数与待理解数（首页据此决定是否开始自动整理）。
