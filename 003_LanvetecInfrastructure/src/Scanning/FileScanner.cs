@@ -35,6 +35,7 @@ public sealed class FileScanner : IFileScanner
             .ToList();
         result.TotalFiles = paths.Count;
         var seen = new HashSet<long>();
+        var sameContent = new List<(long Id, string Sha)>();
 
         for (var i = 0; i < paths.Count; i++)
         {
@@ -79,11 +80,7 @@ public sealed class FileScanner : IFileScanner
                 var original = _db.GetFileBySha(sha);
                 var id = _db.InsertFile(NewFile(rel, info, ext, modified, sha, FileStatus.INDEXED));
                 seen.Add(id);
-                if (original != null)
-                {
-                    _db.SetDuplicate(id, original.FileId);
-                    result.Duplicates++;
-                }
+                if (original != null) sameContent.Add((id, sha));
                 else result.Added++;
             }
             catch (OperationCanceledException) { throw; }
@@ -103,6 +100,17 @@ public sealed class FileScanner : IFileScanner
             _db.UpdateFileSeen(gone.FileId, deleted: true);
             _db.MarkEvidenceSourceMissing(gone.FileId);
             result.Removed++;
+        }
+        // 同内容的文件在本次扫描中都已消失（文件被移动）时，新路径不算重复，按新文件分析。
+        foreach (var (id, sha) in sameContent)
+        {
+            var original = _db.GetFileBySha(sha);
+            if (original != null && original.FileId != id)
+            {
+                _db.SetDuplicate(id, original.FileId);
+                result.Duplicates++;
+            }
+            else result.Added++;
         }
         // 扫描后索引里的文件数与待理解数（首页据此决定是否开始自动整理）。
         var stats = _db.GetFileStats();
