@@ -62,6 +62,7 @@ public static class StandInServer
         var studio = new StudioState(user, password);
         MapAi(app, studio);
         MapStudio(app, studio);
+        DocumentService.Map(app, studio);
         app.StartAsync().GetAwaiter().GetResult();
         return app;
     }
