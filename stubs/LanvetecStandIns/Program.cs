@@ -8,6 +8,7 @@
 //  - the release check (GET /api/releases): the current version, so no update.
 //  - payment (AppSettings.PaymentBaseUrl), for Infrastructure/Payment/AlipayPaymentClient: the test product, and
 //    orders that are created unpaid and stay unpaid; only the TEST-ONLY route below marks one paid.
+//  - the document service (/v1/document/normalize...) that Forms/DocumentMindNormalizer.cs calls: DocumentService.cs.
 // Start: dotnet run --project stubs/LanvetecStandIns -- --port 5123 --user demo --password demo-pass
 using System.Net;
 using System.Security.Cryptography;
