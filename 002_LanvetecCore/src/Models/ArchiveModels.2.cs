@@ -38,8 +38,8 @@ public enum FactState
 public enum SaveValueKind
 {
     StaticLongLived, CurrentState, TaskOnly,
-    Fact, Identity, Subjective, EnumName, PlainText, ListNewLines,
-    LongLived = StaticLongLived, Current = CurrentState
+    Fact, Subjective, EnumName, PlainText, ListNewLines,
+    LongLived = StaticLongLived, Identity = StaticLongLived, Current = CurrentState
 }
 
 public enum ContentKind
