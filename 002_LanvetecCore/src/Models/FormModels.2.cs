@@ -12,9 +12,9 @@ public enum DocumentOrigin
 public enum FormSourceKind
 {
     Docx, Xlsx, PdfDigital, Visual, Text,
-    DocxOverlayFixedFormTable, TextForm, StrictExcelDraft,
+    DocxOverlayFixedFormTable, StrictExcelDraft,
     // Other names the form pipeline uses for the same kinds.
-    Excel = Xlsx, Pdf = PdfDigital, Image = Visual, Structured = Text
+    Excel = Xlsx, Pdf = PdfDigital, Image = Visual, Structured = Text, TextForm = Text
 }
 public enum FieldType
 {
@@ -29,7 +29,7 @@ public enum FieldStatus
 {
     Verified, VerifiedTransformed, ProposedReview, UserRequired,
     AiDraft, ExternalOwner, ManualAction, NotApplicable, UnknownRegion,
-    AiNotUnderstood,
+    AiNotUnderstood, FromSkillDefault,
     // Other names the form pipeline uses for these states; each stands for one of the states above,
     // so FieldStatusLabels shows it the same way.
     Confirmed = Verified, ConfirmedByUser = Verified, Ok = Verified, Matched = Verified, Ready = Verified,
@@ -39,7 +39,7 @@ public enum FieldStatus
     NeedsConfirm = ProposedReview, NeedsConfirmation = ProposedReview, Review = ProposedReview,
     Suggested = ProposedReview, LowConfidence = ProposedReview, Uncertain = ProposedReview, Unsure = ProposedReview,
     DraftNeedsConfirm = ProposedReview, NeedsFreshness = ProposedReview, ManualConfirm = ProposedReview,
-    NeedsClarification = ProposedReview, FromSkillDefault = ProposedReview,
+    NeedsClarification = ProposedReview,
     NeedsUser = UserRequired, NeedsUserInput = UserRequired, UserInputRequired = UserRequired,
     WaitingUserInput = UserRequired, Missing = UserRequired, MissingMarked = UserRequired,
     NotFoundArchive = UserRequired, NeedsUserOpinion = UserRequired, NotFoundSubjective = UserRequired,
