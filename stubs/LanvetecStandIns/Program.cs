@@ -16,6 +16,7 @@ using System.Text.Json.Nodes;
 using Lanvetec.Core.AI;
 using Lanvetec.Core.Services;
 using Lanvetec.Infrastructure.AI;
+using Lanvetec.Infrastructure.Forms;
 
 namespace Lanvetec.StandIns;
 
@@ -80,7 +81,7 @@ public static class StandInServer
         Ai<ArchiveQueryRequest, ArchiveQueryResponse>(app, studio, "archive-query", (m, r, ct) => m.ArchiveQueryAsync(r, ct));
         Ai<QueryPlanRequest, QueryPlanResponse>(app, studio, "query-plan", (m, r, ct) => m.QueryPlanAsync(r, ct));
         Ai<QueryComposeRequest, QueryComposeResponse>(app, studio, "query-compose", (m, r, ct) => m.QueryComposeAsync(r, ct));
-        Ai<FormUnderstandingRequest, FormUnderstandingResponse>(app, studio, "form-understanding", (m, r, ct) => m.FormUnderstandingAsync(r, ct));
+        Ai<FormUnderstandingRequest, FormUnderstandingResponse>(app, studio, "form-understanding", (m, r, ct) => m.FormUnderstandingAsync(WithDocxTables(r), ct));
         Ai<SupplementRequest, SupplementResponse>(app, studio, "form-supplement", (m, r, ct) => m.SupplementAsync(r, ct));
         Ai<FormQuestionsRequest, FormQuestionsResponse>(app, studio, "form-questions", (m, r, ct) => m.FormQuestionsAsync(r, ct));
         Ai<SpeechToTextRequest, SpeechToTextResponse>(app, studio, "speech-to-text", (m, r, ct) => m.SpeechToTextAsync(r, ct));
@@ -119,6 +120,27 @@ public static class StandInServer
 
     private static IResult AiError(int status, string code, string message)
         => Results.Json(new { ok = false, error = new { code, message } }, statusCode: status);
+
+    // MockAIProvider.FormUnderstandingAsync reads a form only from Sheets; a Word form arrives as DocxStructure text
+    // (ArchiveService.BuildDocxStructureText: a "TBL{t}R{r}: cell | cell" line per table row), which only a model reads.
+    // Its tables go to the mock as sheets TBL{t} (row r+1, cell c in column c+1), so the mock answers label by label
+    // and ArchiveService.ApplyDocxPlan finds each answered field's region by its name.
+    private static FormUnderstandingRequest WithDocxTables(FormUnderstandingRequest r)
+    {
+        if (string.IsNullOrEmpty(r.DocxStructure) || r.Sheets.Count > 0) return r;
+        foreach (var line in r.DocxStructure.Split('\n'))
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(line, @"^TBL(\d+)R(\d+): (.*)$");
+            if (!m.Success) continue;
+            var name = "TBL" + m.Groups[1].Value;
+            var sheet = r.Sheets.FirstOrDefault(s => s.Name == name);
+            if (sheet is null) r.Sheets.Add(sheet = new SheetSnapshot { Name = name });
+            var cells = m.Groups[3].Value.Split('|');
+            for (var c = 0; c < cells.Length; c++)
+                sheet.Cells.Add(new SnapshotCell { Addr = XlsxSnapshotBuilder.ColName(c + 1) + (int.Parse(m.Groups[2].Value) + 1), Text = cells[c].Trim() });
+        }
+        return r;
+    }
 
     // DirectDashScopeProvider.ParseAnalyzeResponse (used by HttpAIProvider for AnalyzeDocumentResponse) reads
     // "related_entities" and records[].record_type in snake_case only, and turns a null record summary into "".

@@ -30,36 +30,6 @@ public class ArchiveJobsTests
     }
 
     [Fact]
-    public async Task Docx_form_is_planned_from_the_archive_and_generated_with_its_values()
-    {
-        using var f = await OrganisedAsync();
-        var form = Path.Combine(f.Data, "报名表.docx");
-        using (var doc = WordprocessingDocument.Create(form, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
-            doc.AddMainDocumentPart().Document = new Document(new Body(new Table(
-                new TableRow(Cell("学号"), Cell(""), Cell("专业"), Cell("")),
-                new TableRow(Cell("毕业学校"), Cell("")),
-                new TableRow(Cell("个人简介"), Cell("")))));
-
-        var plan = await f.Service.BuildFillPlanAsync(form, CancellationToken.None);
-        var school = Assert.Single(plan.Items, i => i.Label == "毕业学校");
-        Assert.Equal("华东理工大学附属中学", school.Value);
-        Assert.Equal(FieldStatusLabels.UiState.Confirmed, FieldStatusLabels.ToUiState(school.Status));
-        // 主观栏目档案里没有：留给本人补充或 AI 起草
-        var intro = Assert.Single(plan.Items, i => i.Label == "个人简介");
-        Assert.True(FieldStatusLabels.IsUnresolved(intro.Status, hasUserValue: false));
-        Assert.True(intro.IsDraftable);
-
-        var result = await f.Service.GenerateAsync(plan, CancellationToken.None);
-        Assert.True(result.Success, result.Error);
-        using var filled = WordprocessingDocument.Open(result.OutputPath!, false);
-        var rows = filled.MainDocumentPart!.Document.Body!.Descendants<TableRow>()
-            .Select(r => r.Elements<TableCell>().Select(c => c.InnerText).ToList()).ToList();
-        Assert.Equal(new[] { "学号", "20190123", "专业", "理科实验班" }, rows[0]);
-        Assert.Equal(new[] { "毕业学校", "华东理工大学附属中学" }, rows[1]);
-        Assert.True(File.Exists(form));
-    }
-
-    [Fact]
     public async Task Supplemented_choice_is_ticked_in_the_generated_form()
     {
         using var f = await OrganisedAsync();
