@@ -1,7 +1,8 @@
 // LanvetecStandIns: a stand-in for the maker's servers, for running and testing the program here, where they cannot
 // be had. It is not the maker's server and ships with nothing. One Kestrel program, bound to 127.0.0.1 only, serving:
 //  - the AI backend that HttpAIProvider calls (GET /health, POST /v1/ai/...): each answer comes from the project's
-//    own MockAIProvider, called with the request that arrived, in the { ok, data, usage } envelope HttpAIProvider reads;
+//    own MockAIProvider, called with the request that arrived (a Word form's tables handed to it as sheets, the only
+//    form shape it reads), in the { ok, data, usage } envelope HttpAIProvider reads;
 //  - the Studio account, wallet, billing and usage routes (/api/account/..., /api/studio/..., /v1/studio/usage-report)
 //    that Studio/*.cs call: sign-in only for the user and password given on the command line; billing unpaid
 //    (balance 0, reservations refused with 402) unless a test sets a balance through the TEST-ONLY route below;
