@@ -1,3 +1,4 @@
+using Lanvetec.Core.Models;
 using Lanvetec.Infrastructure.AI;
 using Lanvetec.StandIns;
 using Lanvetec.Tests.Infrastructure;
@@ -15,7 +16,22 @@ public sealed class ArchivePipelineOverHttpTests
         var url = StandInServer.BaseUrl(server);
         f.Service.ProviderFactory = taskId => new HttpAIProvider(new HttpClient(), f.Db, f.Log, url, taskId);
 
-        await ArchivePipelineTests.AssertScanOrganiseAndReadBack(f);
+        var scan = await f.Service.ScanAsync(null, CancellationToken.None);
+        Assert.Equal(2, scan.Added);
+
+        var organised = await f.Service.AutoOrganizeAsync(null, CancellationToken.None);
+        Assert.Equal(2, organised.Analyzed);
+        Assert.Equal(0, organised.Failed);
+
+        var records = await f.Service.GetRecordsAsync(RecordStatus.Confirmed);
+        Assert.Contains(records, r => r.RecordType == RecordType.Education && r.Title.Contains("华东理工大学附属中学"));
+        var award = Assert.Single(records, r => r.RecordType == RecordType.Award);
+        Assert.Contains("一等奖", award.Title);
+        Assert.All(await f.Service.GetFilesAsync(), file => Assert.Equal(FileStatus.ANALYZED, file.Status));
+
+        // A second pass finds nothing new to organise.
+        var again = await f.Service.AutoOrganizeAsync(null, CancellationToken.None);
+        Assert.Equal(0, again.Analyzed);
         Assert.Contains(f.Db.GetAiUsage(50), u => u.Operation.Contains("analyze") && u.Success);
     }
 }

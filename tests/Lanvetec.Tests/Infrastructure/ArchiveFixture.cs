@@ -44,34 +44,3 @@ public sealed class ArchiveFixture : IDisposable
         try { Directory.Delete(Root, true); Directory.Delete(Data, true); } catch (IOException) { }
     }
 }
-
-public class ArchivePipelineTests
-{
-    /// <summary>Scan the root, organise it, and read the records back: the archive job end to end.</summary>
-    internal static async Task AssertScanOrganiseAndReadBack(ArchiveFixture f)
-    {
-        var scan = await f.Service.ScanAsync(null, CancellationToken.None);
-        Assert.Equal(2, scan.Added);
-
-        var organised = await f.Service.AutoOrganizeAsync(null, CancellationToken.None);
-        Assert.Equal(2, organised.Analyzed);
-        Assert.Equal(0, organised.Failed);
-
-        var records = await f.Service.GetRecordsAsync(RecordStatus.Confirmed);
-        Assert.Contains(records, r => r.RecordType == RecordType.Education && r.Title.Contains("华东理工大学附属中学"));
-        var award = Assert.Single(records, r => r.RecordType == RecordType.Award);
-        Assert.Contains("一等奖", award.Title);
-        Assert.All(await f.Service.GetFilesAsync(), file => Assert.Equal(FileStatus.ANALYZED, file.Status));
-
-        // A second pass finds nothing new to organise.
-        var again = await f.Service.AutoOrganizeAsync(null, CancellationToken.None);
-        Assert.Equal(0, again.Analyzed);
-    }
-
-    [Fact]
-    public async Task Files_are_scanned_organised_by_the_mock_provider_and_read_back_as_records()
-    {
-        using var f = new ArchiveFixture(_ => new MockAIProvider());
-        await AssertScanOrganiseAndReadBack(f);
-    }
-}

@@ -3,18 +3,28 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Lanvetec.Core.Models;
 using Lanvetec.Infrastructure.AI;
+using Lanvetec.StandIns;
+using Lanvetec.Tests.Infrastructure;
+using Microsoft.AspNetCore.Builder;
 using Xunit;
 
-namespace Lanvetec.Tests.Infrastructure;
+namespace Lanvetec.Tests.StandIns;
 
-/// <summary>The jobs that run on an organised archive: asking it and filling a form from it.</summary>
-public class ArchiveJobsTests
+/// <summary>The jobs that run on an organised archive: asking it and filling a form from it, the AI through
+/// HttpAIProvider at the stand-in.</summary>
+public sealed class ArchiveJobsTests : IAsyncDisposable
 {
+    private readonly WebApplication server = StandInServer.Start(0, "demo", "demo-pass");
+
+    public ValueTask DisposeAsync() => server.DisposeAsync();
+
     private static TableCell Cell(string text) => new(new Paragraph(new Run(new Text(text))));
 
-    private static async Task<ArchiveFixture> OrganisedAsync()
+    private async Task<ArchiveFixture> OrganisedAsync()
     {
-        var f = new ArchiveFixture(_ => new MockAIProvider());
+        var f = new ArchiveFixture(null);
+        var url = StandInServer.BaseUrl(server);
+        f.Service.ProviderFactory = taskId => new HttpAIProvider(new HttpClient(), f.Db, f.Log, url, taskId);
         await f.Service.ScanAsync(null, CancellationToken.None);
         await f.Service.AutoOrganizeAsync(null, CancellationToken.None);
         return f;
@@ -36,7 +46,7 @@ public class ArchiveJobsTests
         var form = Path.Combine(f.Data, "入团申请表.docx");
         using (var doc = WordprocessingDocument.Create(form, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
             doc.AddMainDocumentPart().Document = new Document(new Body(new Table(
-                new TableRow(Cell("政治面貌"), Cell("□中共党员 □共青团员 □群众")))));
+                new TableRow(Cell("学号"), Cell("")), new TableRow(Cell("政治面貌"), Cell("□中共党员 □共青团员 □群众")))));
         var plan = await f.Service.BuildFillPlanAsync(form, CancellationToken.None);
 
         var supplement = await f.Service.ApplySupplementAsync(plan, "我是共青团员", CancellationToken.None);
@@ -44,7 +54,7 @@ public class ArchiveJobsTests
         Assert.Contains("政治面貌", supplement.ChangedLabels);
         var result = await f.Service.GenerateAsync(plan, CancellationToken.None);
         using var filled = WordprocessingDocument.Open(result.OutputPath!, false);
-        var cell = filled.MainDocumentPart!.Document.Body!.Descendants<TableCell>().ElementAt(1).InnerText;
+        var cell = filled.MainDocumentPart!.Document.Body!.Descendants<TableCell>().ElementAt(3).InnerText;
         Assert.Contains("√共青团员", cell);
         Assert.Contains("□中共党员", cell);
     }
@@ -57,7 +67,7 @@ public class ArchiveJobsTests
         using (var wb = new XLWorkbook())
         {
             var ws = wb.AddWorksheet("表1");
-            ws.Cell(1, 1).Value = "学生登记表"; ws.Cell(2, 1).Value = "学号"; ws.Cell(3, 1).Value = "毕业学校";
+            ws.Cell(1, 1).Value = "学生登记表"; ws.Cell(2, 1).Value = "学号"; ws.Cell(3, 1).Value = "学校";
             wb.SaveAs(form);
         }
         var plan = await f.Service.BuildFillPlanAsync(form, CancellationToken.None);
