@@ -1,4 +1,3 @@
-using Lanvetec.Core.Models;
 using Lanvetec.Core.Services;
 using Lanvetec.Infrastructure.AI;
 using Lanvetec.Infrastructure.Data;
@@ -8,11 +7,11 @@ using Lanvetec.Infrastructure.Parsing;
 using Lanvetec.Infrastructure.Scanning;
 using Lanvetec.Infrastructure.Services;
 using Lanvetec.Infrastructure.Settings;
-using Xunit;
 
 namespace Lanvetec.Tests.Infrastructure;
 
-/// <summary>An ArchiveService joined the way the App joins it, on temporary paths.</summary>
+/// <summary>An ArchiveService joined the way the App joins it, on temporary paths, the AI through HttpAIProvider at
+/// the stand-in started at aiBaseUrl.</summary>
 public sealed class ArchiveFixture : IDisposable
 {
     public string Root { get; } = Directory.CreateTempSubdirectory("lanvetec-root-").FullName;
@@ -21,7 +20,7 @@ public sealed class ArchiveFixture : IDisposable
     public FileLogger Log { get; }
     public ArchiveService Service { get; }
 
-    public ArchiveFixture(Func<string, IAIProvider>? providerFactory)
+    public ArchiveFixture(string aiBaseUrl)
     {
         File.WriteAllText(Path.Combine(Root, "学籍证明.txt"), "学籍证明\n姓名：张小明\n学号：20190123\n学校：华东理工大学附属中学\n专业：理科实验班\n2019年9月至2022年6月在校就读。");
         Directory.CreateDirectory(Path.Combine(Root, "获奖"));
@@ -33,9 +32,17 @@ public sealed class ArchiveFixture : IDisposable
         Service = new ArchiveService(Db, new FileScanner(Db, log), new DocumentParserFactory(), new FieldExtractor(),
             new IFormFiller[] { new DocxFiller(), new XlsxFiller() }, new CostLedger(Db, log), log, settings)
         {
-            ProviderFactory = providerFactory,
+            ProviderFactory = taskId => new HttpAIProvider(new HttpClient(), Db, log, aiBaseUrl, taskId),
         };
         Service.SetRootPath(Root);
+    }
+
+    /// <summary>Scans the root and organises it, as the first showing of the home page does.</summary>
+    public async Task<ArchiveFixture> OrganisedAsync()
+    {
+        await Service.ScanAsync(null, CancellationToken.None);
+        await Service.AutoOrganizeAsync(null, CancellationToken.None);
+        return this;
     }
 
     public void Dispose()

@@ -2,7 +2,6 @@ using ClosedXML.Excel;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Lanvetec.Core.Models;
-using Lanvetec.Infrastructure.AI;
 using Lanvetec.StandIns;
 using Lanvetec.Tests.Infrastructure;
 using Microsoft.AspNetCore.Builder;
@@ -20,20 +19,10 @@ public sealed class ArchiveJobsTests : IAsyncDisposable
 
     private static TableCell Cell(string text) => new(new Paragraph(new Run(new Text(text))));
 
-    private async Task<ArchiveFixture> OrganisedAsync()
-    {
-        var f = new ArchiveFixture(null);
-        var url = StandInServer.BaseUrl(server);
-        f.Service.ProviderFactory = taskId => new HttpAIProvider(new HttpClient(), f.Db, f.Log, url, taskId);
-        await f.Service.ScanAsync(null, CancellationToken.None);
-        await f.Service.AutoOrganizeAsync(null, CancellationToken.None);
-        return f;
-    }
-
     [Fact]
     public async Task Question_is_answered_from_the_organised_records_with_their_source_file()
     {
-        using var f = await OrganisedAsync();
+        using var f = await new ArchiveFixture(StandInServer.BaseUrl(server)).OrganisedAsync();
         var answer = await f.Service.AskAsync("我获得的最高级别的奖是什么", CancellationToken.None);
         Assert.Contains("化学竞赛", answer.Answer);
         Assert.Contains(answer.Sources, s => s.FileName == "化学竞赛.txt");
@@ -42,7 +31,7 @@ public sealed class ArchiveJobsTests : IAsyncDisposable
     [Fact]
     public async Task Supplemented_choice_is_ticked_in_the_generated_form()
     {
-        using var f = await OrganisedAsync();
+        using var f = await new ArchiveFixture(StandInServer.BaseUrl(server)).OrganisedAsync();
         var form = Path.Combine(f.Data, "入团申请表.docx");
         using (var doc = WordprocessingDocument.Create(form, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
             doc.AddMainDocumentPart().Document = new Document(new Body(new Table(
@@ -62,7 +51,7 @@ public sealed class ArchiveJobsTests : IAsyncDisposable
     [Fact]
     public async Task Xlsx_form_is_filled_beside_its_labels()
     {
-        using var f = await OrganisedAsync();
+        using var f = await new ArchiveFixture(StandInServer.BaseUrl(server)).OrganisedAsync();
         var form = Path.Combine(f.Data, "登记表.xlsx");
         using (var wb = new XLWorkbook())
         {

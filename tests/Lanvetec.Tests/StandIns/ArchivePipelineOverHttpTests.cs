@@ -1,5 +1,4 @@
 using Lanvetec.Core.Models;
-using Lanvetec.Infrastructure.AI;
 using Lanvetec.StandIns;
 using Lanvetec.Tests.Infrastructure;
 using Xunit;
@@ -12,9 +11,7 @@ public sealed class ArchivePipelineOverHttpTests
     public async Task Archive_is_organised_through_HttpAIProvider_and_the_AI_backend_stand_in()
     {
         await using var server = StandInServer.Start(0, "demo", "demo-pass");
-        using var f = new ArchiveFixture(null);
-        var url = StandInServer.BaseUrl(server);
-        f.Service.ProviderFactory = taskId => new HttpAIProvider(new HttpClient(), f.Db, f.Log, url, taskId);
+        using var f = new ArchiveFixture(StandInServer.BaseUrl(server));
 
         var scan = await f.Service.ScanAsync(null, CancellationToken.None);
         Assert.Equal(2, scan.Added);

@@ -1,5 +1,4 @@
 using Lanvetec.Core.Models;
-using Lanvetec.Infrastructure.AI;
 using Lanvetec.StandIns;
 using Lanvetec.Tests.Infrastructure;
 using Microsoft.AspNetCore.Builder;
@@ -12,13 +11,9 @@ namespace Lanvetec.Tests.StandIns;
 public sealed class ArchiveReviewJobsTests : IAsyncLifetime
 {
     private readonly WebApplication server = StandInServer.Start(0, "demo", "demo-pass");
-    private readonly ArchiveFixture f = new(null);
+    private readonly ArchiveFixture f;
 
-    public ArchiveReviewJobsTests()
-    {
-        var url = StandInServer.BaseUrl(server);
-        f.Service.ProviderFactory = taskId => new HttpAIProvider(new HttpClient(), f.Db, f.Log, url, taskId);
-    }
+    public ArchiveReviewJobsTests() => f = new(StandInServer.BaseUrl(server));
 
     public Task InitializeAsync() => Task.CompletedTask;
     public async Task DisposeAsync() { f.Dispose(); await server.DisposeAsync(); }
@@ -28,8 +23,7 @@ public sealed class ArchiveReviewJobsTests : IAsyncLifetime
     private async Task OrganiseAsync(params (string Name, string Text)[] extra)
     {
         foreach (var (name, text) in extra) File.WriteAllText(At(name), text);
-        await f.Service.ScanAsync(null, CancellationToken.None);
-        await f.Service.AutoOrganizeAsync(null, CancellationToken.None);
+        await f.OrganisedAsync();
     }
 
     private void MoveIntoFolder(string name, string folder)

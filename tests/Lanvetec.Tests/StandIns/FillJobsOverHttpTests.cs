@@ -2,7 +2,6 @@ using System.Drawing;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Lanvetec.Core.Models;
-using Lanvetec.Infrastructure.AI;
 using Lanvetec.StandIns;
 using Lanvetec.Tests.Infrastructure;
 using Xunit;
@@ -13,16 +12,6 @@ namespace Lanvetec.Tests.StandIns;
 public sealed class FillJobsOverHttpTests
 {
     private static TableCell Cell(string text) => new(new Paragraph(new Run(new Text(text))));
-
-    private static async Task<ArchiveFixture> OrganisedAsync(Microsoft.AspNetCore.Builder.WebApplication server)
-    {
-        var f = new ArchiveFixture(null);
-        var url = StandInServer.BaseUrl(server);
-        f.Service.ProviderFactory = taskId => new HttpAIProvider(new HttpClient(), f.Db, f.Log, url, taskId);
-        await f.Service.ScanAsync(null, CancellationToken.None);
-        await f.Service.AutoOrganizeAsync(null, CancellationToken.None);
-        return f;
-    }
 
     private static async Task<FillPlan> TextFormPlanAsync(ArchiveFixture f, string lines)
     {
@@ -37,7 +26,7 @@ public sealed class FillJobsOverHttpTests
     public async Task Docx_form_is_planned_from_the_archive_supplemented_and_generated()
     {
         await using var server = StandInServer.Start(0, "demo", "demo-pass");
-        using var f = await OrganisedAsync(server);
+        using var f = await new ArchiveFixture(StandInServer.BaseUrl(server)).OrganisedAsync();
         var form = Path.Combine(f.Data, "报名表.docx");
         using (var doc = WordprocessingDocument.Create(form, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
             doc.AddMainDocumentPart().Document = new Document(new Body(new Table(
@@ -70,7 +59,7 @@ public sealed class FillJobsOverHttpTests
     public async Task Text_form_takes_a_spoken_supplement_and_is_generated()
     {
         await using var server = StandInServer.Start(0, "demo", "demo-pass");
-        using var f = await OrganisedAsync(server);
+        using var f = await new ArchiveFixture(StandInServer.BaseUrl(server)).OrganisedAsync();
         var plan = await TextFormPlanAsync(f, "学生信息登记\n学号：\n邮箱：\n是否接受调剂：\n");
 
         var spoken = await f.Service.SpeechToTextAsync(new byte[3200], CancellationToken.None);
@@ -90,7 +79,7 @@ public sealed class FillJobsOverHttpTests
     public async Task Chosen_long_lived_and_current_values_are_saved_to_the_archive()
     {
         await using var server = StandInServer.Start(0, "demo", "demo-pass");
-        using var f = await OrganisedAsync(server);
+        using var f = await new ArchiveFixture(StandInServer.BaseUrl(server)).OrganisedAsync();
         var plan = await TextFormPlanAsync(f, "联系电话：\n年级：\n");
         // Typed on the Fill page (FillItemVM sets the user value and confirms it).
         foreach (var (label, value) in new[] { ("联系电话", "13800138000"), ("年级", "高三") })
@@ -115,7 +104,7 @@ public sealed class FillJobsOverHttpTests
     public async Task Photos_are_added_to_the_library_one_made_primary_and_cropped_to_a_slot()
     {
         await using var server = StandInServer.Start(0, "demo", "demo-pass");
-        using var f = await OrganisedAsync(server);
+        using var f = await new ArchiveFixture(StandInServer.BaseUrl(server)).OrganisedAsync();
         var paths = new[] { (Name: "证件照.jpg", W: 400, H: 600), (Name: "个人照片.jpg", W: 800, H: 600) }.Select(p =>
         {
             var path = Path.Combine(f.Data, p.Name);

@@ -1,6 +1,5 @@
 using System.Text;
 using DocumentFormat.OpenXml.Packaging;
-using Lanvetec.Infrastructure.AI;
 using Lanvetec.Infrastructure.Forms;
 using Lanvetec.StandIns;
 using Lanvetec.Tests.Infrastructure;
@@ -60,11 +59,8 @@ public sealed class ScannedFormOverHttpTests
     public async Task Pdf_form_is_converted_by_the_document_service_and_filled_while_an_image_form_stops()
     {
         await using var server = StandInServer.Start(0, "demo", "demo-pass");
-        using var f = new ArchiveFixture(null);
         var url = StandInServer.BaseUrl(server);
-        f.Service.ProviderFactory = taskId => new HttpAIProvider(new HttpClient(), f.Db, f.Log, url, taskId);
-        await f.Service.ScanAsync(null, CancellationToken.None);
-        await f.Service.AutoOrganizeAsync(null, CancellationToken.None);
+        using var f = await new ArchiveFixture(url).OrganisedAsync();
 
         DocumentMindNormalizer.TestHandlerFactory = () => new ToStandIn(url);
         try
