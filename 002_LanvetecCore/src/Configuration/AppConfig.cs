@@ -102,7 +102,7 @@ public static class AppConfig
         ("education", "major", ["专业", "所学专业", "所在专业"]),
         ("education", "degree", ["学历", "学位", "最高学历"]),
         ("education", "grade", ["年级"]),
-        ("education", "class", ["班级"]),
+        ("education", "grade_class", ["班级"]),
         ("education", "student_id", ["学号"]),
         ("education", "advisor", ["导师"]),
         ("education", "gpa", ["绩点", "平均学分绩点"]),

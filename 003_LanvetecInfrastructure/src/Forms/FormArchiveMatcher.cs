@@ -27,7 +27,7 @@ public static class FormArchiveMatcher
     private static readonly HashSet<string> RecordMatchKeys = new(StringComparer.Ordinal)
     {
         "student_id",
-        "class",
+        "grade_class",
         "grade",
     };
 

@@ -27,17 +27,22 @@ public sealed class FillJobsOverHttpTests
     {
         await using var server = StandInServer.Start(0, "demo", "demo-pass");
         using var f = await new ArchiveFixture(StandInServer.BaseUrl(server)).OrganisedAsync();
+        var edu = Assert.Single(await f.Service.GetRecordsAsync(type: RecordType.Education));
+        await f.Service.UpdateRecordAttributeAsync(edu.RecordId, "班级", "高三（5）班");
         var form = Path.Combine(f.Data, "报名表.docx");
         using (var doc = WordprocessingDocument.Create(form, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
             doc.AddMainDocumentPart().Document = new Document(new Body(new Table(
                 new TableRow(Cell("学号"), Cell(""), Cell("专业"), Cell("")),
-                new TableRow(Cell("学校"), Cell("")),
+                new TableRow(Cell("学校"), Cell(""), Cell("班级"), Cell("")),
                 new TableRow(Cell("个人简介"), Cell("")))));
 
         var plan = await f.Service.BuildFillPlanAsync(form, CancellationToken.None);
         Assert.DoesNotContain(plan.Warnings, w => w.Contains("AI 没有返回可填写字段"));
         Assert.Equal("20190123", Assert.Single(plan.Items, i => i.Label == "学号").Value);
         Assert.Equal("华东理工大学附属中学", Assert.Single(plan.Items, i => i.Label == "学校").Value);
+        // 班级 is read from the record as 学号 is, under the key the record keeps it under.
+        var gradeClass = Assert.Single(plan.Items, i => i.Label == "班级");
+        Assert.Equal(("高三（5）班", FieldStatus.Ok), (gradeClass.Value, gradeClass.Status));
         // 专业 comes from the archive but waits for confirmation; a typed supplement replaces it.
         var major = Assert.Single(plan.Items, i => i.Label == "专业");
         Assert.Equal(FieldStatusLabels.UiState.NeedsVerify, FieldStatusLabels.ToUiState(major.Status));
@@ -51,7 +56,7 @@ public sealed class FillJobsOverHttpTests
         var rows = filled.MainDocumentPart!.Document.Body!.Descendants<TableRow>()
             .Select(r => r.Elements<TableCell>().Select(c => c.InnerText).ToList()).ToList();
         Assert.Equal(new[] { "学号", "20190123", "专业", "应用化学" }, rows[0]);
-        Assert.Equal(new[] { "学校", "华东理工大学附属中学" }, rows[1]);
+        Assert.Equal(new[] { "学校", "华东理工大学附属中学", "班级", "高三（5）班" }, rows[1]);
         Assert.True(File.Exists(form));
     }
 
