@@ -138,6 +138,7 @@ public partial class HomeViewModel : ObservableObject, IRefreshable
         if (st.NewSinceLastScan > 0) changes.Add($"新增 {st.NewSinceLastScan}");
         if (st.ChangedSinceLastScan > 0) changes.Add($"修改 {st.ChangedSinceLastScan}");
         if (st.RemovedSinceLastScan > 0) changes.Add($"删除 {st.RemovedSinceLastScan}");
+        var recentTasks = await service.GetRecentTasksAsync(6);
 
         await UiThread.RunAsync(() =>
         {
@@ -155,9 +156,9 @@ public partial class HomeViewModel : ObservableObject, IRefreshable
                 Findings.Add(new FindingVM { Icon = "❌", Text = $"{overview.FailedFiles} 份资料整理失败", Brush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xdc, 0x26, 0x26)) });
 
             RecentTasks.Clear();
-            // Runs synchronously inside the UI-thread callback, so the UI thread is blocked until
-            // the recent-task query completes; only the latest 6 tasks are listed.
-            foreach (var t in service.GetRecentTasksAsync(6).Result)
+            // The recent-task query is awaited before this UI-thread callback; only the latest 6
+            // tasks are listed.
+            foreach (var t in recentTasks)
                 RecentTasks.Add(new TaskRowVM
                 {
                     Title = t.Title ?? t.TaskType,
