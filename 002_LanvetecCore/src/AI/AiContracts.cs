@@ -141,6 +141,7 @@ public sealed class TolerantFormPlanFieldConverter : JsonConverter<FormPlanField
                 // stays aligned on the next property name.
                 default: reader.Skip(); break;
             }
+            if (reader.TokenType is JsonTokenType.StartObject or JsonTokenType.StartArray) reader.Skip();
         }
         return o;
     }
@@ -163,8 +164,14 @@ public sealed class TolerantFormPlanFieldConverter : JsonConverter<FormPlanField
             : reader.GetDouble().ToString(System.Globalization.CultureInfo.InvariantCulture),
         JsonTokenType.True => "true",
         JsonTokenType.False => "false",
-        _ => null,
+        _ => SkipValue(ref reader),
     };
+
+    private static string? SkipValue(ref Utf8JsonReader reader)
+    {
+        reader.Skip();
+        return null;
+    }
 
     private static double CoerceDouble(ref Utf8JsonReader reader, double fallback)
     {
@@ -258,6 +265,9 @@ public sealed class TolerantFormPlanFieldConverter : JsonConverter<FormPlanField
                 if (m.Success && long.TryParse(m.Value, out var l3)) { value = l3; return true; }
                 return false;
             default:
+                // An object or array element is stepped over whole, so its inner tokens are not
+                // read as list elements or property names.
+                reader.Skip();
                 return false;
         }
     }
