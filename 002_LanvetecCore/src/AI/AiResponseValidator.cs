@@ -86,7 +86,7 @@ public static class AiResponseValidator
             return result;
         }
 
-        var validTypes = new HashSet<string> { "VERIFIED_FACT", "SEARCHABLE_FACT", "MISSING_FACT", "DOCUMENT_REQUIRED", "SUBJECTIVE", "UNKNOWN" };
+        var validTypes = new HashSet<string> { "EXACT", "FUZZY", "VERIFIED_FACT", "SEARCHABLE_FACT", "MISSING_FACT", "DOCUMENT_REQUIRED", "SUBJECTIVE", "UNKNOWN" };
         foreach (var mapping in response.Mappings)
         {
             if (string.IsNullOrWhiteSpace(mapping.FieldName)) result.Errors.Add("存在缺少字段名的映射");
