@@ -69,7 +69,7 @@ public static class DomainRootGuard
                          StringSplitOptions.RemoveEmptyEntries))
             {
                 cur = Path.Combine(cur, segment);
-                if (!Directory.Exists(cur)) break;
+                if (!Directory.Exists(cur)) continue;
                 var info = new DirectoryInfo(cur);
                 if (info.LinkTarget is not null)
                     cur = info.ResolveLinkTarget(returnFinalTarget: true)?.FullName ?? cur;
