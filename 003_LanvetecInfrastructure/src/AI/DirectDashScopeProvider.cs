@@ -431,6 +431,10 @@ public sealed class DirectDashScopeProvider : IAIProvider
         {
             throw;
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
+        }
         catch (Exception ex)
         {
             sw.Stop();
@@ -647,6 +651,10 @@ public sealed class DirectDashScopeProvider : IAIProvider
         {
             throw;
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
+        }
         catch (Exception ex)
         {
             sw.Stop();
@@ -751,6 +759,10 @@ public sealed class DirectDashScopeProvider : IAIProvider
             }
         }
         catch (AiException)
+        {
+            throw;
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             throw;
         }
@@ -1247,9 +1259,9 @@ public sealed class DirectDashScopeProvider : IAIProvider
             }
         }
         if (data.TryGetProperty("uncertainties", out var unc) && unc.ValueKind == JsonValueKind.Array)
-            foreach (var x in unc.EnumerateArray()) resp.Uncertainties.Add(x.GetString() ?? "");
+            foreach (var x in unc.EnumerateArray()) resp.Uncertainties.Add(x.ValueKind == JsonValueKind.String ? x.GetString() ?? "" : x.GetRawText());
         if (data.TryGetProperty("conflicts", out var conf) && conf.ValueKind == JsonValueKind.Array)
-            foreach (var x in conf.EnumerateArray()) resp.Conflicts.Add(x.GetString() ?? "");
+            foreach (var x in conf.EnumerateArray()) resp.Conflicts.Add(x.ValueKind == JsonValueKind.String ? x.GetString() ?? "" : x.GetRawText());
         return resp;
     }
 
@@ -1265,14 +1277,15 @@ public sealed class DirectDashScopeProvider : IAIProvider
             LatencyMs = latencyMs, RuntimeSeconds = latencyMs / 1000.0,
             Success = success, CreatedAt = DateTime.Now
         };
-        // A response without a usage block leaves the token counts at their defaults, and the cost
-        // is estimated from those.
-        if (root.RootElement.TryGetProperty("usage", out var u))
+        // A response without a usage block, or with a null one or null counts, leaves the token
+        // counts at their defaults, and the cost is estimated from those.
+        if (root.RootElement.TryGetProperty("usage", out var u) && u.ValueKind == JsonValueKind.Object)
         {
-            if (u.TryGetProperty("prompt_tokens", out var it)) usage.InputTokens = it.GetInt32();
-            if (u.TryGetProperty("completion_tokens", out var ot)) usage.OutputTokens = ot.GetInt32();
+            if (u.TryGetProperty("prompt_tokens", out var it) && it.ValueKind != JsonValueKind.Null) usage.InputTokens = it.GetInt32();
+            if (u.TryGetProperty("completion_tokens", out var ot) && ot.ValueKind != JsonValueKind.Null) usage.OutputTokens = ot.GetInt32();
             // Cached tokens are read only when the prompt_tokens_details object includes them.
-            if (u.TryGetProperty("prompt_tokens_details", out var td) && td.TryGetProperty("cached_tokens", out var ct)) usage.CachedTokens = ct.GetInt32();
+            if (u.TryGetProperty("prompt_tokens_details", out var td) && td.ValueKind == JsonValueKind.Object
+                && td.TryGetProperty("cached_tokens", out var ct) && ct.ValueKind != JsonValueKind.Null) usage.CachedTokens = ct.GetInt32();
         }
         // Cost is derived from the model name and the input, output and cached token counts, with
         // rates defined in application configuration.
