@@ -260,15 +260,16 @@ public sealed class HttpAIProvider : IAIProvider
             Success = true,
             CreatedAt = DateTime.Now
         };
-        // Each usage field is optional; a missing field keeps its AiUsage default. GetInt32 throws
-        // on non-integer values, and that exception escapes the retry catch.
-        if (root.RootElement.TryGetProperty("usage", out var usage))
+        // The usage block and each of its fields are optional; a missing or null one keeps its
+        // AiUsage default. GetInt32 throws on other non-integer values, and that exception escapes
+        // the retry catch.
+        if (root.RootElement.TryGetProperty("usage", out var usage) && usage.ValueKind == JsonValueKind.Object)
         {
             // A null model string falls back to the same name the Model property reports.
             if (usage.TryGetProperty("model", out var m)) u.Model = m.GetString() ?? "qwen-plus";
-            if (usage.TryGetProperty("inputTokens", out var it)) u.InputTokens = it.GetInt32();
-            if (usage.TryGetProperty("outputTokens", out var ot)) u.OutputTokens = ot.GetInt32();
-            if (usage.TryGetProperty("cachedTokens", out var ct)) u.CachedTokens = ct.GetInt32();
+            if (usage.TryGetProperty("inputTokens", out var it) && it.ValueKind != JsonValueKind.Null) u.InputTokens = it.GetInt32();
+            if (usage.TryGetProperty("outputTokens", out var ot) && ot.ValueKind != JsonValueKind.Null) u.OutputTokens = ot.GetInt32();
+            if (usage.TryGetProperty("cachedTokens", out var ct) && ct.ValueKind != JsonValueKind.Null) u.CachedTokens = ct.GetInt32();
         }
         // Cost is estimated locally from token counts, so it is an approximation, not what the
         // backend billed.
