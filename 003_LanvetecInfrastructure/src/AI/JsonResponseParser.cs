@@ -40,7 +40,10 @@ public static class JsonResponseParser
             return new ParseOutcome { Root = root, JsonText = parsed };
 
         // 被截断常见：尝试闭合
-        string repaired = RepairTruncated(candidate);
+        string repaired = RepairTruncated(text[start..]);
+        if (repaired != null && TryParseObject(repaired, out root, out parsed))
+            return new ParseOutcome { Root = root, JsonText = parsed, WasRepaired = true };
+        repaired = RepairTruncated(candidate);
         // Repair output is accepted only if it then parses, and WasRepaired tells callers the
         // content may be incomplete.
         if (repaired != null && TryParseObject(repaired, out root, out parsed))
