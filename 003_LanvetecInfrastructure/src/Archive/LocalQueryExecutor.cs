@@ -236,8 +236,9 @@ public static class LocalQueryExecutor
             // Rows is non-empty here, because target was taken from comparable and comparable is
             // not empty.
             var first = result.Rows[0];
-            result.AggregateValue = isScope ? first.Scope : first.Grade;
-            result.AggregateLabel = isScope ? AwardModel.ScopeLabel(ParseScope(first.Scope!)) : AwardModel.GradeLabel(ParseGrade(first.Grade!));
+            var rawValue = isScope ? first.Scope : first.Grade;
+            result.AggregateValue = string.IsNullOrWhiteSpace(rawValue) ? first.Attributes.GetValueOrDefault("award_level") : rawValue;
+            result.AggregateLabel = isScope ? AwardModel.ScopeLabel((AwardScope)first.ScopeRank) : AwardModel.GradeLabel((AwardGrade)first.GradeRank);
             // The tie note is only added when ReturnAllTies is set, but every tied row is returned
             // either way.
             if (plan.ReturnAllTies && result.Rows.Count > 1)
