@@ -35,10 +35,10 @@ public static class OwnerSelfQuestion
         // characters is not treated as a name.
         if (named.Length is < 2 or > 4) return false;
         if (!named.All(ch => ch >= 0x4E00 && ch <= 0x9FFF)) return false;
-        // Any of these characters means the subject is a demonstrative or a document, like "这张照片",
-        // not a person's name.
+        // Any of these characters (except a leading 张, which is a surname) means the subject is a
+        // demonstrative or a document, like "这张照片", not a person's name.
         foreach (var generic in new[] { "这", "那", "照", "片", "图", "张", "份", "个", "人" })
-            if (named.Contains(generic, StringComparison.Ordinal)) return false;
+            if (named.IndexOf(generic, generic == "张" ? 1 : 0, StringComparison.Ordinal) >= 0) return false;
 
         name = named;
         return true;
