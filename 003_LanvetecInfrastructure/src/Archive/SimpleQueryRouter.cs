@@ -17,7 +17,7 @@ public static class SimpleQueryRouter
     private static readonly (string[] patterns, string key, string label)[] IdentityPatterns =
     {
         (new[] { "手机号", "手机号码", "电话号码", "电话是多少", "联系电话", "联系方式", "mobile" }, "phone", "联系电话"),
-        (new[] { "姓名", "名字", "叫什么" }, "name", "姓名"),
+        (new[] { "姓名", "名字", "我叫什么" }, "name", "姓名"),
         (new[] { "生日", "出生日期", "出生年月" }, "birth_date", "出生日期"),
         (new[] { "民族" }, "ethnicity", "民族"),
         (new[] { "籍贯" }, "native_place", "籍贯"),
@@ -261,9 +261,9 @@ public static class SimpleQueryRouter
     /// <summary>列出问题命中的个人信息槽位；先去掉「公司电话」「注册地址」这类工作复合词，避免误判成个人电话/地址。</summary>
     public static List<(string family, string label)> MatchedPersonalFamilies(string? query)
     {
-        // Work compounds are removed before normalizing, so "公司电话" no longer matches the personal
+        // Work compounds are removed after normalizing, so "公司电话" no longer matches the personal
         // "电话" patterns and "注册地址" no longer matches "地址". Matching is ordinal and case-sensitive.
-        var q = AppConfigNormalize(StripWorkCompoundTerms(query ?? ""));
+        var q = StripWorkCompoundTerms(AppConfigNormalize(query ?? ""));
         var hits = new List<(string, string)>();
         if (q.Length < 2) return hits;
         foreach (var (pats, key, label) in IdentityPatterns)
