@@ -194,7 +194,7 @@ SELECT last_insert_rowid();";
             // Refreshing the metadata also brings the file back: deleted is cleared and any
             // duplicate link is dropped, even if the file was marked as a duplicate before.
             cmd.CommandText = "UPDATE files SET sha256 = $sha, size = $sz, modified_at = $mt, status = $st, deleted = 0, duplicate_of = NULL WHERE file_id = $id;";
-            cmd.Parameters.AddWithValue("$sha", sha256); cmd.Parameters.AddWithValue("$sz", size);
+            cmd.Parameters.AddWithValue("$sha", (object?)sha256 ?? DBNull.Value); cmd.Parameters.AddWithValue("$sz", size);
             cmd.Parameters.AddWithValue("$mt", (object?)modifiedAt?.ToString("yyyy-MM-dd HH:mm:ss") ?? DBNull.Value);
             cmd.Parameters.AddWithValue("$st", status.ToString()); cmd.Parameters.AddWithValue("$id", fileId); cmd.ExecuteNonQuery(); }
     }
@@ -305,7 +305,7 @@ VALUES ($fid, $ver, $dt, $sum, $at, $model, $conf, $st);
 SELECT last_insert_rowid();";
             cmd.Parameters.AddWithValue("$fid", a.FileId); cmd.Parameters.AddWithValue("$ver", (object?)a.AnalysisVersion ?? DBNull.Value);
             cmd.Parameters.AddWithValue("$dt", (object?)a.DocumentType ?? DBNull.Value); cmd.Parameters.AddWithValue("$sum", (object?)a.Summary ?? DBNull.Value);
-            cmd.Parameters.AddWithValue("$at", a.AnalyzedAt?.ToString("yyyy-MM-dd HH:mm:ss"));
+            cmd.Parameters.AddWithValue("$at", (object?)a.AnalyzedAt?.ToString("yyyy-MM-dd HH:mm:ss") ?? DBNull.Value);
             cmd.Parameters.AddWithValue("$model", (object?)a.Model ?? DBNull.Value);
             cmd.Parameters.AddWithValue("$conf", (object?)a.Confidence ?? DBNull.Value);
             cmd.Parameters.AddWithValue("$st", a.Status);
@@ -546,8 +546,8 @@ WHERE task_id = $tid;";
                 cmd.Parameters.AddWithValue("$tid", taskId);
                 cmd.Parameters.AddWithValue("$st", decision);
                 cmd.Parameters.AddWithValue("$title", title);
-                cmd.Parameters.AddWithValue("$pjson", paramsJson!);
-                cmd.Parameters.AddWithValue("$rjson", resultJson!);
+                cmd.Parameters.AddWithValue("$pjson", (object?)paramsJson ?? DBNull.Value);
+                cmd.Parameters.AddWithValue("$rjson", (object?)resultJson ?? DBNull.Value);
                 cmd.Parameters.AddWithValue("$fa", Now());
                 // The result is true when the UPDATE or INSERT touched a row.
                 return cmd.ExecuteNonQuery() > 0;
@@ -900,7 +900,7 @@ ON CONFLICT(key) DO UPDATE SET
             cmd.Parameters.AddWithValue("$k", key); cmd.Parameters.AddWithValue("$v", value);
             cmd.Parameters.AddWithValue("$vs", status); cmd.Parameters.AddWithValue("$conf", confidence);
             cmd.Parameters.AddWithValue("$fid", (object?)sourceFileId ?? DBNull.Value);
-            cmd.Parameters.AddWithValue("$fn", sourceFileName);
+            cmd.Parameters.AddWithValue("$fn", (object?)sourceFileName ?? DBNull.Value);
             cmd.Parameters.AddWithValue("$ca", Now()); cmd.Parameters.AddWithValue("$ua", Now()); cmd.ExecuteNonQuery(); }
     }
 
