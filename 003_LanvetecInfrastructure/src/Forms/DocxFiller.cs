@@ -194,7 +194,7 @@ public sealed class DocxFiller : IFormFiller, ITextFitReportingFiller
         // 第一格：hMerge-restart，宽度为合并后的总宽
         var anchorProps = anchor.TableCellProperties ?? anchor.PrependChild(new TableCellProperties());
         anchorProps.RemoveAllChildren<HorizontalMerge>();
-        anchorProps.AppendChild(new HorizontalMerge { Val = MergedCellValues.Restart });
+        anchorProps.HorizontalMerge = new HorizontalMerge { Val = MergedCellValues.Restart };
         if (totalTwips > 0)
             anchorProps.TableCellWidth = new TableCellWidth
             {
@@ -214,7 +214,7 @@ public sealed class DocxFiller : IFormFiller, ITextFitReportingFiller
             }
             var props = c.TableCellProperties ?? c.PrependChild(new TableCellProperties());
             props.RemoveAllChildren<HorizontalMerge>();
-            props.AppendChild(new HorizontalMerge { Val = MergedCellValues.Continue });
+            props.HorizontalMerge = new HorizontalMerge { Val = MergedCellValues.Continue };
             // Continue cells drop tcW because the anchor's width already covers them.
             props.RemoveAllChildren<TableCellWidth>();
         }
@@ -444,7 +444,7 @@ public sealed class DocxFiller : IFormFiller, ITextFitReportingFiller
     /// <summary>
     /// 重写段落文本，保留首个 run 的字体属性：
     /// explicitSizePt→设实测字号（半点）；否则 fontSizeHint（pt）→按半点四舍五入设字号；
-    /// noWrap→rPr 追加 w:noWrap
+    /// noWrap→所在格 tcPr 设 w:noWrap
     /// </summary>
     private static void SetParagraphText(Paragraph p, string text, double? fontSizeHint = null,
         bool noWrap = false, double? explicitSizePt = null)
@@ -474,11 +474,12 @@ public sealed class DocxFiller : IFormFiller, ITextFitReportingFiller
             origRun.FontSizeComplexScript = new FontSizeComplexScript { Val = half.ToString() };
         }
 
-        // NoWrap needs an rPr to live in, so an empty one is created if the run has none.
-        if (noWrap && run.RunProperties == null)
-            run.PrependChild(new RunProperties());
-        if (noWrap)
-            run.RunProperties!.Append(new NoWrap());
+        // NoWrap belongs in the enclosing cell's tcPr, so an empty one is created if the cell has none.
+        if (noWrap && p.Parent is TableCell noWrapCell)
+        {
+            var tcPr = noWrapCell.TableCellProperties ?? noWrapCell.PrependChild(new TableCellProperties());
+            tcPr.NoWrap = new NoWrap();
+        }
 
         run.Append(new Text(text) { Space = SpaceProcessingModeValues.Preserve });
 
