@@ -236,7 +236,7 @@ public static class FederatedFormArchiveMatcher
                 result.CrossDomainCandidates.Add((v.Domain, v.Match!.Value!));
 
             // ConflictValues from every domain are appended without removing duplicates.
-            foreach (var p in domainMatches.Where(p => p.Match!.ConflictValues.Count > 1))
+            foreach (var p in domainMatches.Where(p => p.Match is { ConflictValues.Count: > 1 }))
                 result.ConflictValues.AddRange(p.Match!.ConflictValues);
 
             return result;
