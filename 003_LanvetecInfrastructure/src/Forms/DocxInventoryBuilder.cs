@@ -15,7 +15,7 @@ public sealed partial class DocxInventoryBuilder
     [GeneratedRegex(@"[{【]([\u4e00-\u9fa5A-Za-z0-9（）()·]{2,12})[}】]")]
     private static partial Regex PlaceholderRegex();
     // 标签：值 行（无占位符时）
-    [GeneratedRegex(@"^([\u4e00-\u9fa5A-Za-z0-9（）()·]{2,12})\s*[:：]\s*(.*)$", RegexOptions.Multiline)]
+    [GeneratedRegex(@"^([\u4e00-\u9fa5A-Za-z0-9（）()·]{2,12})\s*[:：][^\S\r\n]*(.*)$", RegexOptions.Multiline)]
     private static partial Regex LabelColonRegex();
 
     // 文本域关键词：命中则标记为 AI 可写的长文本区域

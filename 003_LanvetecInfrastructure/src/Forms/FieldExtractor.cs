@@ -316,6 +316,6 @@ public sealed partial class FieldExtractor : IFieldExtractor
     /// The first group holds the label and the second everything after the colon up to the line
     /// end; Multiline lets ^ and $ match on each line.
     /// </summary>
-    [GeneratedRegex(@"^([\u4e00-\u9fa5A-Za-z0-9（）()·]{2,12})\s*[:：]\s*(.*)$", RegexOptions.Multiline)]
+    [GeneratedRegex(@"^([\u4e00-\u9fa5A-Za-z0-9（）()·]{2,12})\s*[:：][^\S\r\n]*(.*)$", RegexOptions.Multiline)]
     private static partial Regex LabelColonRegex();
 }
