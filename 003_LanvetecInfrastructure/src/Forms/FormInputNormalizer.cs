@@ -393,11 +393,12 @@ public static class FormInputNormalizer
     }
 
     /// <summary>
-    /// Matches on ASCII text over the whole file, so any OLE file containing "Workbook" or "BOOK"
-    /// anywhere counts as a spreadsheet.
+    /// Matches on ASCII and UTF-16 text over the whole file, so any OLE file containing "Workbook"
+    /// (or "BOOK" in ASCII) anywhere counts as a spreadsheet.
     /// </summary>
     private static bool LooksLikeOleSpreadsheet(string sourcePath, byte[] bytes) =>
         Path.GetExtension(sourcePath).ToLowerInvariant() is ".xls"
         || Encoding.ASCII.GetString(bytes).Contains("Workbook", StringComparison.Ordinal)
+        || Encoding.Unicode.GetString(bytes).Contains("Workbook", StringComparison.Ordinal)
         || Encoding.ASCII.GetString(bytes).Contains("BOOK", StringComparison.Ordinal);
 }
