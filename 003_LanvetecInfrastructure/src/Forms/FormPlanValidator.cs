@@ -57,12 +57,13 @@ public static class FormPlanValidator
         if (!TryParseAddr(parts[0], out int r1, out int c1))
             return new FieldValidation { Ok = false, Reason = $"目标位置无法解析：{parts[0]}" };
         int r2 = r1, c2 = c1;
-        // A range's ends are not reordered: for "B5:B3" r1 is greater than r2, the cell loop never
-        // runs and the target passes with no cell checks.
+        // A range's ends are reordered, so "B5:B3" is checked as "B3:B5".
         if (parts.Length == 2)
         {
             if (!TryParseAddr(parts[1], out r2, out c2))
                 return new FieldValidation { Ok = false, Reason = $"目标位置无法解析：{parts[1]}" };
+            if (r1 > r2) (r1, r2) = (r2, r1);
+            if (c1 > c2) (c1, c2) = (c2, c1);
             // 区域必须同行或同列
             if (r1 != r2 && c1 != c2)
                 return new FieldValidation { Ok = false, Reason = $"目标区域必须是同行或同列：{f.Target}" };
@@ -99,6 +100,10 @@ public static class FormPlanValidator
                 // anchor stops the scan with no redirect.
                 if (row == a1.RowNumber && col == a1.ColumnNumber) break; // 写到锚点本身，不算重叠
                 mergeHit = true;
+                var anchor = ws.Cell(a1.RowNumber, a1.ColumnNumber);
+                if (anchor.HasFormula) isFormula = true;
+                if (anchor.GetFormattedString().Trim().Length > 0 && f.Action != "overwrite")
+                    existingValue = true;
                 // With several cells hitting different merges, the first anchor found in
                 // row-then-column order is kept.
                 mergeRedirect ??= a1.ToString();
@@ -110,9 +115,8 @@ public static class FormPlanValidator
         // the order the cells were scanned.
         if (isFormula) return new FieldValidation { Ok = false, Reason = $"目标 {f.Target} 包含公式单元格，禁止覆盖" };
         if (isHidden) return new FieldValidation { Ok = false, Reason = $"目标 {f.Target} 在隐藏行/列中，不写入" };
-        // A merge redirect wins over existing content, so a filled merged area returns Ok with
-        // NeedsManual false and the anchor as target.
-        if (mergeHit) return new FieldValidation { Ok = true, NeedsManual = false, RedirectTarget = mergeRedirect, Reason = $"目标在合并区内，写入锚点 {mergeRedirect}" };
+        // A merge redirect keeps the anchor as target; a filled merged area also sets NeedsManual.
+        if (mergeHit) return new FieldValidation { Ok = true, NeedsManual = existingValue, RedirectTarget = mergeRedirect, Reason = existingValue ? $"目标 {f.Target} 已有内容，需要人工确认是否覆盖" : $"目标在合并区内，写入锚点 {mergeRedirect}" };
         if (existingValue) return new FieldValidation { Ok = true, NeedsManual = true, Reason = $"目标 {f.Target} 已有内容，需要人工确认是否覆盖" };
         return new FieldValidation { Ok = true };
     }
