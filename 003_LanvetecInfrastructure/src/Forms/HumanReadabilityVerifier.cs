@@ -83,9 +83,9 @@ public static class HumanReadabilityVerifier {
             // Counts every char at or above U+2E80, which covers CJK ideographs and punctuation as
             // well as higher ranges, not only Han characters.
             var cjk = text.Count(c => c >= 0x2E80);
-            // Six or more such chars on three or more lines, e.g. 8 chars on 4 lines, reads as
-            // text wrapped about one char per line.
-            if (cjk >= 6 && e.LineCount >= 3) {
+            // Six or more such chars on three or more lines with at most two per line, e.g. 8 chars
+            // on 4 lines, reads as text wrapped about one char per line.
+            if (cjk >= 6 && e.LineCount >= 3 && cjk <= e.LineCount * 2) {
                 report.VerticalStackSuspects++;
                 report.Issues.Add(new HumanReadabilityIssue {
                     Level = "fail",
