@@ -125,7 +125,7 @@ public static class ImagePreprocessor {
     /// </summary>
     private static double HorizontalEdgeScore(Bitmap gray) {
         var rect = new Rectangle(0, 0, gray.Width, gray.Height);
-        var data = gray.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format8bppIndexed);
+        var data = gray.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
         try {
             int stride = data.Stride;
             byte[] buf = new byte[stride * gray.Height];
@@ -136,7 +136,7 @@ public static class ImagePreprocessor {
                 int o1 = y * stride;
                 int o2 = (y + 1) * stride;
                 for (int x = 0; x < gray.Width - 1; x++) {
-                    int d = buf[o1 + x] - buf[o2 + x];
+                    int d = buf[o1 + x * 4] - buf[o2 + x * 4];
                     score += d * d;
                 }
             }
@@ -180,7 +180,7 @@ public static class ImagePreprocessor {
 
     private static double ProjectionVariance(Bitmap gray) {
         var rect = new Rectangle(0, 0, gray.Width, gray.Height);
-        var data = gray.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format8bppIndexed);
+        var data = gray.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
         try {
             int stride = data.Stride;
             byte[] buf = new byte[stride * gray.Height];
@@ -192,7 +192,7 @@ public static class ImagePreprocessor {
                 for (int x = 0; x < gray.Width; x++) {
                     // Pixels under 128 count as ink; crisp text lines give high variance across
                     // row counts.
-                    if (buf[off + x] < 128) dark++;
+                    if (buf[off + x * 4] < 128) dark++;
                 }
                 rows[y] = dark;
             }
@@ -208,7 +208,7 @@ public static class ImagePreprocessor {
 
     private static Bitmap ContrastStretch(Bitmap gray) {
         var rect = new Rectangle(0, 0, gray.Width, gray.Height);
-        var data = gray.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format8bppIndexed);
+        var data = gray.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
         int minVal = 255, maxVal = 0;
         try {
             int stride = data.Stride;
@@ -216,7 +216,7 @@ public static class ImagePreprocessor {
             byte[] row = new byte[stride];
             for (int y = 0; y < gray.Height; y++) {
                 System.Runtime.InteropServices.Marshal.Copy(data.Scan0 + y * stride, row, 0, stride);
-                for (int x = 0; x < gray.Width; x++) hist[row[x]]++;
+                for (int x = 0; x < gray.Width; x++) hist[row[x * 4]]++;
             }
             long total = (long)gray.Width * gray.Height;
             // Ignores the darkest and lightest 2% of pixels so a few outliers do not fix the
@@ -239,11 +239,11 @@ public static class ImagePreprocessor {
         using var g = Graphics.FromImage(output);
         using var attrs = new System.Drawing.Imaging.ImageAttributes();
         // Maps minVal to 0 and maxVal to 255, e.g. 20..220 gives a gain of 1.275 and an offset of
-        // -25.5.
+        // -0.1 in the 0..1 color matrix units.
         float gain = 255f / (maxVal - minVal);
         float gamma = 1.0f;
         attrs.SetGamma(gamma);
-        float offset = -minVal * gain;
+        float offset = -minVal * gain / 255f;
         float[][] colorMatrix = {
             new float[]{gain,0,0,0,0},
             new float[]{0,gain,0,0,0},
