@@ -219,7 +219,7 @@ public static class PostWriteTextFit
                 if (metrics.MeasureWidthPt(t, region.FontFamily, size, region.Bold) <= availW * 0.98)
                     return new TextFitResult { FontSizePt = size, LineCount = 1 };
             }
-            return new TextFitResult { FontSizePt = region.MinFontPt, LineCount = 1,
+            return new TextFitResult { FontSizePt = Math.Min(region.BaseFontPt, region.MinFontPt), LineCount = 1,
                 OverflowBefore = true, OverflowAfter = true };
         }
 
@@ -231,11 +231,13 @@ public static class PostWriteTextFit
             if (lines <= cap) return new TextFitResult { FontSizePt = size, LineCount = lines };
         }
 
-        // If no size on the ladder fits, the text is laid out at the minimum size. OverflowAfter
-        // is set only when even that layout exceeds the line capacity.
-        int capMax = MaxLineCapacity(region, metrics, region.MinFontPt);
-        int residLines = GreedyWrapLineCount(t, availW, region, region.MinFontPt, metrics);
-        return new TextFitResult { FontSizePt = region.MinFontPt, LineCount = residLines,
+        // If no size on the ladder fits, the text is laid out at the minimum size, or at the base
+        // size when that is smaller. OverflowAfter is set only when even that layout exceeds the
+        // line capacity.
+        double floorPt = Math.Min(region.BaseFontPt, region.MinFontPt);
+        int capMax = MaxLineCapacity(region, metrics, floorPt);
+        int residLines = GreedyWrapLineCount(t, availW, region, floorPt, metrics);
+        return new TextFitResult { FontSizePt = floorPt, LineCount = residLines,
             OverflowBefore = true, OverflowAfter = residLines > capMax };
     }
 
@@ -256,7 +258,7 @@ public static class PostWriteTextFit
     private static int GreedyWrapLineCount(string text, double availWidthPt, TextFitRegion region, double sizePt, IFontMetrics metrics)
     {
         int lines = 1; double cur = 0;
-        foreach (char ch in text)
+        foreach (char ch in text.Replace("\r\n", "\n"))
         {
             if (ch == '\n' || ch == '\r') { lines++; cur = 0; continue; }
             double w = metrics.MeasureWidthPt(ch.ToString(), region.FontFamily, sizePt, region.Bold);
@@ -401,7 +403,7 @@ public static class PostWriteTextFit
             // A positive hint always overrides the size read from the run.
             if (fontSizeHint.HasValue && fontSizeHint.Value > 0) size = fontSizeHint.Value;
 
-            bold = rPr.Bold?.Val?.Value ?? false;
+            bold = rPr.Bold != null && (rPr.Bold.Val?.Value ?? true);
         }
         return (family, size, bold);
     }
