@@ -121,13 +121,15 @@ public static class ScannedFormAdapter
                     bool vContinue = vm is not null &&
                         (vm.Val is null || vm.Val.Value == MergedCellValues.Continue);
                     bool vRestart = vm?.Val?.Value == MergedCellValues.Restart;
+                    int gridSpan = Math.Max(1, tc.TableCellProperties?.GridSpan?.Val?.Value ?? 1);
 
                     if (hContinue)
                     {
-                        // Each continuation cell widens the restart anchor by one, so the anchor's
-                        // Span ends up as the number of grid columns it covers. The placeholder
-                        // added below keeps every grid column of the row present in the map.
-                        if (spanAnchor is not null) spanAnchor.Span++;
+                        // Each continuation cell widens the restart anchor by its own grid span,
+                        // so the anchor's Span ends up as the number of grid columns it covers. The
+                        // placeholder added below keeps every grid column of the row present in
+                        // the map.
+                        if (spanAnchor is not null) spanAnchor.Span += gridSpan;
                         map.Cells.Add(new PhysicalCellInfo
                         {
                             TableIndex = t, RowIndex = r, GridCol = col, Span = 1,
@@ -135,7 +137,7 @@ public static class ScannedFormAdapter
                             PhysicalKind = "merge_cont",
                             WidthTwips = 0, HeightTwips = RowHeightOf(tc)
                         });
-                        col++;
+                        col += gridSpan;
                         continue;
                     }
 
@@ -151,7 +153,7 @@ public static class ScannedFormAdapter
                             IsBlank = true, PhysicalKind = "merge_cont",
                             WidthTwips = 0, HeightTwips = RowHeightOf(tc)
                         });
-                        col++;
+                        col += gridSpan;
                         continue;
                     }
 
@@ -161,7 +163,7 @@ public static class ScannedFormAdapter
 
                     var ci = new PhysicalCellInfo
                     {
-                        TableIndex = t, RowIndex = r, GridCol = col, Span = 1, ElementIndex = i,
+                        TableIndex = t, RowIndex = r, GridCol = col, Span = gridSpan, ElementIndex = i,
                         Text = NormalizeCellText(tc.InnerText),
                         IsBlank = IsBlankText(tc.InnerText),
                         IsVirtual = false,
@@ -174,7 +176,7 @@ public static class ScannedFormAdapter
                     map.Cells.Add(ci);
                     if (hRestart) spanAnchor = ci;
                     if (vRestart) activeSpans[col] = ci;
-                    col++;
+                    col += gridSpan;
                 }
 
                 // Rows that end before an active vertical span's column still get a virtual
@@ -384,7 +386,9 @@ public static class ScannedFormAdapter
     {
         var n = AppConfig.Normalize(text);
         foreach (var (keys, def) in BasicCatalog)
-            if (keys.Any(k => AppConfig.Normalize(k) == n || n.Contains(AppConfig.Normalize(k)))) return def.Path;
+            if (keys.Any(k => AppConfig.Normalize(k) == n)) return def.Path;
+        foreach (var (keys, def) in BasicCatalog)
+            if (keys.Any(k => n.Contains(AppConfig.Normalize(k)))) return def.Path;
         return null;
     }
 
@@ -402,9 +406,10 @@ public static class ScannedFormAdapter
     {
         var t = text.Replace(" ", "").Replace("　", "");
         if (t.Length == 0 || t.Length > 32) return false;
-        // The text is split on both "□" and "口", and separator punctuation is trimmed off each
-        // piece. For example, "□男□女" gives two items of length 1, which counts as an option cell.
-        var items = Regex.Split(t, "[□口]").Select(x => x.Trim('：', ':', '。', '、')).Where(x => x.Length > 0).ToList();
+        // "户口" is removed first, so "户口所在地" stays one item. The text is then split on both "□"
+        // and "口", and separator punctuation is trimmed off each piece. For example, "□男□女" gives
+        // two items of length 1, which counts as an option cell.
+        var items = Regex.Split(t.Replace("户口", ""), "[□口]").Select(x => x.Trim('：', ':', '。', '、')).Where(x => x.Length > 0).ToList();
         int segments = items.Count;
         if (segments >= 2 && segments <= 8 && items.All(x => x.Length <= 6)) return true;
         // These fixed strings cover option pairs printed with no box character at all.
@@ -452,7 +457,10 @@ public static class ScannedFormAdapter
 
         // 标题行之前的行归属 basic_information
         var first = titles[0];
-        // Rows before the first title are basic_information only within the first title's table.
+        // Tables before the first title's table, and rows before the first title within its table,
+        // are basic_information.
+        for (int t = 0; t < first.TableIndex; t++)
+            result.Add(("basic_information", t, 0, map.Cells.Where(c => c.TableIndex == t).Select(c => c.RowIndex).DefaultIfEmpty(0).Max()));
         if (first.RowIndex > 0)
             result.Add(("basic_information", first.TableIndex, 0, first.RowIndex - 1));
 
@@ -479,6 +487,7 @@ public static class ScannedFormAdapter
         var model = new SemanticFormModel { PhysicalCellCount = map.Cells.Count, FilteredCellCount = map.FilteredCount, ParserVersion = ParserVersion, ParserSource = "catalog" };
         var sectionsList = new List<SemanticSection>();
         var freeTextLines = new Dictionary<string, List<SemanticField>>(StringComparer.Ordinal);
+        var pendingCounts = new Dictionary<string, int>(StringComparer.Ordinal);
 
         foreach (var (sectionId, tableIndex, startRow, endRow) in sections)
         {
@@ -506,7 +515,7 @@ public static class ScannedFormAdapter
                 if (group is not null) section.Group = group;
 
                 // ---- 标签字段（物理级 = label）----
-                int pendingCount = 0;
+                int pendingCount = pendingCounts.GetValueOrDefault(sectionId);
                 foreach (var c in physicalRows.Where(x => x.PhysicalKind == "label").OrderBy(x => x.RowIndex).ThenBy(x => x.GridCol))
                 {
                     // When a group was found, labels on the section's first header row are
@@ -516,7 +525,10 @@ public static class ScannedFormAdapter
                     if (IsEmergencyContextRow(map, c))
                     {
                         // 紧急联系人上下文行（姓名/关系/电话裸名）→ owner 显式 = emergency_contact
-                        var emergencyPath = EmergencyRowLabelMap.FirstOrDefault(kv => AppConfig.Normalize(labelText).Contains(kv.Key)).Value;
+                        var emergencyPath = EmergencyRowLabelMap.FirstOrDefault(kv => AppConfig.Normalize(labelText).Contains(kv.Key)).Value
+                            ?? (MatchBasic(labelText) is { } bp && bp.StartsWith("emergency_contact.")
+                                && !physicalRows.Any(x => x != c && x.PhysicalKind == "label" && x.RowIndex == c.RowIndex
+                                    && EmergencyRowLabelMap.FirstOrDefault(kv => AppConfig.Normalize(TrimLabel(x.Text)).Contains(kv.Key)).Value == bp) ? bp : null);
                         if (emergencyPath is not null)
                             section.Fields.Add(new SemanticField
                             {
@@ -534,7 +546,7 @@ public static class ScannedFormAdapter
                         if (path is null)
                         {
                             // Unmatched labels get "unknown.{section}.{n}" with n counting from 1
-                            // within the section, at confidence 0.3.
+                            // across all ranges of the section id, at confidence 0.3.
                             section.Fields.Add(new SemanticField
                             {
                                 SemanticPath = $"unknown.{sectionId}.{++pendingCount}", Label = labelText,
@@ -561,6 +573,7 @@ public static class ScannedFormAdapter
                         }
                     }
                 }
+                pendingCounts[sectionId] = pendingCount;
 
                 foreach (var ft in physicalRows.Where(x => x.PhysicalKind == "free_text_label"))
                 {
@@ -947,7 +960,7 @@ public static class ScannedFormAdapter
         // header row: first header row with ≥2 cells matching ≥2 of the group's column labels
         var headerCells = map.Cells
             .Where(c => !c.IsVirtual && c.PhysicalKind == "header")
-            .GroupBy(c => c.RowIndex)
+            .GroupBy(c => (c.TableIndex, c.RowIndex))
             .FirstOrDefault(rg => rg.Count() >= 2 && group.Columns.Count(col => rg.Any(c => AppConfig.Normalize(TrimParen(c.Text)) == AppConfig.Normalize(col.Label))) >= 2);
         if (headerCells is null)
         {
@@ -956,7 +969,7 @@ public static class ScannedFormAdapter
             return;
         }
 
-        var headerRowIdx = headerCells.Key;
+        var headerRowIdx = headerCells.Key.RowIndex;
         var headerCellsSorted = headerCells.OrderBy(c => c.GridCol).ToList();
 
         // data row slots = subsequent rows in same table until the first row with non-blank content
