@@ -74,7 +74,7 @@ public static class ScannedLayoutNormalizer
             var layout = tblPr.GetFirstChild<TableLayout>();
             if (layout is null)
             {
-                tblPr.AppendChild(new TableLayout { Type = TableLayoutValues.Fixed });
+                tblPr.TableLayout = new TableLayout { Type = TableLayoutValues.Fixed };
             }
             else
             {
@@ -107,10 +107,10 @@ public static class ScannedLayoutNormalizer
                 .Select(c => c.Width?.Value is { } w && long.TryParse(w, out var v) && v > 0 ? v : 0L)
                 .ToList() ?? [];
             var rows = table.Elements<TableRow>().ToList();
-            var maxColumnCountSeen = rows.Select(x => x.Elements<TableCell>().Count()).DefaultIfEmpty(0).Max();
+            var maxColumnCountSeen = rows.Select(x => x.Elements<TableCell>().Sum(GridSpanOf)).DefaultIfEmpty(0).Max();
             // The grid is rebuilt from cell widths when it is empty, holds only zeros, or has a
-            // different count from the widest row's cell count. Continuation cells still count
-            // toward that row cell count.
+            // different count from the widest row's grid-column count. Each cell counts its
+            // gridSpan, and continuation cells still count toward that grid-column count.
             if (gridWidths.Count == 0 || gridWidths.All(x => x == 0) || gridWidths.Count != maxColumnCountSeen)
             {
                 var columnWidthMap = new Dictionary<int, List<long>>();
@@ -123,18 +123,20 @@ public static class ScannedLayoutNormalizer
                     {
                         var cell = cells[i];
                         // A hMerge with no val is treated as a continuation, the same as
-                        // val="continue". Such a cell takes one column slot and contributes no
-                        // width.
+                        // val="continue". Such a cell takes its grid-span column slots and
+                        // contributes no width.
                         if (cell.TableCellProperties?.HorizontalMerge is { } merge && (merge.Val is null || merge.Val.Value == MergedCellValues.Continue))
                         {
-                            colCursor += 1;
+                            colCursor += GridSpanOf(cell);
                             continue;
                         }
                         var sizeText = cell.TableCellProperties?.TableCellWidth?.Width?.Value;
                         var rawWidth = sizeText is not null && long.TryParse(sizeText, out var parsed) && parsed > 0 ? parsed : 0L;
                         var span = 1;
-                        // The span counts the continuation cells that follow the start cell. A
-                        // restart cell or a cell with no hMerge ends the span.
+                        var units = GridSpanOf(cell);
+                        // The span counts the continuation cells that follow the start cell, and
+                        // units counts the grid columns all of them cover. A restart cell or a
+                        // cell with no hMerge ends the span.
                         while (i + span < cells.Count)
                         {
                             var next = cells[i + span].TableCellProperties?.HorizontalMerge;
@@ -142,15 +144,16 @@ public static class ScannedLayoutNormalizer
                             {
                                 break;
                             }
+                            units += GridSpanOf(cells[i + span]);
                             span += 1;
                         }
-                        if (rawWidth > 0 && span > 0)
+                        if (rawWidth > 0 && units > 0)
                         {
-                            // The merged width is split evenly, with integer division. For
-                            // example, 3001 twips over a span of 3 gives 1000 per column, and the
-                            // remainder is dropped.
-                            var perCell = rawWidth / span;
-                            for (var k = 0; k < span; k++)
+                            // The merged width is split evenly over its grid columns, with integer
+                            // division. For example, 3001 twips over 3 columns gives 1000 per
+                            // column, and the remainder is dropped.
+                            var perCell = rawWidth / units;
+                            for (var k = 0; k < units; k++)
                             {
                                 if (!columnWidthMap.TryGetValue(colCursor + k, out var list))
                                 {
@@ -160,17 +163,17 @@ public static class ScannedLayoutNormalizer
                                 list.Add(perCell);
                                 // colsUsed holds the highest column index that received a width,
                                 // not a count. That is why the loop below runs up to and including
-                                // it.
+                                // it, or the widest row's last column if that lies further right.
                                 colsUsed = Math.Max(colsUsed, colCursor + k);
                             }
                         }
                         i += span - 1;
-                        colCursor += span;
+                        colCursor += units;
                     }
                 }
 
                 var inferredWidths = new List<long>();
-                for (var c = 0; c <= colsUsed; c++)
+                for (var c = 0; c <= Math.Max(colsUsed, maxColumnCountSeen - 1); c++)
                 {
                     // Each column keeps the largest width any row reported for it, so one wide row
                     // wins over narrower ones.
@@ -222,8 +225,8 @@ public static class ScannedLayoutNormalizer
                     {
                         props = table.PrependChild(new TableProperties());
                     }
-                    // A new grid is placed inside tblPr rather than as a sibling of it.
-                    props.AppendChild(grid);
+                    // A new grid is placed directly after tblPr as a sibling of it.
+                    props.InsertAfterSelf(grid);
                 }
                 else
                 {
@@ -244,10 +247,11 @@ public static class ScannedLayoutNormalizer
                         var cell = cells[i];
                         if (cell.TableCellProperties?.HorizontalMerge is { } merge && (merge.Val is null || merge.Val.Value == MergedCellValues.Continue))
                         {
-                            colIndex += 1;
+                            colIndex += GridSpanOf(cell);
                             continue;
                         }
                         var span = 1;
+                        var units = GridSpanOf(cell);
                         while (i + span < cells.Count)
                         {
                             var next = cells[i + span].TableCellProperties?.HorizontalMerge;
@@ -255,12 +259,13 @@ public static class ScannedLayoutNormalizer
                             {
                                 break;
                             }
+                            units += GridSpanOf(cells[i + span]);
                             span += 1;
                         }
                         long cellTargetWidth = 0;
                         // The cell width is the sum of the spanned grid columns. Spans that reach
                         // past the grid are cut off at the last column.
-                        for (var k = colIndex; k < colIndex + span && k < widths.Count; k++)
+                        for (var k = colIndex; k < colIndex + units && k < widths.Count; k++)
                         {
                             cellTargetWidth += widths[k];
                         }
@@ -271,7 +276,7 @@ public static class ScannedLayoutNormalizer
                             Width = cellTargetWidth.ToString()
                         };
                         i += span - 1;
-                        colIndex += span;
+                        colIndex += units;
                     }
                 }
             }
@@ -410,9 +415,9 @@ public static class ScannedLayoutNormalizer
                 }
             }
 
-            // This runs once per table, over every body paragraph. An empty paragraph that carries
-            // a section break is moved into the last cell of whichever table is processed first.
-            foreach (var p in body.Elements<Paragraph>().ToList())
+            // This runs once per table, over the paragraph directly after it. If that paragraph is
+            // empty and carries a section break, the break is moved into this table's last cell.
+            foreach (var p in table.ElementsAfter().Take(1).OfType<Paragraph>().ToList())
             {
                 var pProps = p.ParagraphProperties;
                 var sectLink = pProps?.GetFirstChild<SectionProperties>();
@@ -458,6 +463,8 @@ public static class ScannedLayoutNormalizer
 
         doc.Save();
     }
+
+    private static int GridSpanOf(TableCell cell) => Math.Max(1, cell.TableCellProperties?.GridSpan?.Val?.Value ?? 1);
 
     private static long ComputePhysicalTableWidth(Table table)
     {
