@@ -153,7 +153,7 @@ public sealed class SectionClassifier
                     continue;
                 }
                 if (target == null) continue;
-                if (!LooksLikeLabel(labelText) || labelText.Length > 20) continue;
+                if (!(LooksLikeLabel(labelText) || LooksLikeLabel(raw)) || labelText.Length > 20) continue;
 
                 var map = AppConfig.TryMapLabel(labelText);
                 if (map != null)
@@ -351,8 +351,8 @@ public sealed class SectionClassifier
         }
         // 2) 用户确认的记录里也要查
         foreach (var r in _confirmedRecords)
-            foreach (var v in r.Attributes().Values)
-                if (ValueNormalizer.IsConfirmedAbsence(v)) return "无";
+            if (mapped != null && r.Attributes().TryGetValue(mapped.Value.Key, out var v) && ValueNormalizer.IsConfirmedAbsence(v))
+                return "无";
         return null;
     }
 
