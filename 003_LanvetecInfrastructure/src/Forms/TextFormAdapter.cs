@@ -161,14 +161,14 @@ public static class TextFormAdapter
 
     private static int FindColon(string line)
     {
-        // The full-width colon wins even when an ASCII colon comes earlier, so "时间: 10：30" splits
-        // at the full-width one.
+        // The earliest colon of either kind wins, so "时间: 10：30" splits at the ASCII one.
+        var best = -1;
         foreach (var c in new[] { '：', ':' })
         {
             var idx = line.IndexOf(c);
-            if (idx > 0) return idx;
+            if (idx > 0 && (best < 0 || idx < best)) best = idx;
         }
-        return -1;
+        return best;
     }
 
     /// <summary>从一行识别候选项：■/□/☐/☑/✓/✔ + 紧跟文字（截断后 ≤ 12 字）。</summary>
