@@ -80,7 +80,7 @@ namespace Lanvetec.Infrastructure.Forms
             var s = ToHalfWidth(value).Trim();
             // Separators may differ between parts and 日 is optional; example: 1990年5月3日 and
             // 1990.5.3 both give 1990-05-03, and 1990.5 gives 1990-05.
-            var m = Regex.Match(s, "^(\\d{4})[年./\\-](\\d{1,2})(?:[月./\\-](\\d{1,2}))?日?$");
+            var m = Regex.Match(s, "^(\\d{4})[年./\\-](\\d{1,2})(?:[月./\\-](\\d{1,2})|月)?日?$");
             if (m.Success)
             {
                 int month = int.Parse(m.Groups[2].Value);
