@@ -94,9 +94,10 @@ public static class WriteVerifier
                 for (var r = 0; r < fi.RowValues.Count && startRow + r <= endRow; r++)
                 {
                     var cell = ws.Cell(startRow + r, startCol).GetFormattedString().Trim();
-                    // A blank cell never matches, even when the expected row value is itself
-                    // blank.
-                    if (!string.IsNullOrWhiteSpace(cell) && Matches(fi.RowValues[r], cell)) rowOk++;
+                    // A blank expected row value is left unwritten by the filler and counts as
+                    // matching; otherwise a blank cell never matches.
+                    if (string.IsNullOrWhiteSpace(fi.RowValues[r])
+                        || (!string.IsNullOrWhiteSpace(cell) && Matches(fi.RowValues[r], cell))) rowOk++;
                 }
                 if (rowOk == fi.RowValues.Count) report.Written++;
                 else
