@@ -253,6 +253,8 @@ public sealed partial class FieldExtractor : IFieldExtractor
     {
         var bg = c.Style.Fill.BackgroundColor;
         if (bg == null || !bg.HasValue) return false;
+        // A theme colour has no concrete RGB (reading Color throws); it counts as a fill.
+        if (bg.ColorType == XLColorType.Theme) return true;
         // White fill counts as no fill, so a white-backed bold header row still needs bold on
         // every non-empty cell to count.
         if (bg.Color.Equals(XLColor.FromArgb(255, 255, 255))) return false; // 白不算

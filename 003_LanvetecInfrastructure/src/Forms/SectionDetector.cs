@@ -120,9 +120,10 @@ public static class SectionDetector
             if (t.Length <= 18) bold++;
             var f = cell.Style.Font;
             var fill = cell.Style.Fill.BackgroundColor;
-            // A background colour counts as a fill only when it has a value, is not transparent
-            // and is not NoColor.
-            bool filled = fill is not null && fill.HasValue && fill.Color.A > 0 && !fill.Color.Equals(XLColor.NoColor);
+            // A background colour counts as a fill only when it has a value and is a theme colour,
+            // or is not transparent and not NoColor.
+            bool filled = fill is not null && fill.HasValue
+                          && (fill.ColorType == XLColorType.Theme || (fill.Color.A > 0 && !fill.Color.Equals(XLColor.NoColor)));
             if (f.Bold || filled) bands++;
         }
         if (nonEmpty == 0) return false;

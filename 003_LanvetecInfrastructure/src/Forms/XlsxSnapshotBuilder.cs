@@ -179,8 +179,9 @@ public static class XlsxSnapshotBuilder
         var fill = cell.Style.Fill.BackgroundColor;
         // An explicitly transparent fill (alpha 0) or NoColor does not count as a header. Note
         // that white fills still count.
-        bool fillNonWhite = fill is { HasValue: true, Color.A: > 0 }
-                            && !fill.Color.Equals(XLColor.NoColor);
+        bool fillNonWhite = fill is { HasValue: true }
+                            && (fill.ColorType == XLColorType.Theme
+                                || (fill.Color.A > 0 && !fill.Color.Equals(XLColor.NoColor)));
         return (bold || fillNonWhite) ? "header" : "normal";
     }
 
