@@ -42,16 +42,14 @@ public sealed class PdfPage : IDisposable
 
     public (double Width, double Height) Size { get; }
 
-    /// <summary>Renders the page as PNG into the stream and leaves the stream at its start,
-    /// ready to be read back. A destination size of 0 means "as Size gives it".</summary>
+    /// <summary>Renders the page as PNG into the stream and leaves the stream at its end, as a
+    /// written stream is. A destination size of 0 means "as Size gives it".</summary>
     public Task RenderToStreamAsync(InMemoryRandomAccessStream stream, PdfPageRenderOptions options)
     {
         var width = options.DestinationWidth > 0 ? options.DestinationWidth : (uint)Math.Round(Size.Width);
         var height = options.DestinationHeight > 0 ? options.DestinationHeight : (uint)Math.Round(Size.Height);
-        var start = stream.Stream.Position;
         Conversion.SavePng(stream.Stream, _pdf, _index, options: new RenderOptions(
             Width: (int)width, Height: (int)height, WithAnnotations: true, WithFormFill: true));
-        stream.Stream.Position = start;
         return Task.CompletedTask;
     }
 

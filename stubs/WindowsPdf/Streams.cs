@@ -13,6 +13,8 @@ public sealed class InMemoryRandomAccessStream : IDisposable
 
     public ulong Size => (ulong)Stream.Length;
 
+    public void Seek(ulong position) => Stream.Position = (long)position;
+
     /// <summary>Reads up to <paramref name="count"/> bytes from the current position into the buffer
     /// (and so into the array behind it); returns how many were read.</summary>
     public async Task<uint> ReadAsync(Memory<byte> buffer, uint count, InputStreamOptions options)

@@ -72,6 +72,7 @@ public static class PdfPageRenderer
                 DestinationHeight = (uint)(page.Size.Height * 2)
             };
             await page.RenderToStreamAsync(stream, options);
+            stream.Seek(0);
             var result = new byte[stream.Size];
             await stream.ReadAsync(result.AsBuffer(), (uint)result.Length, Windows.Storage.Streams.InputStreamOptions.None);
             return result;
