@@ -28,6 +28,7 @@ public sealed class XlsxParser : IDocumentParser
             // RangeUsed returns null for a sheet with no used cells. Such a sheet adds no page and
             // no table.
             if (used is null) continue;
+            var pageStart = full.Length;
             foreach (var row in used.Rows())
             {
                 var cells = new List<string>();
@@ -46,7 +47,7 @@ public sealed class XlsxParser : IDocumentParser
             }
             doc.Tables.Add(new ParsedTable { Page = sheetIndex });
             doc.Tables[^1].Rows.AddRange(rows);
-            doc.Pages.Add(new ParsedPage { PageNumber = sheetIndex, Text = full.ToString() });
+            doc.Pages.Add(new ParsedPage { PageNumber = sheetIndex, Text = full.ToString(pageStart, full.Length - pageStart) });
         }
         doc.FullText = full.ToString();
         doc.PageCount = sheetIndex;
