@@ -209,11 +209,11 @@ namespace Lanvetec.Infrastructure.Services
                                 plan.Warnings.Add($"AI 为「{label}」列表返回的值「{TruncateForLog(rv)}」无档案证据，已剔除。");
                         }
 
-                        item.Source = FillSource.Archive;
-                        // With nothing verified, Value still holds the AI's unverified text.
+                        item.Source = verified.Count > 0 ? FillSource.Archive : FillSource.User;
+                        // With nothing verified, Value is left empty.
                         // Status is then NotFoundArchive and NeedsUserInput is set, so the user
                         // has to act.
-                        item.Value = verified.Count > 0 ? verified[0] : f.Value;
+                        item.Value = verified.Count > 0 ? verified[0] : null;
                         item.RowValues = verified;
                         item.Status = verified.Count > 0 ? FieldStatus.Ok : FieldStatus.NotFoundArchive;
                         item.NeedsUserInput = verified.Count == 0;
