@@ -781,8 +781,8 @@ public sealed partial class MockAIProvider : IAIProvider
                 value = MockChoiceParse(text);
             if (value == null && label.Contains("调剂"))
             {
-                if (System.Text.RegularExpressions.Regex.IsMatch(text, "接受调剂|愿意调剂|可以调剂|服从调剂")) value = "是";
-                else if (System.Text.RegularExpressions.Regex.IsMatch(text, "不接受|不愿意|拒绝")) value = "否";
+                if (System.Text.RegularExpressions.Regex.IsMatch(text, "(?<!不)(接受调剂|愿意调剂|可以调剂|服从调剂)")) value = "是";
+                else if (System.Text.RegularExpressions.Regex.IsMatch(text, "不接受|不愿意|拒绝|不可以调剂|不服从调剂")) value = "否";
             }
             if (value == null && (label.Contains("邮箱") || label.Contains("邮件")))
             {

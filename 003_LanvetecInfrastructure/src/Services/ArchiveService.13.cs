@@ -107,8 +107,8 @@ public sealed partial class ArchiveService : IArchiveService
         {
             // If both the yes and no patterns match, the yes branch wins, because yes is tested
             // first.
-            var yes = System.Text.RegularExpressions.Regex.IsMatch(userText, "接受调剂|愿意调剂|可以调剂|服从调剂");
-            var no = System.Text.RegularExpressions.Regex.IsMatch(userText, "不接受|不愿意|不调剂|拒绝调剂");
+            var yes = System.Text.RegularExpressions.Regex.IsMatch(userText, "(?<!不)(接受调剂|愿意调剂|可以调剂|服从调剂)");
+            var no = System.Text.RegularExpressions.Regex.IsMatch(userText, "不接受|不愿意|不调剂|拒绝调剂|不可以调剂|不服从调剂");
             if (yes || no) { fill.UserValue = yes ? "是" : "否"; fill.UserConfirmed = true; fill.Source = FillSource.UserSupplement; fill.SourceNote = "你补充的信息(可修改)"; resp.ChangedLabels.Add(fill.Label); resp.Mappings.Add(new SupplementFieldMapping { Label = fill.Label, Value = fill.UserValue, Confidence = 0.9 }); }
         }
 
@@ -155,8 +155,8 @@ public sealed partial class ArchiveService : IArchiveService
             // 调剂
             if (value == null && f.Label.Contains("调剂"))
             {
-                value = System.Text.RegularExpressions.Regex.IsMatch(userText, "接受调剂|愿意调剂|可以调剂|服从调剂") ? "是"
-                    : System.Text.RegularExpressions.Regex.IsMatch(userText, "不接受|不愿意|拒绝") ? "否" : null;
+                value = System.Text.RegularExpressions.Regex.IsMatch(userText, "(?<!不)(接受调剂|愿意调剂|可以调剂|服从调剂)") ? "是"
+                    : System.Text.RegularExpressions.Regex.IsMatch(userText, "不接受|不愿意|拒绝|不可以调剂|不服从调剂") ? "否" : null;
             }
             // Every editable field ends up either mapped or listed in StillMissing.
             if (value == null) resp.StillMissing.Add(f.Label);
