@@ -215,14 +215,15 @@ public sealed partial class ArchiveService : IArchiveService
 
     private void SaveToRecord(string key, string value)
     {
-        // Updates the first confirmed record that already holds this key. If none exists, a new
-        // FormEntry record is created, so repeated saves of one key do not pile up records.
-        var existing = _db.GetRecords(RecordStatus.Confirmed).FirstOrDefault(r => r.Attributes().ContainsKey(key));
+        // Updates the first confirmed FormEntry record that already holds this key, with its title;
+        // records from documents are never overwritten. If none exists, a new FormEntry record is
+        // created, so repeated saves of one key do not pile up records.
+        var existing = _db.GetRecords(RecordStatus.Confirmed).FirstOrDefault(r => r.RecordType == RecordType.FormEntry && r.Attributes().ContainsKey(key));
         if (existing != null)
         {
             var attrs = existing.Attributes();
             attrs[key] = value;
-            _db.UpdateRecordAttributes(existing.RecordId, attrs);
+            _db.UpdateRecordAttributes(existing.RecordId, attrs, $"本人补充:{key}={value}");
             return;
         }
         var rec = new ArchiveRecord
