@@ -186,14 +186,15 @@ public sealed partial class ArchiveService : IArchiveService
             plan.Analysis.SucceededChunks = succeeded;
             plan.Analysis.FailedChunks = failed;
             if (failed > 0) plan.Warnings.Add($"有 {failed}/{norm.PageImages.Count} 页识别失败(可重试或人工核对)。");
-            // With the mock provider an all-failed run still goes on and caches an empty model.
+            // With the mock provider an all-failed run still goes on; its model is not cached.
             if (succeeded == 0 && isReal)
             {
                 plan.Error = "AI 未能识别出表格版式。你可以换一张更清晰的照片/扫描件重试。";
                 return;
             }
-            // 写入视觉解析缓存；写入失败不影响分析。
-            try { File.WriteAllText(cachePath, JsonSerializer.Serialize(model, JsonOpts)); } catch { /* 忽略 */ }
+            // 仅在所有页都识别成功时写入视觉解析缓存（失败页下次重新解析）；写入失败不影响分析。
+            if (failed == 0)
+                try { File.WriteAllText(cachePath, JsonSerializer.Serialize(model, JsonOpts)); } catch { /* 忽略 */ }
         }
 
         plan.Visual = model;
@@ -353,8 +354,8 @@ public sealed partial class ArchiveService : IArchiveService
         foreach (var m in resp.Missing) plan.MissingSummaries.Add(m);
         foreach (var w in resp.Warnings) plan.Warnings.Add(w);
 
-        // ToDictionary throws if two regions in the slice share a RegionId.
-        var byRegionId = regions.ToDictionary(r => r.RegionId, r => r);
+        // Regions in the slice sharing a RegionId map to the first one only.
+        var byRegionId = regions.GroupBy(r => r.RegionId).ToDictionary(g => g.Key, g => g.First());
         // Regions sharing a normalised label map to the first one only; label matching is used
         // only when the field has no RegionId or its ID is not in this slice.
         var byLabel = regions.Where(r => r.Label.Length > 0).GroupBy(r => AppConfig.Normalize(r.Label)).ToDictionary(g => g.Key, g => g.First());
