@@ -421,7 +421,7 @@ public sealed partial class ArchiveService : IArchiveService
     }
 
     /// <summary>从 taskIntent 里解析出选择区域的预填选项。
-    /// 只取 taskIntent 中字面包含的真实选项(按选项顺序,最多 6 个),并加上志愿序号;
+    /// 只取 taskIntent 中字面包含的真实选项(按其在 taskIntent 中出现的顺序,最多 6 个),并加上志愿序号;
     /// 没有命中时返回 null。</summary>
     private static string? ParseChoiceIntent(string? taskIntent, List<DocxOptionItem> options)
     {
@@ -435,11 +435,16 @@ public sealed partial class ArchiveService : IArchiveService
         foreach (var o in real)
         {
             if (!taskIntent.Contains(o.Text)) continue;
-            // An option is skipped when an option already picked contains its text. The picked
-            // order follows the form's option order, not the order in the intent. For example,
-            // with options "青年组织部" then "组织部" and an intent naming both, only "青年组织部" is picked.
+            // An option is skipped when an option already picked contains its text; after the loop a
+            // pick contained in a longer pick is dropped too, and the rest are ranked by where they
+            // appear in the intent. For example, with options "青年组织部" then "组织部" and an
+            // intent naming both, only "青年组织部" is picked.
             if (!picked.Any(p => p.Contains(o.Text))) picked.Add(o.Text);
         }
+        picked = picked
+            .Where(s => !picked.Any(p => p != s && p.Contains(s)))
+            .OrderBy(p => taskIntent.IndexOf(p, StringComparison.Ordinal))
+            .ToList();
         if (picked.Count == 0) return null;
         var sb = new StringBuilder();
         // At most six picks get a rank, even if more options matched. Ranks after the third read
