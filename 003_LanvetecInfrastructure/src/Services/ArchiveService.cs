@@ -598,7 +598,8 @@ public sealed partial class ArchiveService : IArchiveService
                 (status, _) => { if (status == IntelligenceStatus.Indexing) _db.SetFileStatus(file.FileId, FileStatus.INDEXING); },
                 ct);
         }
-        catch (Lanvetec.Core.AI.AiException ex) { throw new Lanvetec.Core.AI.AiException(ex.Message, ex.Code); }
+        catch (Exception ex) when (ex is OperationCanceledException or AI.AiBudgetExceededException) { throw; }
+        catch (Lanvetec.Core.AI.AiException) { throw; }
         catch (Exception ex) { throw new Lanvetec.Core.AI.AiException(ex.Message, "ANALYSIS_ERROR"); }
 
         // A deferred file keeps its current status and gets no analysis row, so it is tried again
