@@ -545,10 +545,10 @@ public sealed class FileIntelligenceService
         fi.DetailedSummary = fi.ShortSummary;
         fi.ContainsPeople = people;
         fi.PeopleCount = peopleCount;
-        fi.Keywords = MergeLists(keywords, ExtractNameKeywords(file.Filename));
+        fi.Keywords = MergeLists(keywords, MergeLists(fi.Keywords, ExtractNameKeywords(file.Filename)));
         fi.Entities = entities.Distinct().Take(30).ToList();
         fi.SearchTerms = MergeLists(searchTerms, fi.Keywords);
-        fi.PossibleUserInformation = infoLines.Distinct().Take(40).ToList();
+        fi.PossibleUserInformation = fi.PossibleUserInformation.Concat(infoLines).Distinct().Take(40).ToList();
         fi.IsPortrait = false;
         fi.PhotoLibraryEligibility = false;
         fi.AnalysisModel = provider.Model;
