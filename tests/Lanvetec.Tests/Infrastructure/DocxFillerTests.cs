@@ -1,4 +1,5 @@
 using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Validation;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Lanvetec.Core.Models;
 using Lanvetec.Infrastructure.Forms;
@@ -21,6 +22,8 @@ public class DocxFillerTests
             main.Document = new Document(new Body(
                 new Paragraph(new Run(new Text("联系电话：____"))),
                 new Table(
+                    new TableProperties(),
+                    new TableGrid(new GridColumn { Width = "2000" }, new GridColumn { Width = "4000" }),
                     new TableRow(Cell("姓名"), Cell("")),
                     new TableRow(Cell("毕业学校"), Cell("")))));
         }
@@ -29,7 +32,7 @@ public class DocxFillerTests
         var items = new List<FillItem>
         {
             new() { Label = "联系电话", Location = "P:0", Value = "13800000000" },
-            new() { Label = "姓名", Location = "TBL:0:0:1", Value = "张三" },
+            new() { Label = "姓名", Location = "TBL:0:0:1", Value = "张三", NoWrap = true },
             new() { Label = "毕业学校", Location = "TBL:0:1:1", Value = "某某大学", UserValue = "第一中学" },
             new() { Label = "备注", Location = "TBL:0:1:0", Value = "不该写入", NeedsManualConfirm = true },
         };
@@ -43,5 +46,7 @@ public class DocxFillerTests
         // 用户改过的值优先于档案值；待人工确认的条目不落值
         Assert.Equal("第一中学", rows[1].Elements<TableCell>().ElementAt(1).InnerText);
         Assert.Equal("毕业学校", rows[1].Elements<TableCell>().ElementAt(0).InnerText);
+        // A single-line value keeps the file valid, so Word opens it without reporting damage.
+        Assert.Empty(new OpenXmlValidator().Validate(filled));
     }
 }

@@ -26,6 +26,8 @@ public sealed class ArchiveJobsTests : IAsyncDisposable
         var answer = await f.Service.AskAsync("我获得的最高级别的奖是什么", CancellationToken.None);
         Assert.Contains("化学竞赛", answer.Answer);
         Assert.Contains(answer.Sources, s => s.FileName == "化学竞赛.txt");
+        var school = await f.Service.AskAsync("我的学校叫什么", CancellationToken.None);
+        Assert.Contains("华东理工大学附属中学", school.Answer);
     }
 
     [Fact]
@@ -57,6 +59,7 @@ public sealed class ArchiveJobsTests : IAsyncDisposable
         {
             var ws = wb.AddWorksheet("表1");
             ws.Cell(1, 1).Value = "学生登记表"; ws.Cell(2, 1).Value = "学号"; ws.Cell(3, 1).Value = "学校";
+            ws.Cell(1, 1).Style.Fill.BackgroundColor = XLColor.FromTheme(XLThemeColor.Accent1);
             wb.SaveAs(form);
         }
         var plan = await f.Service.BuildFillPlanAsync(form, CancellationToken.None);

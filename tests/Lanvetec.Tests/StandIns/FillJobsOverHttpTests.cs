@@ -71,6 +71,8 @@ public sealed class FillJobsOverHttpTests
         Assert.False(string.IsNullOrWhiteSpace(spoken));
         var supplement = await f.Service.ApplySupplementAsync(plan, spoken!, CancellationToken.None);
         Assert.Contains("邮箱", supplement.ChangedLabels);
+        await f.Service.ApplySupplementAsync(plan, "我不接受调剂", CancellationToken.None);
+        Assert.Equal("否", Assert.Single(plan.Items, i => i.Label == "是否接受调剂").UserValue);
 
         var result = await f.Service.GenerateAsync(plan, CancellationToken.None);
         Assert.True(result.Success, result.Error);
