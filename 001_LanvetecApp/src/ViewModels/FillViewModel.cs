@@ -20,7 +20,7 @@ public sealed partial class FillViewModel : ObservableObject, IRefreshable
     private readonly System.Windows.Threading.DispatcherTimer _elapsedTimer;
     private FillItemVM? _elapsedTarget;
     private readonly System.Diagnostics.Stopwatch _elapsedStopwatch = new();
-    // 第二轮：语音识别
+    // 语音识别
     private Lanvetec.App.Services.VoiceRecorder? _recorder;
     // 开发者模式是每次读取的派生值：开发者在设置里开关，无需重启。
     private bool _devMode => AppServices.Settings.DevMode;
@@ -183,7 +183,7 @@ public sealed partial class FillViewModel : ObservableObject, IRefreshable
     [ObservableProperty] private string _structureNote = "";
 
     // ============================================================
-    // Coverage 状态模型（第四版）
+    // Coverage 状态模型
     // ============================================================
 
     /// <summary>Coverage 摘要。</summary>
@@ -216,7 +216,7 @@ public sealed partial class FillViewModel : ObservableObject, IRefreshable
 
     // ============================================================
     // 照片选择弹层
-    // 第四版：同样的结构也会用于任意照片选择，弹层里按 ProfileAsset.PhotoKind 给出
+    // 同样的结构也会用于任意照片选择，弹层里按 ProfileAsset.PhotoKind 给出
     // "证件照 / 人物照片 / 文件相关照片 / 群体照片 / 未确认本人" 等用户可读标签。
     // ============================================================
 
@@ -662,7 +662,7 @@ public sealed partial class FillViewModel : ObservableObject, IRefreshable
         Items.Clear();
         foreach (var it in _plan.Items)
         {
-            // 第四版：状态互斥。用 UiState 决定显示哪一种状态图标 / 文字；
+            // 状态互斥。用 UiState 决定显示哪一种状态图标 / 文字；
             // 旧的 IsResolved 别名仍维持，保证旧的 ResultText 绑定不出错，但
             // 颜色 / 可见性必须通过 UiState。
             var ui = FieldStatusLabels.ToUiState(it.Status);
@@ -714,7 +714,7 @@ public sealed partial class FillViewModel : ObservableObject, IRefreshable
         }
     }
 
-    /// <summary>为选择区字段构造上下文芯片（第四版：backing FillItem.Options 按 RankChoice 已选的值对照高亮并编号）。</summary>
+    /// <summary>为选择区字段构造上下文芯片（backing FillItem.Options 按 RankChoice 已选的值对照高亮并编号）。</summary>
     private void BuildChipsFor(FillItemVM vm)
     {
         var src = vm.Source;
@@ -868,7 +868,7 @@ public sealed partial class FillViewModel : ObservableObject, IRefreshable
         OnChoiceChanged(owner, chip);
     }
 
-    /// <summary>第四版：只有五种视觉状态 + 各自视觉资源。任何 UiState 都映射出确定的颜色，
+    /// <summary>只有五种视觉状态 + 各自视觉资源。任何 UiState 都映射出确定的颜色，
     /// 因此状态互斥在视觉上自动成立。</summary>
     private static System.Windows.Media.Brush UiBrush(FieldStatusLabels.UiState s) => s switch
     {
@@ -888,7 +888,7 @@ public sealed partial class FillViewModel : ObservableObject, IRefreshable
         _                                 => new SolidColorBrush(Color.FromRgb(0xF0, 0xF1, 0xF3)),
     };
 
-    /// <summary>第四版：每种 UI 状态对应唯一符号，失败项显示 ✗ / !，不得与"自动填写"的 ✓ 混同。</summary>
+    /// <summary>每种 UI 状态对应唯一符号，失败项显示 ✗ / !，不得与"自动填写"的 ✓ 混同。</summary>
     private static string UiSymbol(FieldStatusLabels.UiState s) => s switch
     {
         FieldStatusLabels.UiState.Auto    => "✓",
@@ -900,7 +900,7 @@ public sealed partial class FillViewModel : ObservableObject, IRefreshable
 
     internal static string SourceText(FillItem item)
     {
-        // 第四版：IsMissing 不再等价于"低置信度猜测"。NeedsManualConfirm 现在只在
+        // IsMissing 不再等价于"低置信度猜测"。NeedsManualConfirm 现在只在
         // UI 上突出"需要用户确认"。
         if (item.NeedsManualConfirm && item.Source == FillSource.Inferred)
             return item.SourceNote ?? "需人工确认";
@@ -1001,7 +1001,7 @@ public sealed partial class FillViewModel : ObservableObject, IRefreshable
     }
 
     // ============================================================
-    // 第二轮：语音识别 —— 复用模型工作台转录通道，本地不存音频。
+    // 语音识别 —— 复用模型工作台转录通道，本地不存音频。
     // ============================================================
 
     [RelayCommand]
@@ -1070,7 +1070,7 @@ public sealed partial class FillViewModel : ObservableObject, IRefreshable
     }
 
     // ============================================================
-    // 第二轮：AI 起草 / 润色 —— 结果写入该字段，润色可撤销。
+    // AI 起草 / 润色 —— 结果写入该字段，润色可撤销。
     // ============================================================
 
     [RelayCommand]
@@ -1452,7 +1452,7 @@ public sealed partial class FillViewModel : ObservableObject, IRefreshable
 
             OutputPath = result.OutputPath;
             var v = result.Verification;
-            // 第四版：CompletionVerified 只能在 Verified(V1) 上出现；
+            // CompletionVerified 只能在 Verified(V1) 上出现；
             // LocalOnly(V2) 文件生成成功但仍可能有部分项未验证（不得显示"已密集完成"）。
             var inventory = _plan.DocxInventory;
             var inventoryLine = inventory != null

@@ -30,7 +30,7 @@ public sealed class QueryCatalogSupplement
     public List<string> RelationNotes { get; set; } = new();
 }
 
-/// <summary>v1.7.5 Stage IV+：Answer Compose 请求/响应。</summary>
+/// <summary>v1.7.5 Answer Compose 请求/响应。</summary>
 public sealed class QueryComposeRequest
 {
     public string Query { get; set; } = "";

@@ -33,7 +33,7 @@ public sealed class ArchiveStatus
     public string AiStatusText { get; set; } = "";
 }
 
-/// <summary>批量「先读一读」的结果（P1）。</summary>
+/// <summary>批量「先读一读」的结果。</summary>
 public sealed class AnalyzeSelectedResult
 {
     /// <summary>

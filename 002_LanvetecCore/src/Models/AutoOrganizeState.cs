@@ -1,7 +1,7 @@
 namespace Lanvetec.Core.Models;
 
 /// <summary>
-/// 后台整理状态（P1-3）。Phase：idle=未启动；running=正在读；paused_budget=这次额度花完了（点「继续首次整理」会接着读、覆盖新文件）；
+/// 后台整理状态。Phase：idle=未启动；running=正在读；paused_budget=这次额度花完了（点「继续首次整理」会接着读、覆盖新文件）；
 /// paused_user=你自己点了暂停但还没续读；done=这一遍都读过了。
 /// </summary>
 public sealed class AutoOrganizeState
@@ -31,7 +31,7 @@ public sealed class AutoOrganizeState
     public string StatusText => Phase switch
     {
         "running" => $"正在整理 {Processed} / {Total}" + (CurrentFile == null ? "" : $"：{CurrentFile}"),
-        // P1-3.8：还有 N 份等待整理 + 暂停原因（先这一批，继续看剩下的）
+        // 还有 N 份等待整理 + 暂停原因（先这一批，继续看剩下的）
         "paused_budget" => $"还有 {Total - Processed} 份资料等待整理\n原因：{PauseReason ?? "已达到本次AI安全额度"}",
         "paused_user" => "自动整理已暂停",
         "done" => "档案已整理完成",
@@ -66,7 +66,7 @@ public sealed class FileAnalysisOutcome
     public bool AiUsed { get; set; }
 }
 
-/// <summary>待确认 / 待处理的概览数（三兼 P1-6 待确认合集）。</summary>
+/// <summary>待确认 / 待处理的概览数（待确认合集）。</summary>
 public sealed class PendingSummary
 {
     public int CandidateRecords { get; set; }
@@ -99,7 +99,7 @@ public sealed class SourceResolution
     public string FileName { get; set; } = "";
 }
 
-/// <summary>档案概览（P1-3.8 展示）。</summary>
+/// <summary>档案概览。</summary>
 public sealed class ArchiveOverview
 {
     public int TotalFiles { get; set; }

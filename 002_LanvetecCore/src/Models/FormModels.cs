@@ -65,7 +65,7 @@ public static class FieldStatusLabels
 }
 
 /// <summary>
-/// 覆盖清单中的一个"区块"(PRD §5.10.5)：表格型表单按区块有段落顺序，
+/// 覆盖清单中的一个"区块"：表格型表单按区块有段落顺序，
 /// 加载时写入清单，填写全过程据此核对覆盖率；非表格型模板清单为空、跳过覆盖率约束。
 /// </summary>
 public sealed class FormSection
@@ -84,7 +84,7 @@ public sealed class FormSection
     public string ProcessedBy { get; set; } = ""; // local | arbitration | ai
 }
 
-/// <summary>覆盖清单(PRD §5.10.5)：构建期落盘；每个区块标注 处理/未处理/已跳过。</summary>
+/// <summary>覆盖清单：构建期落盘；每个区块标注 处理/未处理/已跳过。</summary>
 public sealed class FormCoverageManifest
 {
     public string TargetFileName { get; set; } = "";
@@ -125,7 +125,7 @@ public sealed class CoverageReport
     public List<string> UnresolvedLabels { get; } = new();
 }
 
-/// <summary>§5.10.5 写入校验(DOCX-only W2-F：DOCX 是唯一原样排版产物)。</summary>
+/// <summary>写入校验(DOCX-only：DOCX 是唯一原样排版产物)。</summary>
 public sealed class WriteVerificationReport
 {
     public int Planned { get; set; }
@@ -137,7 +137,7 @@ public sealed class WriteVerificationReport
     /// Only mismatches decide this; Written falling short of Planned still passes.
     /// </summary>
     public bool Verified => Mismatched == 0;
-    // W2-D2 三层验证
+    // 三层验证
     public int PackagePresent { get; set; }   // L1 包内写入确认
     public int RenderVisible { get; set; }    // L3 渲染可见
     public int PositionMatch { get; set; }    // L4 写入位置一致
@@ -195,7 +195,7 @@ public sealed class SaveSelection
     public bool TaskOnlyUse { get; set; }
 }
 
-/// <summary>表单字段相对部件 (PRD §5.10.5)。一个字段可同时占用多个单元格位置。</summary>
+/// <summary>表单字段相对部件。一个字段可同时占用多个单元格位置。</summary>
 public sealed class FormField
 {
     public string Label { get; set; } = "";
@@ -205,7 +205,7 @@ public sealed class FormField
     public string? Token { get; set; }             // 当前占位符原文
 }
 
-/// <summary>语义字段映射产出 (PRD §5.10.4)。CanAutoFill 既决定右上角 [一键填入] 可用性，也是[生成填好的文件]时的接受清单。</summary>
+/// <summary>语义字段映射产出。CanAutoFill 既决定右上角 [一键填入] 可用性，也是[生成填好的文件]时的接受清单。</summary>
 public sealed class FillItem
 {
     public FieldType FieldType { get; set; }
@@ -262,22 +262,22 @@ public sealed class FillItem
     /// <summary>是否为占位符；Token 为占位符原文 (替换时定位用)。</summary>
     public bool IsPlaceholder { get; set; }
     public string? Token { get; set; }
-    /// <summary>源值什么情况下仍需在填后手动核对 (PRD §5.9.7)。</summary>
+    /// <summary>源值什么情况下仍需在填后手动核对。</summary>
     public bool NeedsManualConfirm { get; set; }
     /// <summary>入表上限 hint（按被覆盖下划线 run 的实测可用空白折算，含该 run 原有字符数；LLM 输出长度的上限参考）。</summary>
     public int ListCapacity { get; set; }
 
     // ========================================================================
     // 谁来填 · 这项有没有咱们的事 · 值是不是用户确认的
-    // 三个正交维度（docs/filler-ai-organization-prd.md §4）
+    // 三个正交维度
     // ========================================================================
 
     /// <summary>这项由谁来填。</summary>
     public FieldOwner Owner { get; set; }
-    /// <summary>写入工具依据的固定语义分类（docs/filler-ai-organization-prd.md §15.2）。</summary>
+    /// <summary>写入工具依据的固定语义分类。</summary>
     public FieldStatus Status { get; set; } = FieldStatus.UserRequired;
 
-    /// <summary>值取自用户目前保存的资料，不是 AI 顺手抽出来的(产品规则 C)。</summary>
+    /// <summary>值取自用户目前保存的资料，不是 AI 顺手抽出来的。</summary>
     public bool UserConfirmed { get; set; }
 
     /// <summary>提示卡片用的原话 (「旧地址：xxx」)；空则程序按维度自拼。</summary>
@@ -298,7 +298,7 @@ public sealed class FillItem
     /// <summary>可能的归档条目(单选位推导时带上)。</summary>
     public List<ListOption> ListOptions { get; set; } = new();
     /// <summary>统一上下文字段的每个 OOXML 选项，用于按 w:fldChar / w:ffData 语义回写。
-    /// ListOptions 只适合纯文本 P5 方括号旧链路，不能承载 Word 原生表单。</summary>
+    /// ListOptions 只适合纯文本方括号旧链路，不能承载 Word 原生表单。</summary>
     public List<DocxOptionItem> Options { get; set; } = new();
     /// <summary>强制外部权威裁决返回的选项排序（原始 Options 下标）；空表示本地规则排序/未仲裁。</summary>
     public List<int> RankedChoiceIndexes { get; set; } = new();
@@ -340,7 +340,7 @@ public sealed class FillItem
     public VisualFormRegion? VisualRegion { get; set; }
 }
 
-/// <summary>回填进度(PRD §5.10.6)：像安装向导的分阶段进度。字段级位置粒度，每个定位点 checkpoint。</summary>
+/// <summary>回填进度：像安装向导的分阶段进度。字段级位置粒度，每个定位点 checkpoint。</summary>
 public sealed class FillStage
 {
     public int Index { get; set; }
@@ -408,7 +408,7 @@ public sealed class FillPlan
     public string? ErrorTechnical { get; set; }
     public bool CanGenerate { get; set; }
     public string? StructureNote { get; set; }
-    /// <summary>§5.10.5 覆盖清单。</summary>
+    /// <summary>覆盖清单。</summary>
     public FormCoverageManifest? Manifest { get; set; }
     public DocxFieldInventory? DocxInventory { get; set; }
     public StructuralCoverageReport? Structural { get; set; }
@@ -416,7 +416,7 @@ public sealed class FillPlan
     /// <summary>字段级 provenance 内部抽取阶段：仅供扫描 PDF 生成 semantic 后立即回写
     /// 顶层 manifest，不用于判定产品级 source authority。</summary>
     public FormSourceKind SourceKind { get; set; }
-    /// <summary>§5.10.5：最终输出仍保留原模板路径；SourceKind 不得覆盖产品级来源。</summary>
+    /// <summary>最终输出仍保留原模板路径；SourceKind 不得覆盖产品级来源。</summary>
     public string? SourceTemplatePath { get; set; }
     /// <summary>PDF+Word 视觉化(v2) 规范 visual fields：存在 ⇒ 覆盖清单基于 visual_region。</summary>
     public VisualFormModel? Visual { get; set; }
@@ -458,11 +458,11 @@ public sealed class FillPlan
     public List<string> Warnings { get; } = new();
     /// <summary>本次回填的 AI 调用审计(供 [显示本次AI处理日志])。空 = AI 关闭或全走本地。</summary>
     public List<FormAiCallInfo> AiCalls { get; } = new();
-    /// <summary>§5.10.5 覆盖清单：表格型表单由 DOCX 结构化单元格检测构建并持久化。</summary>
+    /// <summary>覆盖清单：表格型表单由 DOCX 结构化单元格检测构建并持久化。</summary>
     public CoverageReport Coverage { get; set; } = new();
     public FormAnalysisSummary Analysis { get; set; } = new();
 
-    /// <summary>从当前的 Items + Manifest 算出覆盖率统计 (PRD 回归自查点)。</summary>
+    /// <summary>从当前的 Items + Manifest 算出覆盖率统计。</summary>
     public CoverageReport RecomputeCoverage()
     {
         // Without a manifest both section counts are 0. Photo counts only image slots that already
@@ -551,14 +551,14 @@ public sealed class FillResult
     public string? Error { get; set; }
     /// <summary>内部诊断/恢复用的原文档路径提示（不是产品来源权威字段）。</summary>
     public string? ErrorTechnical { get; set; }
-    /// <summary>最终门（§5.10）末端写回崩溃：<see cref="OutputPath"/> 有已落盘的
+    /// <summary>最终门末端写回崩溃：<see cref="OutputPath"/> 有已落盘的
     /// 部分结果，见 IntelliFillEngine.FillDocumentAsync 中 StrictWriteFailureException 处理段。</summary>
     public bool CanRetryNewCopy { get; set; }
     public WriteVerificationReport Verification { get; set; } = new();
-    /// <summary>最终门（§5.10.5 口径三）：写后经正文软件重读的逐字核验。Success
+    /// <summary>最终门：写后经正文软件重读的逐字核验。Success
     /// 只在这里是 Pass 时为 true；None（本环境无这个软件）不影响。</summary>
     public SemanticVerificationReport? SemanticVerification { get; set; }
-    /// <summary>PRD §13.11(5)：字号缩及溢出后有没有真的塞进去，末端实测而不
+    /// <summary>字号缩及溢出后有没有真的塞进去，末端实测而不
     /// 是信字面匹配——三类路径都缩字号，可信上限也不同，一凑数会把
     /// 不是这份文档的字号一并字面写死，比没收敛更糟。</summary>
     public TextOverflowVerificationReport? TextFit { get; set; }
@@ -568,7 +568,7 @@ public sealed class FillResult
     /// null = 本次版式没有问话凭证/回退；见 <see cref="HumanReadabilityReport"/>。</summary>
     public HumanReadabilityReport? HumanReadability { get; set; }
 
-    /// <summary>§9 解释性兜底中被拒绝的推断条数（不相似 / 编造）。0 = 无拒绝或兜底未启用（只读版式）。</summary>
+    /// <summary>解释性兜底中被拒绝的推断条数（不相似 / 编造）。0 = 无拒绝或兜底未启用（只读版式）。</summary>
     public int RejectedInferences { get; set; }
 }
 
@@ -582,7 +582,7 @@ public sealed class FactProvenance
     public double Confidence { get; set; }
 }
 
-/// <summary>末端实测逐条对账结果（PRD §13.11(5)）：哪些字段原来溢出、实测缩到了
+/// <summary>末端实测逐条对账结果：哪些字段原来溢出、实测缩到了
 /// 几号、还有没有塞不下的。没有记录＝图片/问话项/缺项，不参与这项判据。</summary>
 public sealed class TextOverflowVerificationReport
 {

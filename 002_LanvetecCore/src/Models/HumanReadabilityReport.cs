@@ -12,7 +12,7 @@ public sealed class HumanReadabilityIssue
 }
 
 /// <summary>
-/// No-Plus-Sign 渲染的人类可读性体检（P1-2）。两个视角并存：
+/// No-Plus-Sign 渲染的人类可读性体检。两个视角并存：
 /// ①清洗安全 = 越界/伪字符/数据裂口/OCG 缺失（fail 拦导出）；
 /// ②对象存在但版式不达标 = 大栏位小字（warn 不拦, UI 以「已写入但建议调整字号」办）。
 /// </summary>
@@ -34,11 +34,11 @@ public sealed class HumanReadabilityReport
     public int SchoolOverflow { get; set; }
     /// <summary>观测到的最小字号（pt）。</summary>
     public double MinFontPtObserved { get; set; } = 99;
-    /// <summary>学校/单位/详细地址字段最小字号（pt, P1-2 专项判级）。</summary>
+    /// <summary>学校/单位/详细地址字段最小字号（pt, 专项判级）。</summary>
     public double SchoolMinFontPt { get; set; } = 99;
-    /// <summary>联系地址 / 家庭住址字段最小字号（pt, P1-2 专项判级）。</summary>
+    /// <summary>联系地址 / 家庭住址字段最小字号（pt, 专项判级）。</summary>
     public double AddressMinFontPt { get; set; } = 99;
-    /// <summary>荣誉名称 / 发证单位字段最小字号（pt, P1-2 专项判级）。</summary>
+    /// <summary>荣誉名称 / 发证单位字段最小字号（pt, 专项判级）。</summary>
     public double HonorOrgMinFontPt { get; set; } = 99;
     public List<HumanReadabilityIssue> Issues { get; } = new();
     /// <summary>

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace Lanvetec.Core.Models;
 
 /// <summary>
-/// 档案智能处理新管线（需求 v1.0）的任务阶段。
+/// 档案智能处理新管线的任务阶段。
 /// 只描述处理进度，不表示文档类型，禁止把 FAILED 当文档类型。
 /// </summary>
 public enum IntelligenceStatus

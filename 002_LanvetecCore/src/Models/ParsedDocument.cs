@@ -14,11 +14,11 @@ public sealed class ParsedDocument
     /// </summary>
     public Dictionary<string, string> Metadata { get; } = new();
 
-    /// <summary>Word 等格式没有真实页码的，PageCount 至少返回 1（P2-3 兜底）。</summary>
+    /// <summary>Word 等格式没有真实页码的，PageCount 至少返回 1（兜底）。</summary>
     public int PageCount { get; set; }
-    /// <summary>解析失败时给一张"文件无法识别"的兜底卡片（IsImageLike=false + Error 非空）（P2-3）。</summary>
+    /// <summary>解析失败时给一张"文件无法识别"的兜底卡片（IsImageLike=false + Error 非空）。</summary>
     public string? Error { get; set; }
-    /// <summary>扫描件用 OCR 兜底后置位 — 调用方据此强制置信度封顶 0.55（P2-3）。</summary>
+    /// <summary>扫描件用 OCR 兜底后置位 — 调用方据此强制置信度封顶 0.55。</summary>
     public bool IsImageLike { get; set; }
 }
 

@@ -16,7 +16,7 @@ public sealed class FileSearchHit
 }
 
 /// <summary>
-/// 照片候选区条目 (PRD §5.11)：来自"证件/照片"分类的图片。
+/// 照片候选区条目：来自"证件/照片"分类的图片。
 /// 来源：图片理解归类(有人脸/照片特征) 或 想填文件中归为"个人照片"的图片。
 /// 选用时把图片复制到 %LOCALAPPDATA%\Lanvetec\Temp\Photos 仅用于本次填入。
 /// </summary>

@@ -10,20 +10,20 @@ public sealed class AskResult
     public List<AskSource> Sources { get; } = new();
     public bool UsedAi { get; set; }
 
-    /// <summary>答案的来源：档案事实 / DeepSeek / 本地安全回退（P0.2）。</summary>
+    /// <summary>答案的来源：档案事实 / DeepSeek / 本地安全回退。</summary>
     public AskAnswerSource AnswerSource { get; set; }
-    /// <summary>本次向 DeepSeek 求助失败且未走本地回退（余额不足/网络/限流等）— 区别于"档案本就没有"（P0.2）。</summary>
+    /// <summary>本次向 DeepSeek 求助失败且未走本地回退（余额不足/网络/限流等）— 区别于"档案本就没有"。</summary>
     public bool AiUnavailable { get; set; }
-    /// <summary>本次向 AI 求助的结果结局（P1.2）。</summary>
+    /// <summary>本次向 AI 求助的结果结局。</summary>
     public AskOutcome Outcome { get; set; }
-    /// <summary>档案里还没分析过的文件数 — 帮用户判断"档案没有/未查到/被拒绝"的含义（P1.2）。</summary>
+    /// <summary>档案里还没分析过的文件数 — 帮用户判断"档案没有/未查到/被拒绝"的含义。</summary>
     public int UnanalyzedCount { get; set; }
     /// <summary>
     /// Kept apart from UnanalyzedCount so the UI can tell unread files from candidate matches when
     /// nothing is found.
     /// </summary>
     public int CandidateCount { get; set; }
-    /// <summary>是否应提供"前往冲突处理"按钮（P1.3）。</summary>
+    /// <summary>是否应提供"前往冲突处理"按钮。</summary>
     public bool ShowConflictAction { get; set; }
 
     /// <summary>本次提问的全部 AI 调用（可能两次：Planner + Executor）；由服务从 <see cref="AiCall"/> 汇总来。</summary>

@@ -1,7 +1,7 @@
 namespace Lanvetec.Core.Models;
 
 /// <summary>
-/// 抽象语义字段 → 物理 DOCX 单元格的绑定记录（Step 3 修订）。Writer 先通过 Binding 找单元格，
+/// 抽象语义字段 → 物理 DOCX 单元格的绑定记录。Writer 先通过 Binding 找单元格，
 /// 不再靠"更宽的单元格"启发式。一个 Binding 最多绑定一个物理格；输入区外的 Decision 记成
 /// <see cref="SemanticToDocxBinding.UnboundFields"/> 里的 Skipped 记录（由 generator/CLI 自行写 SemanticFillTrace）。
 /// </summary>
@@ -27,7 +27,7 @@ public sealed class SemanticBinding
     public string Kind { get; set; } = "text";
     /// <summary>Checkbox 字段的勾选方框字符；默认 □（Auto Binder 会按栏内已有方框自动学习）。</summary>
     public string OptionBoxChar { get; set; } = "□";
-    /// <summary>附近标签锚点（去掉前导编号后的前12字，P1-1 语境连续性诊断用）；虚拟表单置空。</summary>
+    /// <summary>附近标签锚点（去掉前导编号后的前12字，语境连续性诊断用）；虚拟表单置空。</summary>
     public string LabelAnchor { get; set; } = "";
     /// <summary>该绑定覆盖区域内的单元格元素索引。</summary>
     public List<int> RegionElementIndexes { get; set; } = new();

@@ -28,7 +28,7 @@ public sealed class SemanticField
 }
 
 /// <summary>
-/// Form Semantic Parser 输出的抽象模型（Step 3）。按画布中心几何聚类出语义字段，而不是按 DOCX
+/// Form Semantic Parser 输出的抽象模型。按画布中心几何聚类出语义字段，而不是按 DOCX
 /// 单元格一一对应 — 一个字段标签可以走到一组输入格，一组重复工作 / 关系行共享同一类列键。
 /// 这是路线一（抽象语义层）的入口：DSL / 表单引擎 / 简历映射 / WPS 兼容都建在它之上。
 /// </summary>

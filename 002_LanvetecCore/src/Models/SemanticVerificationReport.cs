@@ -1,7 +1,7 @@
 namespace Lanvetec.Core.Models;
 
 /// <summary>
-/// Step 3 重跑报告：跨段污染置零 + 教育重复行消除 + 填写行合并。order:
+/// 重跑报告：跨段污染置零 + 教育重复行消除 + 填写行合并。order:
 /// DuplicateEducationRows 应接近 0（填写行合并生效）；CrossSectionContaminations 必须 0;
 /// Pass 同理 — 重复行 + 跨段污染都 = 0 才放行。
 /// </summary>
@@ -13,7 +13,7 @@ public sealed class SemanticVerificationReport
     public int EducationRowsFilled { get; set; }
     /// <summary>按 PhysicalTableIndex + SemanticPathNormalized 聚合后，同一教育条目被写入多次的情况次数（理想值 0）。</summary>
     public int DuplicateEducationRows { get; set; }
-    /// <summary>跨段污染 — 必须为 0。目前置空（与 P2-4-v2 一致，scanner pack 是规则源头）。</summary>
+    /// <summary>跨段污染 — 必须为 0。目前置空（scanner pack 是规则源头）。</summary>
     public int CrossSectionContaminations { get; set; }
     /// <summary>
     /// Text entries behind the CrossSectionContaminations count.

@@ -1,6 +1,6 @@
 namespace Lanvetec.Core.Models;
 
-/// <summary>待处理的原文件找不到（扫描时标 missing）（P1-3.6）。</summary>
+/// <summary>待处理的原文件找不到（扫描时标 missing）。</summary>
 public sealed class SourceMissingItem
 {
     /// <summary>

@@ -2,7 +2,7 @@ namespace Lanvetec.Core.Models;
 
 /// <summary>
 /// 直接从版式识别出的「可填写区域」— 来自附近标签 + 线/框/入口等空间证据，
-/// 而非靠 Word 表格坐标。这是「先看后认识」的核心对象（P1-1 第一版）。
+/// 而非靠 Word 表格坐标。这是「先看后认识」的核心对象。
 /// </summary>
 public sealed class VisualFormRegion
 {
@@ -38,7 +38,7 @@ public sealed class VisualFormRegion
     public string RegionId { get; set; } = "";
     /// <summary>经确认映射规则统一后的标签（为空则与 Label 相同）。</summary>
     public string FinalLabel { get; set; } = "";
-    /// <summary>该区域是否被版式扫描识别出来（未识别 = 漏扫，P1-2 全覆盖对账用）。</summary>
+    /// <summary>该区域是否被版式扫描识别出来（未识别 = 漏扫，全覆盖对账用）。</summary>
     public bool Understood { get; set; }
     /// <summary>该区域是否成功归类到字段分类器。</summary>
     public bool Classified { get; set; }
@@ -53,14 +53,13 @@ public sealed class VisualFormPage
     public int PageIndex { get; set; }
     public double WidthPx { get; set; }
     public double HeightPx { get; set; }
-    /// <summary>底版截图地址（三兼 P1-1 作业纸体验里真用到; 测试 PDF/空白页不依赖这里）。</summary>
+    /// <summary>底版截图地址（作业纸体验里真用到; 测试 PDF/空白页不依赖这里）。</summary>
     public string BackgroundImagePath { get; set; } = "";
     public List<VisualFormRegion> Regions { get; set; } = new();
 }
 
 /// <summary>
 /// 简历类表单的版式理解模型：全页像素扫截图 → 按页版式 → 标签+入口 → 可疑字段。
-/// P1-1 第一版。
 /// </summary>
 public sealed class VisualFormModel
 {
@@ -76,12 +75,12 @@ public sealed class VisualFormModel
     public int TotalRegions => Pages.Sum(p => p.Regions.Count);
     /// <summary>已判断数（Classified 的区域数）。</summary>
     public int ClassifiedRegions => Pages.Sum(p => p.Regions.Count(r => r.Classified));
-    /// <summary>全部字段都已判断才放行（P1-2 全覆盖对账结论真用上）。</summary>
+    /// <summary>全部字段都已判断才放行（全覆盖对账结论真用上）。</summary>
     public bool FullCoverage => TotalRegions > 0 && ClassifiedRegions == TotalRegions;
-    /// <summary>所有页的区域平铺视图（P1-1 全功能深度 UI 汇总 — 右栏字段地图的数据源）。
+    /// <summary>所有页的区域平铺视图（全功能深度 UI 汇总 — 右栏字段地图的数据源）。
     /// 枚举式写法不缓存 — UI 侧调用次数少。</summary>
     public IEnumerable<VisualFormRegion> AllRegions => Pages.SelectMany(p => p.Regions);
-    /// <summary>未判断的区域（P1-1 UI 绿色「需填写」计数）。</summary>
+    /// <summary>未判断的区域（UI 绿色「需填写」计数）。</summary>
     public List<VisualFormRegion> UnclassifiedRegions => AllRegions.Where(r => !r.Classified).ToList();
     /// <summary>取页（没有就建一页; 宽高用传入值覆盖 — 图二级覆盖）。</summary>
     public VisualFormPage EnsurePage(int pageIndex, double widthPx = 0, double heightPx = 0)

@@ -106,7 +106,7 @@ public interface IArchiveService
     /// <summary>Transcribe a 16kHz mono PCM16 WAV. Never throws (returns "" on issue).</summary>
     Task<string> SpeechToTextAsync(byte[] wavBytes, CancellationToken ct);
 
-    // --- source provenance (v1.7.2 链路打通 #2) ---
+    // --- source provenance (v1.7.2) ---
     /// <summary>Resolve evidence to its current on-disk location. Non-blocking, never throws.</summary>
     SourceResolution ResolveSource(long evidenceId);
     /// <summary>Repoint ALL files that still carry the same content fingerprint (same-file-multiple-
@@ -118,7 +118,7 @@ public interface IArchiveService
     /// <summary>Undo a rescan decision (restore) or confirm a vanished file's records away (delete).</summary>
     Task<bool> ResolveSourceMissingAsync(long fileId, string decision);
 
-    // --- rebuild (v1.7.2 链路打通 #1) ---
+    // --- rebuild (v1.7.2) ---
     /// <summary>Backup the library, clear derived analysis (identity + source_lost preserved), rescan
     /// from the mounted root and re-analyze every unlocked file.</summary>
     Task<RebuildResult> RebuildArchiveAsync(IProgress<AutoOrganizeState>? progress, CancellationToken ct);
@@ -145,8 +145,8 @@ public interface IArchiveService
     /// </summary>
     Task<ArchiveStatus> GetStatusAsync();
 
-    // --- 分析产物史料（v1.7.2 链路打通 #1.5） ---
-    /// <summary>Repair #1 — rebuild file_chunks / document_analysis from file_intelligence (field_key =
+    // --- 分析产物史料（v1.7.2） ---
+    /// <summary>Rebuild file_chunks / document_analysis from file_intelligence (field_key =
     /// "evidence_line"). Idempotent + additive: skips files whose chunks/analysis already exist, so it
     /// only heals the rows the v1.7 reset left incomplete. Returns the number of files migrated.</summary>
     int MigrateLegacyAnalyses();

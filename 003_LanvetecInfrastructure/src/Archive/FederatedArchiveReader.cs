@@ -4,8 +4,8 @@ using Lanvetec.Infrastructure.Data;
 namespace Lanvetec.Infrastructure.Archive;
 
 /// <summary>
-/// Company-aware read-and-merge layer over the personal and work archives (plan §11.1,
-/// Archives UX Refinement §3). <b>Archives stay physically separate</b>: this type is only a
+/// Company-aware read-and-merge layer over the personal and work archives.
+/// <b>Archives stay physically separate</b>: this type is only a
 /// reader — it tags each item with its <see cref="ArchiveDomain"/> and merges at read time.
 /// It never writes to either database. The merged view powers both Work Hub/Archive Manager
 /// surfaces and the company-aware form-filling context (<see cref="GetFormMatchData"/>), while
@@ -141,7 +141,7 @@ public sealed class FederatedArchiveReader
                 f => map.TryGetValue(f, out var d) ? d : ArchiveDomain.Personal);
     }
 
-    // ---- company-aware form filling (plan §11.1 read-and-merge context) -------------------
+    // ---- company-aware form filling (read-and-merge context) ------------------------------
 
     /// <summary>
     /// Per-domain data for form field matching: each domain's own confirmed identity, its

@@ -4,7 +4,7 @@ using Lanvetec.Core.Models;
 namespace Lanvetec.Infrastructure.Forms;
 
 /// <summary>
-/// 字段 ↔ 个人档案匹配（设计 §8.2-3）。
+/// 字段 ↔ 个人档案匹配。
 /// 乱填比不填更糟：稳定身份信息按 identity 中的值填充；取值型 field 取档案里记录的当前值，
 /// 过期时打上提示；工作档案记录中出现多个不同取值时视为冲突，只返回候选值，不填入。
 /// </summary>

@@ -16,7 +16,7 @@ using System;
 namespace Lanvetec.Infrastructure.Forms;
 
 /// <summary>
-/// 表单文件输入的统一规范化层（设计 §5.5）。
+/// 表单文件输入的统一规范化层。
 /// 旧 .doc/旧 .xls/.wps/.uof 等不是被拒绝的"异常文件"，而是自动转换后继续走相应链路。
 /// 图片与 PDF 先转换为可编辑文档再填写。
 /// </summary>
@@ -25,7 +25,7 @@ public static class FormInputNormalizer
     public static readonly string[] ImageExts = { ".jpg", ".jpeg", ".png", ".bmp", ".webp", ".tif", ".tiff" };
     public static readonly string[] TextExts = { ".md", ".txt", ".csv" };
 
-    /// <summary>在计算 SHA-256 之前先做只读的来源锁检查（§5.3/§30 第一阶段）。</summary>
+    /// <summary>在计算 SHA-256 之前先做只读的来源锁检查。</summary>
     public static async Task<NormalizedFormSource> NormalizeAsync(
         string sourcePath, string archiveRootPath, CancellationToken ct,
         IProgress<FillProgress>? progress = null,

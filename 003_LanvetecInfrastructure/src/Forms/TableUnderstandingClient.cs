@@ -6,7 +6,7 @@ using Lanvetec.Infrastructure.Studio;
 namespace Lanvetec.Infrastructure.Forms;
 
 /// <summary>
-/// 调用 python-backend 的表格理解（口径 §V8.0）：上传图片 → taskId → 轮询 → 校验 → 缓存。
+/// 调用 python-backend 的表格理解：上传图片 → taskId → 轮询 → 校验 → 缓存。
 /// 任何失败 → 返回 null（兜底启发式由调用方接手）。缓存 <归档根>/.lanvetec/cache/table-understanding/。
 /// </summary>
 public static class TableUnderstandingClient

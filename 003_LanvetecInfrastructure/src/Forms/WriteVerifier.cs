@@ -143,7 +143,7 @@ public static class WriteVerifier
             if (fi.Location.StartsWith("TBL:"))
             {
                 // TBL:idx:row:cell  或  TBL:idx:row:cell:MULTI|BEFORE|AFTER|SYM|IMG
-                // 追加在单元格原文后的模式不能用 InnerText.Contains —— 原文一改就永久失效（P1#8）。
+                // 追加在单元格原文后的模式不能用 InnerText.Contains —— 原文一改就永久失效。
                 var p = fi.Location.Split(':');
                 // A malformed or out-of-range table, row or cell index drops to the shared
                 // mismatch below, not to skipped.

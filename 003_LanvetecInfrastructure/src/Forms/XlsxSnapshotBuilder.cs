@@ -23,7 +23,7 @@ public static class XlsxSnapshotBuilder
         foreach (var ws in wb.Worksheets)
         {
             // Sheets after the twentieth are left out entirely and are not marked as truncated.
-            if (sheetCount >= 20) break;   // P3：sheet 数上限
+            if (sheetCount >= 20) break;   // sheet 数上限
             sheetCount++;
             var snap = new SheetSnapshot
             {

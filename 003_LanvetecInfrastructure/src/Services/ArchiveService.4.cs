@@ -204,7 +204,7 @@ public sealed partial class ArchiveService : IArchiveService
         catch { return (0, 0); }
     }
 
-    /// <summary>Phase 2.12:检测用户提问是否像"请给我找一个具体文件"。</summary>
+    /// <summary>检测用户提问是否像"请给我找一个具体文件"。</summary>
     private static bool IsFileLocationQuery(string q)
     {
         return q.Contains("哪里") || q.Contains("哪个文件") || q.Contains("在哪")
@@ -433,7 +433,7 @@ public sealed partial class ArchiveService : IArchiveService
         plan.CanGenerate = plan.Items.Count > 0;
         plan.RecomputeCoverage();
 
-        // Phase 2.11.5:AI 理解本身也是一次 AI 调用,要计费。仅有真实 AI 调用(AiCalls 非空)且
+        // AI 理解本身也是一次 AI 调用,要计费。仅有真实 AI 调用(AiCalls 非空)且
         // 总费用 >0 时扣一次 form_understanding;Mock/离线路径费为 0,自然不扣。
         if (plan.AiCalls.Count > 0 && plan.AiCalls.Any(c => c.CostCny > 0))
         {

@@ -11,7 +11,7 @@ public sealed partial class ArchiveService : IArchiveService
 {
     private static void ApplyVisualInputKind(FillItem item, string label, VisualFormRegion region, string? aiKind, List<string>? aiOptions)
     {
-        // 补充视觉能力(V6.1): AI 对图像区域给出的类型与选项优先；未给出时沿用区域分类器结果。
+        // 补充视觉能力: AI 对图像区域给出的类型与选项优先；未给出时沿用区域分类器结果。
         item.InputKind = Lanvetec.Core.Configuration.AppConfig.ParseInputKind(aiKind, aiOptions);
         // AI options count only when there are between 2 and 8. Duplicates are removed before
         // capping at 8, so a list of 8 with repeats ends up shorter. This branch returns early, so
@@ -162,7 +162,7 @@ public sealed partial class ArchiveService : IArchiveService
         return (Convert.ToBase64String(bytes), bytes.Length);
     }
 
-    /// <summary>G2 骨架:把确定性扫描出的 DOCX 区域清单转换成界面用的分节目录(按表格分组)。</summary>
+    /// <summary>把确定性扫描出的 DOCX 区域清单转换成界面用的分节目录(按表格分组)。</summary>
     private static FormCoverageManifest BuildDocxManifestFromInventory(DocxFieldInventory inventory)
     {
         var manifest = new FormCoverageManifest { DocTitle = inventory.DocTitle, DocInstructions = inventory.DocInstructions };
@@ -198,7 +198,7 @@ public sealed partial class ArchiveService : IArchiveService
         return manifest;
     }
 
-    /// <summary>G5:记录某个区域的最终处理结果(用于覆盖自检)。</summary>
+    /// <summary>记录某个区域的最终处理结果(用于覆盖自检)。</summary>
     private static void MarkRegionClassified(DocxFieldRegion region, FillItem item)
     {
         region.Classified = true;
@@ -210,7 +210,7 @@ public sealed partial class ArchiveService : IArchiveService
         region.Understood = item.Status != FieldStatus.UnknownContext;
     }
 
-    /// <summary>G5/P11:生成结构化校验报告(纯数据,可序列化)。</summary>
+    /// <summary>生成结构化校验报告(纯数据,可序列化)。</summary>
     private static StructuralCoverageReport BuildStructuralReport(DocxFieldInventory inventory)
     {
         var report = new StructuralCoverageReport
@@ -229,7 +229,7 @@ public sealed partial class ArchiveService : IArchiveService
             report.ByStatus[grp.Key] = grp.Count();
         return report;
     }
-    /// <summary>G4/G5:为自由文本区域构造一个可由 AI 起草的 FillItem。</summary>
+    /// <summary>为自由文本区域构造一个可由 AI 起草的 FillItem。</summary>
     private static FillItem BuildFreeTextItem(DocxFieldRegion region, List<FactSummary> confirmed)
     {
         var label = region.LabelText.Length > 0 ? region.LabelText : region.RawLabelText;
@@ -250,7 +250,7 @@ public sealed partial class ArchiveService : IArchiveService
         };
     }
 
-    /// <summary>G7/P10:个人照片区按模板照片框的宽高比从主照片生成裁切临时图。</summary>
+    /// <summary>个人照片区按模板照片框的宽高比从主照片生成裁切临时图。</summary>
     private async Task<FillItem> BuildPhotoItemAsync(DocxFieldRegion region)
     {
         var label = region.LabelText.Length > 0 ? region.LabelText : "个人照片";
@@ -319,7 +319,7 @@ public sealed partial class ArchiveService : IArchiveService
         return cols * rows;
     }
 
-    /// <summary>P4 策略说明:
+    /// <summary>策略说明:
     /// - 签名区需本人手写,保留空签名位;
     /// - 「其他人/组织填写」的栏目一律标记为不由本人填写,保留空白;
     /// - 选项型区域把全部选项展示出来供选择,taskIntent 中字面出现的选项直接预填;

@@ -143,14 +143,14 @@ public sealed partial class ArchiveService
         return Task.FromResult(true);
     }
 
-    // ── v0.4 IV. 确认入口（review queue）──
+    // ── v0.4 确认入口（review queue）──
     public Task ConfirmRecordsAsync(IEnumerable<long> recordIds)
     {
         foreach (var id in recordIds)
         {
             var rec = _db.GetRecord(id); if (rec == null) continue;
             _db.UpdateRecordStatus(id, RecordStatus.Confirmed);
-            // Q3：确认来白名单身份槽位的记录 → 该槽位顺带升 confirmed（沿用现有白名单 key，不新增字段）
+            // 确认来白名单身份槽位的记录 → 该槽位顺带升 confirmed（沿用现有白名单 key，不新增字段）
             var attrs = rec.Attributes();
             foreach (var key in Lanvetec.Core.Configuration.AppConfig.IdentityKeys)
             {
@@ -174,7 +174,7 @@ public sealed partial class ArchiveService
         return Task.CompletedTask;
     }
 
-    // ── IV-A: 纠错入口（直接编辑 attribute；用户编辑优先；同步解决冲突）──
+    // ── 纠错入口（直接编辑 attribute；用户编辑优先；同步解决冲突）──
     public Task UpdateRecordAttributeAsync(long recordId, string key, string value)
     {
         var rec = _db.GetRecord(recordId); if (rec == null) return Task.CompletedTask;
@@ -219,7 +219,7 @@ public sealed partial class ArchiveService
         return Task.CompletedTask;
     }
 
-    // ── IV-B: 文件库问答（独立于 Ask 管线；只返回 metadata）──
+    // ── 文件库问答（独立于 Ask 管线；只返回 metadata）──
     public Task<FileIntelligence?> GetFileIntelligenceAsync(long fileId)
         => Task.FromResult(_db.GetFileIntelligence(fileId));
 
@@ -311,7 +311,7 @@ public sealed partial class ArchiveService
         return Task.FromResult(_billing.RefillDevelopmentCredits());
     }
 
-    // ── B4: 原件状态与定位 ──
+    // ── 原件状态与定位 ──
 
     /// <summary>返回某条证据对应的源文件当前状态与完整路径。</summary>
     public SourceResolution ResolveSource(long evidenceId)
@@ -382,7 +382,7 @@ public sealed partial class ArchiveService
         return Task.CompletedTask;
     }
 
-    // ── C2: 重建档案（只清可重建层）──
+    // ── 重建档案（只清可重建层）──
 
     /// <summary>备份数据库→清空派生层→重新扫描→重新整理（保留原件）。</summary>
     public async Task<RebuildResult> RebuildArchiveAsync(IProgress<AutoOrganizeState>? progress, CancellationToken ct)

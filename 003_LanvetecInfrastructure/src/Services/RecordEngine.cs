@@ -257,7 +257,7 @@ public static class RecordEngine
         return "";
     }
 
-    /// 学业跨记录宽匹配键 (Issue 4 · v0.4.7T-r8)：只看核心意图
+    /// 学业跨记录宽匹配键 (v0.4.7T-r8)：只看核心意图
     ///   school_core = SchoolCore(school || title)  剥「就读经历」"学习经历" 后缀
     ///   stage       = stage 字段值；为空时从 title 推断
     ///   year        = YearOf(...) 用作弱约束（值缺失时不强制）
@@ -273,7 +273,7 @@ public static class RecordEngine
         return (schoolCore, stage, year);
     }
 
-    /// 学业宽匹配判定 (Issue 4 · v0.4.7T-r8)：
+    /// 学业宽匹配判定 (v0.4.7T-r8)：
     ///   1) school_core 必须非空且至少一方"包含"另一方（`建华小学` 包含在 `建华小学第二分校`）
     ///   2) stage 双方都填了且不一致 → 视为不同（初中 vs 高中）；缺失则放行
     ///   3) year 双方都填了且不一致 → 视为不同；缺失则放行
@@ -373,7 +373,7 @@ public static class RecordEngine
     }
 
     /// <summary>
-    /// 真实姓名启发式（0.4.5 轻量补丁 #1）：
+    /// 真实姓名启发式（0.4.5）：
     /// 命中"2–4 个纯汉字 + 不含通用黑名单词"即视为可信的真实姓名；
     /// 否则视为占位/污染（如「用户」「同学」），由调用方忽略或降权。
     /// </summary>
@@ -657,7 +657,7 @@ public static class RecordEngine
     }
 
     /// 若两者是同义重复且 incoming 精度更高，就地把 merged 中的日期字段向上抬一档
-    /// （year ⇒ year-month ⇒ day）。0.4.5 轻量补丁 #2。
+    /// （year ⇒ year-month ⇒ day）（0.4.5）。
     ///
     /// 例：现有记录身份证只有年月（"2002-06"），照片 OCR 重命中后 incoming 补出日
     /// ("2002-06-09")，本函数把 merged 跟着抬上去，避免只按字典序保留旧值。
