@@ -57,7 +57,7 @@ public static class RecordEngine
     private static readonly Regex YearTokenRegex      = new(@"\d{4}[年—~－-]?\d{0,4}年?");
     private static readonly Regex OrdinalRegex        = new(@"第[一二三四五六七八九十0-9]+[届次期]");
 
-    /// 单独清除的噪声前缀：第X（孤立时），如"第十九"（去"第"后只剩"十九"）"一届"。
+    /// 单独清除的噪声前缀：孤立的第X（后面不接届/次/期），连同数字整体去掉，如"第十九"→""。
     private static readonly Regex OrdinalPrefixRegex  = new(@"第[一二三四五六七八九十0-9]*");
 
     /// 清除 ≥2 位孤立数字（年份后缀"20"、排名值"10"等），避免被误当作 title 关键词。
@@ -163,7 +163,7 @@ public static class RecordEngine
         // 「第X届 / 第X次 / 第X期」先整体清掉
         n = OrdinalRegex.Replace(n, "");
 
-        // 孤立的「第」仍残留 → 一并去掉（"第十九"→"十九"）
+        // 孤立的「第X」（后面不接届/次/期）整体去掉（"第十九"→""）
         n = OrdinalPrefixRegex.Replace(n, "");
 
         // 中文数字 一/二/三 → 1/2/3；让"第一届"和"第1届"被识别为同一个数字 token
