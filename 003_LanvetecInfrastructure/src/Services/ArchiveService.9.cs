@@ -305,17 +305,17 @@ public sealed partial class ArchiveService : IArchiveService
     {
         // A width of zero or less means the box size is unknown, so no hint is given.
         if (region.TargetWidthEmu <= 0) return null;
-        const double ptPerRow = 340d;
-        const double ptPerCol = 240d;
+        const double twipsPerRow = 340d;
+        const double twipsPerCol = 240d;
         // Dividing EMU by 635 gives twentieths of a point, since 12700 EMU make one point. The 240
         // and 340 divisors are in the same unit. For example, a box 3,048,000 × 1,524,000 EMU
         // gives 4800 / 240 = 20 columns and 2400 / 340 = 7 rows, so about 140 characters.
-        var widthPt = region.TargetWidthEmu / 635d;
-        var heightPt = region.TargetHeightEmu / 635d;
+        var widthTwips = region.TargetWidthEmu / 635d;
+        var heightTwips = region.TargetHeightEmu / 635d;
         // The floors keep tiny boxes at 6 columns and 3 rows, giving at least 18 characters. A box
         // with no known height is treated as 6 rows.
-        int cols = Math.Max(6, (int)(widthPt / ptPerCol));
-        int rows = heightPt > 0 ? Math.Max(3, (int)(heightPt / ptPerRow)) : 6;
+        int cols = Math.Max(6, (int)(widthTwips / twipsPerCol));
+        int rows = heightTwips > 0 ? Math.Max(3, (int)(heightTwips / twipsPerRow)) : 6;
         return cols * rows;
     }
 
