@@ -314,20 +314,20 @@ public sealed partial class ArchiveService : IArchiveService
     }
 
     /// <summary>统计候选:按分层计数(跳过已过滤/忽略/移除的文件)。</summary>
-    private (int filledFiles, int filledClasses) SummarizeCandidates()
+    private (int eligible, int excluded) SummarizeCandidates()
     {
-        var files = 0;
-        var classes = 0;
+        var eligible = 0;
+        var excluded = 0;
         foreach (var f in _db.GetFiles(false).Select(CandidateScreener.ToCandidate))
         {
             // Filtered, ignored, removed and missing files are excluded from both counts. Tiers
             // other than Eligible and Excluded are ignored.
             if (f.Status is FileStatus.AutoFiltered or FileStatus.IGNORED
                 or FileStatus.Removed or FileStatus.Missing) continue;
-            if (f.Tier == CandidateTier.Eligible) files++;
-            else if (f.Tier == CandidateTier.Excluded) classes++;
+            if (f.Tier == CandidateTier.Eligible) eligible++;
+            else if (f.Tier == CandidateTier.Excluded) excluded++;
         }
-        return (files, classes);
+        return (eligible, excluded);
     }
 
     internal static List<string> Tokenize(string query)

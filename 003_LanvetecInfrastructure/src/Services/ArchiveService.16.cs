@@ -182,11 +182,11 @@ namespace Lanvetec.Infrastructure.Services
                 {
                     // 还有文件没跑完理解流水线:明确告诉用户。
                     // ★ 从未分析的文件里如实报出看起来像档案资料的数量。
-                    var (candidatesCert, candidatesTrans) = SummarizeCandidates();
+                    var (eligibleCount, excludedCount) = SummarizeCandidates();
                     // The candidate count is only mentioned when it is above zero. Otherwise
                     // summaryStr is empty and nothing is added to the message.
-                    string summaryStr = (candidatesCert + candidatesTrans) > 0
-                        ? $"其中 {candidatesCert + candidatesTrans} 份看起来像个人档案资料(证书/成绩单/证明等)。"
+                    string summaryStr = (eligibleCount + excludedCount) > 0
+                        ? $"其中 {eligibleCount + excludedCount} 份看起来像个人档案资料(证书/成绩单/证明等)。"
                         : "";
                     result.Answer =
                         $"我目前还不能确定。\n" +
