@@ -65,11 +65,11 @@ public static class FormInputNormalizer
 
         // Includes modern extensions so that a .docx or .xlsx whose content is really OLE, RTF or
         // a non-Office zip takes the repair path.
-        bool docLegLegacy = new HashSet<string> { ".doc", ".docx", ".wps", ".xls", ".xlsx", ".rtf", ".odt", ".ods" }.Contains(ext);
+        bool isOfficeExtension = new HashSet<string> { ".doc", ".docx", ".wps", ".xls", ".xlsx", ".rtf", ".odt", ".ods" }.Contains(ext);
 
         // Only mismatched content reaches this branch; a real OOXML file with a matching extension
         // falls through to the switch.
-        if (docLegLegacy && (family == FileFamily.ZipOther || family is FileFamily.LegacyOle or FileFamily.Rtf))
+        if (isOfficeExtension && (family == FileFamily.ZipOther || family is FileFamily.LegacyOle or FileFamily.Rtf))
         {
             progress?.Report(new FillProgress { Stage = 1, Message = "正在修复并标准化文档…" });
             result.UserNotice = "这个文件不是标准的新版 Word 格式，正在尝试兼容处理。";
