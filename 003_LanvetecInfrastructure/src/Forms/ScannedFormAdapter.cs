@@ -1217,8 +1217,8 @@ public static class ScannedFormAdapter
         // For example, a 2000-twip cell is 100 pt wide. Twelve CJK characters at 10.5 pt need 126
         // pt, which is more than 96. That gives 96/12 = 8, floored to half points as 8, then
         // clamped up to minPt 8.5.
-        double ssZeroOneDp = Math.Floor(widthPt * 0.96 / (wide + narrow * 0.5) * 2) / 2; // 半磅向下取整
-        return Math.Clamp(ssZeroOneDp, minPt, basePt);
+        double fittedPt = Math.Floor(widthPt * 0.96 / (wide + narrow * 0.5) * 2) / 2; // 半磅向下取整
+        return Math.Clamp(fittedPt, minPt, basePt);
     }
 
     /// <summary>多行字号适配：按行距 1.25×字号估算可容行数，逐半磅缩字直至所需行数够用（下限 minPt）。</summary>
