@@ -1161,14 +1161,14 @@ public static class ScannedFormAdapter
         var n = AppConfig.Normalize(label);
         // An exact match on the trimmed, normalized text comes first. A containment match is tried
         // only when no exact match passes the row filter.
-        var label1 = map.Cells.Where(c => !c.IsVirtual && (c.PhysicalKind == "label" || c.PhysicalKind == "free_text_label") && AppConfig.Normalize(TrimLabel(c.Text)) == n);
-        if (rowPred is not null) label1 = label1.Where(rowPred);
-        var best = label1.FirstOrDefault();
+        var exactLabels = map.Cells.Where(c => !c.IsVirtual && (c.PhysicalKind == "label" || c.PhysicalKind == "free_text_label") && AppConfig.Normalize(TrimLabel(c.Text)) == n);
+        if (rowPred is not null) exactLabels = exactLabels.Where(rowPred);
+        var best = exactLabels.FirstOrDefault();
         if (best is not null) return best;
 
-        var label2 = map.Cells.Where(c => !c.IsVirtual && (c.PhysicalKind == "label" || c.PhysicalKind == "free_text_label") && AppConfig.Normalize(TrimLabel(c.Text)).Contains(n));
-        if (rowPred is not null) label2 = label2.Where(rowPred);
-        return label2.FirstOrDefault();
+        var partialLabels = map.Cells.Where(c => !c.IsVirtual && (c.PhysicalKind == "label" || c.PhysicalKind == "free_text_label") && AppConfig.Normalize(TrimLabel(c.Text)).Contains(n));
+        if (rowPred is not null) partialLabels = partialLabels.Where(rowPred);
+        return partialLabels.FirstOrDefault();
     }
 
     /// <summary>同一行、位于指定格子跨度之后、满足谓词的第一个格子。</summary>
