@@ -338,17 +338,17 @@ namespace Lanvetec.Infrastructure.Services
             // ---- 跨库检索:资料库(personal) + 职场档案(work)统一读口 ----
 
             // ★ 读 FederatedArchiveReader
-            var exec0 = RunExecutorFederated(plan, all);
-            InjectConflicts(exec0);
+            var queryResult = RunExecutorFederated(plan, all);
+            InjectConflicts(queryResult);
 
             // The note about ignored filters is added only when something matched, because the
             // widened conditions are what produced those rows.
-            if (planReport.IgnoredFields.Count > 0 && exec0.TotalMatched > 0)
-                exec0.Notes.Add($"有 {planReport.IgnoredFields.Count} 个筛选条件未能准确理解，已忽略并按更宽条件检索（结果可能偏宽）。");
+            if (planReport.IgnoredFields.Count > 0 && queryResult.TotalMatched > 0)
+                queryResult.Notes.Add($"有 {planReport.IgnoredFields.Count} 个筛选条件未能准确理解，已忽略并按更宽条件检索（结果可能偏宽）。");
 
             // The fallback retry runs only when there were zero hits and the normalizer altered
             // the plan. Identity and file-location intents never retry.
-            bool needFallback = exec0.TotalMatched == 0 && planReport.Changed
+            bool needFallback = queryResult.TotalMatched == 0 && planReport.Changed
                 && plan.Intent is not ("identity_lookup" or "file_location");
 
             // ★ 兜底执行:计划经过归一仍然 0 命中时,按兜底计划再查一次,
@@ -356,15 +356,15 @@ namespace Lanvetec.Infrastructure.Services
             if (needFallback)
             {
                 var fallbackPlan = QueryPlanNormalizer.BuildFallbackPlan(plan, planReport);
-                var exec1 = RunExecutorFederated(fallbackPlan, all);
-                // A fallback that also finds nothing is dropped, so exec0.Fallback stays null and
+                var fallbackResult = RunExecutorFederated(fallbackPlan, all);
+                // A fallback that also finds nothing is dropped, so queryResult.Fallback stays null and
                 // the recall below can trigger.
-                if (exec1.TotalMatched > 0)
-                    exec0.Fallback = new QueryFallback
+                if (fallbackResult.TotalMatched > 0)
+                    queryResult.Fallback = new QueryFallback
                     {
                         Reason = "原查询条件（含自动修正或无法识别的筛选）未匹配到记录",
-                        TotalMatched = exec1.TotalMatched,
-                        Rows = exec1.Rows,
+                        TotalMatched = fallbackResult.TotalMatched,
+                        Rows = fallbackResult.Rows,
                     };
             }
 
@@ -375,7 +375,7 @@ namespace Lanvetec.Infrastructure.Services
             // still has zero hits and no fallback. The second is a catalog-style question,
             // whatever the hit count.
             if ((!(plan.Intent is "identity_lookup" or "file_location")
-                    && exec0.TotalMatched == 0 && exec0.Fallback == null)
+                    && queryResult.TotalMatched == 0 && queryResult.Fallback == null)
                 || QuerySemantics.NeedsFederatedCatalog(qkind))
             {
                 try
@@ -388,18 +388,18 @@ namespace Lanvetec.Infrastructure.Services
                     {
                         outcome.RelationNotes.Add("找到可能相关的材料，但当前档案认知里没有发现你与它的直接关系（未在你名下识别到报名 / 参赛登记）。");
                     }
-                    if (exec0.TotalMatched == 0)
+                    if (queryResult.TotalMatched == 0)
                     {
                         if (outcome.HasCandidates)
                         {
                             // An existing fallback is reused, so recall rows are added after the
                             // normalizer's fallback rows.
-                            var fb = exec0.Fallback ?? new QueryFallback
+                            var fb = queryResult.Fallback ?? new QueryFallback
                             {
                                 Kind = "mixed",
                                 Reason = "原查询条件未精确匹配到记录（已放宽记录类型/关键词，并对资料文件与原文证据做了宽召回）",
                             };
-                            exec0.Fallback = fb;
+                            queryResult.Fallback = fb;
 
                             foreach (var c in outcome.Records)
                             {
@@ -451,15 +451,15 @@ namespace Lanvetec.Infrastructure.Services
                         // Recall notes are added even when recall found no candidates, so the
                         // composer can explain an empty result.
                         foreach (var n in outcome.Notes)
-                            exec0.Notes.Add(n);
+                            queryResult.Notes.Add(n);
                     }
                     else
                     {
                         // When there are hits, recall only adds catalog context. A null supplement
-                        // leaves exec0.Catalog unchanged.
-                        var supplement = BuildCatalogSupplement(exec0, outcome);
+                        // leaves queryResult.Catalog unchanged.
+                        var supplement = BuildCatalogSupplement(queryResult, outcome);
                         if (supplement != null)
-                            exec0.Catalog = supplement;
+                            queryResult.Catalog = supplement;
                     }
                 }
                 catch (Exception ex)
@@ -471,16 +471,16 @@ namespace Lanvetec.Infrastructure.Services
             }
 
             // ---- 诊断行 ----
-            result.ExecutorDebug = $"遍历 {exec0.TraversedRecords} 条已确认记录,匹配 {exec0.TotalMatched} 条" +
-                (exec0.Rows.Count > 0 ? $",结果 {exec0.Rows.Count} 行" : "") +
-                (exec0.ExcludedUnknownScopeCount > 0 ? $",层级未知未参与比较 {exec0.ExcludedUnknownScopeCount} 项" : "");
+            result.ExecutorDebug = $"遍历 {queryResult.TraversedRecords} 条已确认记录,匹配 {queryResult.TotalMatched} 条" +
+                (queryResult.Rows.Count > 0 ? $",结果 {queryResult.Rows.Count} 行" : "") +
+                (queryResult.ExcludedUnknownScopeCount > 0 ? $",层级未知未参与比较 {queryResult.ExcludedUnknownScopeCount} 项" : "");
 
             // ---- Answer Composer ----
             var composeSw = Stopwatch.StartNew();
             QueryComposeResponse composeResp;
             try
             {
-                composeResp = await ai.QueryComposeAsync(new QueryComposeRequest { Query = query, Plan = plan, Result = exec0 }, ct);
+                composeResp = await ai.QueryComposeAsync(new QueryComposeRequest { Query = query, Plan = plan, Result = queryResult }, ct);
                 composeSw.Stop();
                 if (ai is Lanvetec.Infrastructure.AI.MockAIProvider)
                     _ledger.Record(MockUsage(sessionId, ai, "query_compose", composeSw.ElapsedMilliseconds));
@@ -503,7 +503,7 @@ namespace Lanvetec.Infrastructure.Services
                 {
                     Query = query,
                     Plan = plan,
-                    Result = exec0,
+                    Result = queryResult,
                 });
             }
 
@@ -530,7 +530,7 @@ namespace Lanvetec.Infrastructure.Services
             result.UsedAi = true;
             // The disclosure is added after the composer answer is accepted, so it is never lost
             // with a rejected answer.
-            result.Answer = AppendUnprocessedDisclosure(result.Answer, exec0, query);
+            result.Answer = AppendUnprocessedDisclosure(result.Answer, queryResult, query);
 
             // 使用来源必须与回答卡来源一致。
             ResolveQaSources(result, new ArchiveQueryResponse { Sources = composeResp.Sources });
