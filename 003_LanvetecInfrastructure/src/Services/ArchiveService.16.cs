@@ -541,17 +541,17 @@ namespace Lanvetec.Infrastructure.Services
                 // Conflicts with a non-positive record id are skipped. Each conflict is looked up
                 // first in the personal database, then in the work database.
                 if (c.RecordId <= 0) continue;
-                var pConf = _db.GetOpenConflicts()
+                var openConflict = _db.GetOpenConflicts()
                     .FirstOrDefault(x => x.RecordId == c.RecordId && x.Field == c.Field);
-                if (pConf is null)
+                if (openConflict is null)
                 {
                     // Errors from the work database are ignored here. The worst result is a
                     // missing conflict badge.
-                    try { pConf = FederatedReader?.WorkDatabase?.GetOpenConflicts()
+                    try { openConflict = FederatedReader?.WorkDatabase?.GetOpenConflicts()
                                        .FirstOrDefault(x => x.RecordId == c.RecordId && x.Field == c.Field); }
                     catch { /* best-effort */ }
                 }
-                if (pConf != null) result.ShowConflictAction = true;
+                if (openConflict != null) result.ShowConflictAction = true;
             }
 
             // Call info must be collected before billing, because the charge sums result.AiCalls.
