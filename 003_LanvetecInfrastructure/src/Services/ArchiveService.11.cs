@@ -121,15 +121,15 @@ namespace Lanvetec.Infrastructure.Services
                         // Federated evidence is fetched again on every field that takes this path.
                         // The AI's value is accepted only if the guard finds it in the records.
                         var (archRecsCP, archIdentsCP) = FederatedEvidence();
-                        var vcp = FactProvenanceGuard.VerifyAiFactValue(f.Value,
+                        var provenanceCheck = FactProvenanceGuard.VerifyAiFactValue(f.Value,
                             BuildFactSummaries(archRecsCP), archRecsCP, archIdentsCP);
-                        if (vcp.Accepted)
+                        if (provenanceCheck.Accepted)
                         {
                             item.Source = FillSource.Archive;
                             // The value written is the matching evidence value, not the AI's text.
                             // A formatting difference therefore cannot leak into the form.
-                            item.Value = vcp.EvidenceValue;
-                            item.SourceRecordIds = vcp.RecordIds;
+                            item.Value = provenanceCheck.EvidenceValue;
+                            item.SourceRecordIds = provenanceCheck.RecordIds;
                             // If the label does not map, `?? default` yields a null key, which
                             // skips identity normalization.
                             var (_, cpKey) = AppConfig.TryMapLabel(label) ?? default;
@@ -156,7 +156,7 @@ namespace Lanvetec.Infrastructure.Services
                                 SemanticPath = item.SemanticPath,
                                 Confidence = f.Confidence,
                             };
-                            item.Provenance.RecordIds.AddRange(vcp.RecordIds);
+                            item.Provenance.RecordIds.AddRange(provenanceCheck.RecordIds);
                             item.SourceNote = "来自已确认个人资料(AI匹配,已核对证据)";
                         }
                         else
