@@ -264,15 +264,15 @@ namespace Lanvetec.Infrastructure.Services
                     default:
                         // Unknown source types get the same treatment as user_input, except that
                         // the AI's suggestion text is not kept.
-                        var localMatch2 = TryLocalArchiveMatchFederated(label, f.FieldName);
-                        if (localMatch2.FromArchive && localMatch2.Value != null)
+                        var localMatchUnknown = TryLocalArchiveMatchFederated(label, f.FieldName);
+                        if (localMatchUnknown.FromArchive && localMatchUnknown.Value != null)
                         {
-                            ApplyLocalMatch(item, localMatch2, label);
+                            ApplyLocalMatch(item, localMatchUnknown, label);
                         }
-                        else if (localMatch2.ConflictValues.Count > 1
-                                 || localMatch2.CrossDomainCandidates.Count > 1)
+                        else if (localMatchUnknown.ConflictValues.Count > 1
+                                 || localMatchUnknown.CrossDomainCandidates.Count > 1)
                         {
-                            ApplyLocalConflict(item, localMatch2, label);
+                            ApplyLocalConflict(item, localMatchUnknown, label);
                         }
                         else if (!TryApplyFormRetrievalFallback(item, label, f.FieldName))
                         {
@@ -280,7 +280,7 @@ namespace Lanvetec.Infrastructure.Services
                             item.Status = FieldStatus.NotFoundArchive;
                             item.NeedsUserInput = true;
                             item.Suggestion = "请直接输入";
-                            item.SourceNote = NoMatchNote(localMatch2);
+                            item.SourceNote = NoMatchNote(localMatchUnknown);
                         }
                         break;
                 }
