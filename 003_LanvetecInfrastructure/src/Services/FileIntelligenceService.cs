@@ -115,13 +115,13 @@ public sealed class FileIntelligenceService
             return new FileIntelligenceOutcome { Intelligence = fi, Model = provider.Model, AiUsed = false };
         }
 
-        var outcome2 = await AnalyzeTextChunksAsync(file, provider, identityAnchor, fullText, fi, ReportStatus, ct);
+        var textOutcome = await AnalyzeTextChunksAsync(file, provider, identityAnchor, fullText, fi, ReportStatus, ct);
         if (preRecords.Count > 0)
         {
             // Records from the image-only pages go first, ahead of the text-chunk records. Their
             // cost is added to the text outcome, so the caller sees one combined total.
-            outcome2.Records.InsertRange(0, preRecords);  // 混合 PDF 的无文字页候选记录
-            outcome2.AiCostCny += preCost;
+            textOutcome.Records.InsertRange(0, preRecords);  // 混合 PDF 的无文字页候选记录
+            textOutcome.AiCostCny += preCost;
         }
         // DOCX 还要分析内嵌图片（证件照、图片截图）
         if (ext == ".docx")
@@ -129,8 +129,8 @@ public sealed class FileIntelligenceService
             try
             {
                 var imaged = await MergeEmbeddedImagesAsync(file, provider, fullPath, fi, ct);
-                foreach (var r in imaged.Candidates) outcome2.Records.Add(r);
-                outcome2.AiCostCny += imaged.Cost;
+                foreach (var r in imaged.Candidates) textOutcome.Records.Add(r);
+                textOutcome.AiCostCny += imaged.Cost;
                 // ContentKind becomes Mixed only if at least one embedded image was actually
                 // understood.
                 if (imaged.Count > 0) { fi.ContainsImages = true; fi.ContentKind = ContentKind.Mixed; }
@@ -140,7 +140,7 @@ public sealed class FileIntelligenceService
                 _log.Warn($"DOCX 内嵌图片分析失败（不阻塞）file={file.Filename} error={ex.Message}");
             }
         }
-        return outcome2;
+        return textOutcome;
     }
 
     // ========================================================================
