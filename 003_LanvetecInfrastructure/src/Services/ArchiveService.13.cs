@@ -49,7 +49,7 @@ public sealed partial class ArchiveService : IArchiveService
         catch (Exception ex) { _log.Warn("补充信息映射失败,回退本地规则: " + ex.Message); resp = LocalSupplement(editable, userText); }
 
         // 2. 结构化应用:严格校验
-        var archiveSummaries2 = BuildFactSummaries(_db.GetRecords(status: RecordStatus.Confirmed));
+        var confirmedSummaries = BuildFactSummaries(_db.GetRecords(status: RecordStatus.Confirmed));
         // Summaries and raw records are both taken from active records. Evidence matching checks
         // against them together with confirmed identity entries only.
         var archiveRecords = _db.GetRecords(status: RecordStatus.Confirmed);
@@ -76,7 +76,7 @@ public sealed partial class ArchiveService : IArchiveService
                 // and the field is left untouched.
                 var grounded = FactProvenanceGuard.IsGroundedInText(m.Value, userText)
                     || FactProvenanceGuard.IsGroundedYesNoChoice(m.Value, userText)
-                    || FactProvenanceGuard.MatchesConfirmedEvidence(m.Value, archiveSummaries2, archiveRecords, identities);
+                    || FactProvenanceGuard.MatchesConfirmedEvidence(m.Value, confirmedSummaries, archiveRecords, identities);
                 if (!grounded)
                 {
                     resp.RejectedMappings.Add(m);
