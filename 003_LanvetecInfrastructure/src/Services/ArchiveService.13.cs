@@ -344,10 +344,10 @@ public sealed partial class ArchiveService : IArchiveService
         var b64 = Convert.ToBase64String(blob);
         // Unknown extensions are sent as image/jpeg.
         var mime = MimeFor(Path.GetExtension(imagePath).ToLowerInvariant()) ?? "image/jpeg";
-        var intel2 = await provider.AnalyzeImageIntelligenceAsync(new AnalyzeImageRequest { FileName = Path.GetFileName(imagePath), ImageBase64 = b64, MimeType = mime }, ct);
-        if (intel2.IsCardLike || !intel2.PhotoLibraryEligibility)
-            return (false, $"这张图片识别为{intel2.ContentType}(卡片/证件类),不是人物照片,不能加入「我的照片」。");
-        if (intel2.PhotoLibraryEligibility) return (true, null);
+        var imageIntel = await provider.AnalyzeImageIntelligenceAsync(new AnalyzeImageRequest { FileName = Path.GetFileName(imagePath), ImageBase64 = b64, MimeType = mime }, ct);
+        if (imageIntel.IsCardLike || !imageIntel.PhotoLibraryEligibility)
+            return (false, $"这张图片识别为{imageIntel.ContentType}(卡片/证件类),不是人物照片,不能加入「我的照片」。");
+        if (imageIntel.PhotoLibraryEligibility) return (true, null);
         return (false, $"无法确认这是人物照片,请更换图片。");
     }
 
