@@ -203,9 +203,9 @@ public sealed partial class ArchiveService : IArchiveService
                     break;
                 case SaveValueKind.Current when sel.ArchiveKey != null:
                     // 会变化的事实:进"信息项"(仅当前台,不累计)。
-                    var nowC = DateTime.Now;
+                    var now = DateTime.Now;
                     // The same timestamp is passed twice, so observation and update times match.
-                    _db.UpsertCurrentState(sel.ArchiveKey, sel.Value, nowC, nowC, "form_fill");
+                    _db.UpsertCurrentState(sel.ArchiveKey, sel.Value, now, now, "form_fill");
                     count++;
                     break;
             }
