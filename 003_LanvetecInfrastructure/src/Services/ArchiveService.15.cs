@@ -73,10 +73,10 @@ public sealed partial class ArchiveService : IArchiveService
                     {
                         // An insufficient-credit failure stops the run before any file in this
                         // batch is touched, so Processed is reported as zero.
-                        result.PausedByBudget = true;
+                        Result.PausedByBudget = true;
                         var wallet = Organizer._db.GetWallet(Organizer._billing.DefaultSubject.Type, Organizer._billing.DefaultSubject.Id);
-                        result.PauseReason = $"积分不足,暂时无法继续智能分析。\n当前余额:{wallet?.Balance ?? 0}\n本批预计还需:约 {ex.Needed} credits。";
-                        Organizer.SetAutoState(new AutoOrganizeState { Phase = "paused_credits", Processed = 0, Total = total, PauseReason = result.PauseReason });
+                        Result.PauseReason = $"积分不足,暂时无法继续智能分析。\n当前余额:{wallet?.Balance ?? 0}\n本批预计还需:约 {ex.Needed} credits。";
+                        Organizer.SetAutoState(new AutoOrganizeState { Phase = "paused_credits", Processed = 0, Total = total, PauseReason = Result.PauseReason });
                         progress?.Report(Organizer.ReadAutoState());
                         return;
                     }
@@ -131,9 +131,9 @@ public sealed partial class ArchiveService : IArchiveService
 
                         var outcome = await Organizer.AnalyzeOneFileAsync(file, null, CancellationToken);
                         aiUsed = outcome.AiUsed;
-                        result.Analyzed++;
-                        result.NewRecords += outcome.RecordsCreated;
-                        result.Conflicts += outcome.Conflicts;
+                        Result.Analyzed++;
+                        Result.NewRecords += outcome.RecordsCreated;
+                        Result.Conflicts += outcome.Conflicts;
                         processed++;
                     }
                     catch (OperationCanceledException)
@@ -144,7 +144,7 @@ public sealed partial class ArchiveService : IArchiveService
                     {
                         // A failed file still counts as processed, keeping progress moving; its
                         // failure is recorded so the run can continue with the next file.
-                        result.Failed++;
+                        Result.Failed++;
                         processed++;
                         Organizer.MarkAnalysisFailed(file, ex.Message);
                         Organizer._log.Error($"自动整理文件失败 file={file.Filename} error={ex.Message}");
@@ -176,13 +176,13 @@ public sealed partial class ArchiveService : IArchiveService
                     var spent = Organizer.SessionCostSpent();
                     if (spent >= budgetLimit)
                     {
-                        result.PausedByBudget = true;
-                        result.PauseReason = $"本次已达到安全费用上限(¥{budgetLimit:F2},已用 ¥{spent:F4})";
+                        Result.PausedByBudget = true;
+                        Result.PauseReason = $"本次已达到安全费用上限(¥{budgetLimit:F2},已用 ¥{spent:F4})";
                         if (reservation is not null) Organizer._billing.Release(reservation);
                         Organizer.SetAutoState(new AutoOrganizeState
                         {
                             Phase = "paused_budget",
-                            Processed = processed, Total = total, PauseReason = result.PauseReason
+                            Processed = processed, Total = total, PauseReason = Result.PauseReason
                         });
                         progress?.Report(Organizer.ReadAutoState());
                         return;

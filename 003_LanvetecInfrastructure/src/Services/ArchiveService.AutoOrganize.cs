@@ -11,7 +11,7 @@ public sealed partial class ArchiveService
         private readonly ArchiveService Organizer;
         private readonly IProgress<AutoOrganizeState>? progress;
         private CancellationToken CancellationToken { get; }
-        internal AutoOrganizeResult result { get; } = new();
+        internal AutoOrganizeResult Result { get; } = new();
         /// <summary>本次运行的云端计费确认只做一次。</summary>
         private bool cloudBillingConfirmed;
         private Func<ArchiveFile, CreditBatchItem>? CreditItemSelector;

@@ -285,7 +285,7 @@ public sealed partial class ArchiveService : IArchiveService
         }
 
         var run = new AutoOrganizeRun(this, progress, ct);
-        var result = run.result;
+        var result = run.Result;
 
         try
         {
