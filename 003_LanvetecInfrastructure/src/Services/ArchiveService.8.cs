@@ -25,8 +25,8 @@ public sealed partial class ArchiveService : IArchiveService
         if (norm.PageImages.Count == 0) { plan.Error = "没有可识别的页面图像。"; return; }
 
         string runId = Guid.NewGuid().ToString("N");
-        var provider0 = CreateProvider(runId);
-        bool isReal = provider0 is not MockAIProvider;
+        var provider = CreateProvider(runId);
+        bool isReal = provider is not MockAIProvider;
         string cachePath = Path.Combine(norm.CacheDir, "VisualFormModel.json");
 
         // The cached model is reused as is, so on a cache hit the page loop, its progress reports
@@ -81,8 +81,7 @@ public sealed partial class ArchiveService : IArchiveService
                     // counts as success unless it throws.
                     if (!isReal)
                     {
-                        var mockProvider = provider0;
-                        var mockResp = await mockProvider.VisualDocumentParsingAsync(new VisualDocumentParseRequest
+                        var mockResp = await provider.VisualDocumentParsingAsync(new VisualDocumentParseRequest
                         {
                             FileName = plan.TargetFileName,
                             ImageBase64 = "",
@@ -125,8 +124,7 @@ public sealed partial class ArchiveService : IArchiveService
                         {
                             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                             cts.CancelAfter(TimeSpan.FromSeconds(180));
-                            var realProvider = provider0;
-                            parseResp = await realProvider.VisualDocumentParsingAsync(new VisualDocumentParseRequest
+                            parseResp = await provider.VisualDocumentParsingAsync(new VisualDocumentParseRequest
                             {
                                 FileName = plan.TargetFileName,
                                 ImageBase64 = upBase64,
@@ -138,8 +136,8 @@ public sealed partial class ArchiveService : IArchiveService
                                 TaskIntent = plan.TaskIntent
                             }, cts.Token);
                             sw.Stop();
-                            RecordMockUsage(provider0, "visual_document_parsing", sw.ElapsedMilliseconds);
-                            RecordFormAiCall(plan, "visual_document_parsing", provider0, sw.ElapsedMilliseconds);
+                            RecordMockUsage(provider, "visual_document_parsing", sw.ElapsedMilliseconds);
+                            RecordFormAiCall(plan, "visual_document_parsing", provider, sw.ElapsedMilliseconds);
                             lastEx = null;
                             break;
                         }
@@ -232,11 +230,10 @@ public sealed partial class ArchiveService : IArchiveService
                     {
                         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                         cts.CancelAfter(TimeSpan.FromSeconds(300));
-                        var provider= provider0;
                         resp = await provider.FormUnderstandingAsync(request, cts.Token);
                         sw.Stop();
-                        RecordMockUsage(provider0, "form_understanding", sw.ElapsedMilliseconds);
-                        RecordFormAiCall(plan, "form_understanding", provider0, sw.ElapsedMilliseconds);
+                        RecordMockUsage(provider, "form_understanding", sw.ElapsedMilliseconds);
+                        RecordFormAiCall(plan, "form_understanding", provider, sw.ElapsedMilliseconds);
                         lastEx = null;
                         break;
                     }
