@@ -48,7 +48,7 @@ public sealed class VoiceRecorder : IDisposable
                 Channels = Channels,
                 SamplesPerSec = SampleRate,
                 AvgBytesPerSec = SampleRate * Channels * BitsPerSample / 8,
-                BlockAlign = (short)(Channels * BitsPerSample / 8),
+                BlockAlign = Channels * BitsPerSample / 8,
                 BitsPerSample = BitsPerSample,
                 Size = 0,
             };
