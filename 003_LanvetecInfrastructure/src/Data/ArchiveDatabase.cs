@@ -1042,7 +1042,7 @@ SELECT last_insert_rowid();";
         ConfirmedAt = r.IsDBNull(8) ? null : ParseDate(r.GetString(8)), CreatedAt = ParseDate(r.GetString(9)) ?? DateTime.Now,
         SourceNote = r.IsDBNull(10) ? "" : r.GetString(10),
         PhotoKind = r.FieldCount > 11 && !r.IsDBNull(11) ? r.GetString(11) : "",
-        SourceFileId = r.FieldCount > 12 && !r.IsDBNull(12) ? r.GetInt64(12) : (long?)null
+        SourceFileId = r.FieldCount > 12 && !r.IsDBNull(12) ? r.GetInt64(12) : null
     };
 
     public void UpdateProfileAssetKind(long assetId, string photoKind, bool confirmed)
@@ -1052,7 +1052,7 @@ SELECT last_insert_rowid();";
             cmd.Parameters.AddWithValue("$k", photoKind); cmd.Parameters.AddWithValue("$cf", confirmed ? 1 : 0);
             // Unconfirming an asset clears confirmed_at, and confirming it restamps confirmed_at
             // with the current time.
-            cmd.Parameters.AddWithValue("$ca", confirmed ? (object)Now() : DBNull.Value); cmd.Parameters.AddWithValue("$id", assetId); cmd.ExecuteNonQuery(); }
+            cmd.Parameters.AddWithValue("$ca", confirmed ? Now() : DBNull.Value); cmd.Parameters.AddWithValue("$id", assetId); cmd.ExecuteNonQuery(); }
     }
 
     public void UpdateIdentityStatus(string key, string status)
