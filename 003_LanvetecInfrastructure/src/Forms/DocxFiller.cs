@@ -406,7 +406,7 @@ public sealed class DocxFiller : IFormFiller, ITextFitReportingFiller
         var neededTwips = (long)(lineCount * lineHeightPt * 20d) + 120L;
         var props = row.TableRowProperties;
         var rowH = props?.GetFirstChild<TableRowHeight>();
-        var current = rowH?.Val?.Value is { } v && v > 0 ? (long)v : 0L;
+        var current = rowH?.Val?.Value is { } v && v > 0 ? v : 0L;
         // The row is never shrunk. An existing height at or above the need is kept as it is.
         if (current >= neededTwips) return;
         if (rowH == null)
