@@ -167,7 +167,7 @@ public static class PostWriteTextFit
         try
         {
             var g = new GdiFontMetrics();
-            return g.Available ? (IFontMetrics)g : new HeuristicFontMetrics();
+            return g.Available ? g : new HeuristicFontMetrics();
         }
         catch { return new HeuristicFontMetrics(); }
     });
