@@ -95,17 +95,17 @@ namespace Lanvetec.Infrastructure.Forms
                         // wdExportFormatPDF=17；依次尝试 ExportAsFixedFormat、SaveAs2、SaveAs。
                         try
                         {
-                            ((dynamic)doc).ExportAsFixedFormat(pdfPath, 17);
+                            doc.ExportAsFixedFormat(pdfPath, 17);
                         }
                         catch
                         {
                             try
                             {
-                                ((dynamic)doc).SaveAs2(pdfPath, 17);
+                                doc.SaveAs2(pdfPath, 17);
                             }
                             catch
                             {
-                                ((dynamic)doc).SaveAs(pdfPath, 17);
+                                doc.SaveAs(pdfPath, 17);
                             }
                         }
                     }
@@ -113,7 +113,7 @@ namespace Lanvetec.Infrastructure.Forms
                     {
                         // Close(false) runs even when every export call throws, so the document is
                         // never left open inside a host that may stay running.
-                        try { ((dynamic)doc).Close(false); } catch { }
+                        try { doc.Close(false); } catch { }
                     }
 
                     // Quit is sent only when a new host process can be shown; with zero detected,
