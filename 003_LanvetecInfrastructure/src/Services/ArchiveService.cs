@@ -645,8 +645,7 @@ public sealed partial class ArchiveService : IArchiveService
             Status = "OK"
         });
 
-        var persisted = PersistRecordsFromCandidates(file, outIntel.Records, outIntel.Model);
-        var result = persisted;
+        var result = PersistRecordsFromCandidates(file, outIntel.Records, outIntel.Model);
         result.AiUsed = outIntel.AiUsed;
 
         // Mock 可用性守护: 离线跑通时登记"假调用", 不真扣账也能让限次不是 0
