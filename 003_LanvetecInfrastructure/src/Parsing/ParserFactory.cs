@@ -27,13 +27,12 @@ public static class ParseErrorHumanizer
         if (string.IsNullOrWhiteSpace(raw)) return UnreadableMessage;
 
         // 已经是中文友好信息则直接返回
-        var rawTrim = raw;
         // Any CJK Unified Ideograph (U+4E00–U+9FFF) marks the message as already readable for the
         // user, so it is returned unchanged.
-        if (rawTrim.Any(c => c >= 0x4E00 && c <= 0x9FFF)) return rawTrim;
+        if (raw.Any(c => c >= 0x4E00 && c <= 0x9FFF)) return raw;
 
         // ① 文件被其他进程占用
-        if (ContainsAny(rawTrim,
+        if (ContainsAny(raw,
             "being used by another process",
             "used by another process",
             "cannot access the file",
@@ -41,7 +40,7 @@ public static class ParseErrorHumanizer
             return LockedMessage;
 
         // ② 文件/包损坏 / OpenXML 解析失败 / ZIP 结构问题
-        if (ContainsAny(rawTrim,
+        if (ContainsAny(raw,
             "corrupted", "corrupt",
             "package is invalid",
             "central directory",
