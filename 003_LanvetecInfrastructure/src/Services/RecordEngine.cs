@@ -351,8 +351,7 @@ public static class RecordEngine
 
         // Format: "type|normalized title|year|keyPart". Basic records all share the same empty
         // keyPart.
-        var raw = $"{type.ToString().ToLowerInvariant()}|{NormalizeText(title)}|{year}|{keyPart}";
-        return raw;
+        return $"{type.ToString().ToLowerInvariant()}|{NormalizeText(title)}|{year}|{keyPart}";
     }
 
     /// 剥掉常见等次后缀与证书类后缀（"一等奖"→""、"证书"→""）。
