@@ -64,7 +64,6 @@ public sealed partial class FillViewModel : ObservableObject, IRefreshable
         if (!IsAnalyzing) return;
         var elapsed = (int)_analysisStopwatch.Elapsed.TotalSeconds;
         ProgressElapsedText = $"已用时 {elapsed} 秒";
-        var stillWorking = _chunkTotal > 0 && (_succeededChunks + _failedChunks) < _chunkTotal;
         // Each heartbeat level fires once, in order 12 s → 30 s → 60 s. The else-if chain advances
         // at most one level per tick, so if the timer resumes after a long gap, messages catch up
         // one second at a time.
