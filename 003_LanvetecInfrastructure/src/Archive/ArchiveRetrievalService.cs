@@ -390,7 +390,7 @@ public sealed class ArchiveRetrievalService
         var sb = new StringBuilder();
         sb.Append(rec.Title).Append(' ').Append(RecordLabels.RecordTypeLabel(rec.RecordType)).Append(' ');
         var attrs = rec.Attributes();
-        foreach (var (key, value) in attrs)
+        foreach (var (_, value) in attrs)
         {
             if (!string.IsNullOrWhiteSpace(value)) sb.Append(value).Append(' ');
         }
