@@ -18,7 +18,7 @@ public enum DocxRegionType
     EditableTableRow,
     TemplateScoringRegion,
     UnknownFillable,
-    // V2.0 Document Fill Studio（原 FormModels.2.cs 的同名枚举）
+    // V2.0 Document Fill Studio（原 FormModels.Enums.cs 的同名枚举）
     TextField, FreeTextArea, CheckboxOption, NumberedChoice, ImageSlot,
     RepeatingRegion, SignatureManual, ExternalOwner,
     // 填表管线其余的区域类型

@@ -5,7 +5,7 @@ namespace Lanvetec.Infrastructure.Services;
 
 public sealed partial class ArchiveService
 {
-    /// <summary>一次自动整理：AutoOrganizeAsync 创建并运行它，RunAsync（ArchiveService.15.cs）是整理循环。</summary>
+    /// <summary>一次自动整理：AutoOrganizeAsync 创建并运行它，RunAsync（ArchiveService.AutoOrganizeLoop.cs）是整理循环。</summary>
     private sealed partial class AutoOrganizeRun
     {
         private readonly ArchiveService Organizer;

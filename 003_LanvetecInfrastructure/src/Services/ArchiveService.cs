@@ -291,8 +291,8 @@ public sealed partial class ArchiveService : IArchiveService
         {
             await Task.Run(run.RunAsync, ct);
 #if LEGACY_INLINE_AUTO_ORGANIZE
-            // An older copy of the loop that AutoOrganizeRun (ArchiveService.15.cs) now holds; it
-            // stays out of the build (see README).
+            // An older copy of the loop that AutoOrganizeRun (ArchiveService.AutoOrganizeLoop.cs) now
+            // holds; it stays out of the build (see README).
             bool cloudBillingConfirmed = false;
             await Task.Run(async () =>
             {
