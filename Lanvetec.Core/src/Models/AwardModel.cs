@@ -23,9 +23,9 @@ public static class AwardModel
         (AwardScope.Provincial, new[] { "provincial", "省级", "省" }),
         (AwardScope.PrefectureCity, new[] { "prefecture_city", "市级", "地市级", "市" }),
         (AwardScope.CountyDistrict, new[] { "county_district", "县级", "县", "区级", "区" }),
+        (AwardScope.School, new[] { "school", "中学", "高中", "初中", "小学" }),
         (AwardScope.University, new[] { "university", "校级", "大学" }),
         (AwardScope.CollegeDepartment, new[] { "college_department", "院级", "学院" }),
-        (AwardScope.School, new[] { "school", "中学", "高中", "初中", "小学" }),
         (AwardScope.Class, new[] { "class", "班级", "班" }),
         (AwardScope.Other, new[] { "other", "其他" }),
         (AwardScope.Unknown, new[] { "unknown", "未知", "不确定" }),
@@ -62,7 +62,8 @@ public static class AwardModel
         if (k.Length == 0) return AwardScope.Unknown;
         // Substring matching takes the first hit in table order, so broader entries must come
         // first. For example "国家级" hits National before "省" could match, and "市级" would match
-        // Provincial if "省" were listed first.
+        // Provincial if "省" were listed first. School stands before University, so a middle
+        // school's "中学校级" is not taken for a university's "校级".
         foreach (var (scope, names) in ScopeAliases)
             foreach (var n in names)
                 if (k.Contains(Normalize(n))) return scope;

@@ -32,6 +32,10 @@ public class LocalQueryTests
         var row = Assert.Single(result.Rows);
         Assert.Equal(2, row.RecordId);
         Assert.Equal(3, result.TotalMatched);
+
+        // A middle school's school-level award ranks as School, below a college award, not as a university's.
+        records = [Award(5, "第一中学校级三好学生", "中学校级"), Award(6, "学院优秀学生", "院级")];
+        Assert.Equal(6, Assert.Single(LocalQueryExecutor.Execute(plan, records, new List<UserIdentity>(), new List<ArchiveFile>()).Rows).RecordId);
     }
 
     [Fact]
