@@ -79,6 +79,10 @@ public abstract class ComOfficeConverterBase
         }
         catch (Exception ex)
         {
+            // A failed Open or SaveAs still quits a host that this call started, so it does not
+            // stay running hidden.
+            if (app != null && OfficeHostSafety.DetectNewHostProcesses(baseline, spawnWatermark, hostKinds).Count > 0)
+                try { ((dynamic)app).Quit(); } catch { }
             return new LegacyConvertResult { Success = false, Error = ex.Message };
         }
         finally

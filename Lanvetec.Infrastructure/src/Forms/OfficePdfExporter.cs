@@ -139,6 +139,13 @@ namespace Lanvetec.Infrastructure.Forms
                     // nothing to check; an existing zero-byte file counts as failure.
                     return File.Exists(pdfPath) && new FileInfo(pdfPath).Length > 0;
                 }
+                catch
+                {
+                    // A failed Open or export still quits a host that this call started.
+                    if (app != null && OfficeHostSafety.DetectNewHostProcesses(preExisting, activationStart, hostNames).Count > 0)
+                        try { app.Quit(); } catch { }
+                    throw;
+                }
                 finally
                 {
                     // Runs on every path, including a failed CreateInstance where app is still

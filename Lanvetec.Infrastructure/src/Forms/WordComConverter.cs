@@ -102,6 +102,14 @@ public sealed class WordComConverter : ComOfficeConverterBase, ILegacyOfficeConv
                         ? new LegacyConvertResult { Success = false, Error = "转换后未生成目标文件" }
                         : new LegacyConvertResult { Success = true, OutputPath = destPath };
                 }
+                catch
+                {
+                    // A failed Open or SaveAs still quits a host that this call started.
+                    if (app != null && OfficeHostSafety.DetectNewHostProcesses(snapshot, officeStartUtc,
+                            kind == "word" ? new[] { "winword" } : new[] { "excel" }).Count > 0)
+                        try { ((dynamic)app).Quit(); } catch { }
+                    throw;
+                }
                 finally
                 {
                     // The COM reference is released on every path, including exceptions and the

@@ -106,6 +106,13 @@ public sealed class WpsComConverter : ComOfficeConverterBase, ILegacyOfficeConve
                     ? new LegacyConvertResult { Success = true, OutputPath = destPath }
                     : new LegacyConvertResult { Success = false, Error = "转换后未生成目标文件" };
             }
+            catch
+            {
+                // A failed Open or SaveAs still quits a host that this call started.
+                if (app != null && OfficeHostSafety.DetectNewHostProcesses(before, sinceUtc, hostNames).Count > 0)
+                    try { app.Quit(); } catch { }
+                throw;
+            }
             finally
             {
                 // Runs on every path, including exceptions from Open or SaveAs, so the RCW is
