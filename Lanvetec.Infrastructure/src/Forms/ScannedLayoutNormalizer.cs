@@ -37,6 +37,8 @@ public static class ScannedLayoutNormalizer
         long pageHeight = 16838;
         long marginTop = 1440;
         long marginBottom = 1440;
+        long marginLeft = 1440;
+        long marginRight = 1440;
         if (section is not null)
         {
             var pageSize = section.GetFirstChild<PageSize>();
@@ -60,7 +62,21 @@ public static class ScannedLayoutNormalizer
             {
                 marginBottom = mb;
             }
+
+            if (pageMargin?.Left?.Value is { } ml)
+            {
+                marginLeft = ml;
+            }
+
+            if (pageMargin?.Right?.Value is { } mr)
+            {
+                marginRight = mr;
+            }
         }
+
+        // Tables are fitted between the left and right margins, with the same 2000-twip floor as
+        // the body height.
+        var bodyWidth = Math.Max(2000, pageWidth - marginLeft - marginRight);
 
         var tables = body.Elements<Table>().ToList();
         foreach (var table in tables)
@@ -82,12 +98,12 @@ public static class ScannedLayoutNormalizer
             }
 
             // The width is the widest row sum of non-continuation cell widths. A result of 0 means
-            // no cell declared a width; it is then replaced by the full page width, and any wider
-            // value is capped to the page width.
+            // no cell declared a width; it is then replaced by the body width, and any wider
+            // value is capped to the body width.
             var tablePhysicalWidth = ComputePhysicalTableWidth(table);
-            if (tablePhysicalWidth <= 0 || tablePhysicalWidth > pageWidth)
+            if (tablePhysicalWidth <= 0 || tablePhysicalWidth > bodyWidth)
             {
-                tablePhysicalWidth = Math.Min(pageWidth, tablePhysicalWidth > 0 ? tablePhysicalWidth : pageWidth);
+                tablePhysicalWidth = Math.Min(bodyWidth, tablePhysicalWidth > 0 ? tablePhysicalWidth : bodyWidth);
             }
 
             tblPr.TableWidth = new TableWidth
@@ -201,17 +217,17 @@ public static class ScannedLayoutNormalizer
             }
 
             var gridSum = gridWidths.Sum();
-            // Columns are scaled only when the grid is wider than the page. A grid that fits keeps
+            // Columns are scaled only when the grid is wider than the body. A grid that fits keeps
             // its widths, even if the rebuilt list is never written back.
-            if (gridSum > pageWidth && gridSum > 0)
+            if (gridSum > bodyWidth && gridSum > 0)
             {
-                var scale = (double)pageWidth / gridSum;
+                var scale = (double)bodyWidth / gridSum;
                 // Each column keeps at least 20 twips. The rounding loss, or the extra added by
-                // that minimum, goes to the last column so the sum equals pageWidth exactly. For
-                // example, columns of 8000 and 8000 on an 11906 page scale to 5953 each, and the
+                // that minimum, goes to the last column so the sum equals bodyWidth exactly. For
+                // example, columns of 8000 and 8000 on a 9026 body scale to 4513 each, and the
                 // last column absorbs the difference of 0.
                 var widths = gridWidths.Select(x => Math.Max(20L, (long)(x * scale))).ToList();
-                var diff = pageWidth - widths.Sum();
+                var diff = bodyWidth - widths.Sum();
                 if (widths.Count > 0)
                 {
                     widths[^1] += diff;
